@@ -192,19 +192,19 @@ namespace BriteNor
 			}
 			// Divides G by upY so the vertical part still cancels gravity when tilted, adds 2.5
 			// times the vertical speed error, and clamps the result to 0 through heliMaxG times G.
-			float lift2 = Mathf.Clamp(this.G / upY + (verticalTarget - v.y) * 2.5f / upY, 0f, this.heliMaxG * this.G);
+			float lift2 = Mathf.Clamp(G / upY + (verticalTarget - v.y) * 2.5f / upY, 0f, this.heliMaxG * G);
 			if (onGround && this.collective <= 0.5f)
 			{
 				// On the ground, lift is capped at 1.6 G times the lever. At 0.35 that is 0.56 G,
 				// so the wheels stay down.
-				lift2 = Mathf.Min(lift2, this.G * this.collective * 1.6f);
+				lift2 = Mathf.Min(lift2, G * this.collective * 1.6f);
 			}
 			rb.AddForce(up * lift2, ForceMode.Acceleration);
 			Vector3 hv = new Vector3(v.x, 0f, v.z);
 			float spd = hv.magnitude;
 			// The linear and quadratic terms are fitted so that drag at heliTop equals
 			// G·tan(heliTilt), which makes heliTop the top speed at full tilt.
-			float drag = this.G * Mathf.Tan(this.heliTilt * Deg);
+			float drag = G * Mathf.Tan(this.heliTilt * Deg);
 			float linear = Mathf.Min(0.15f, 0.3f * drag / this.heliTop);
 			float quad = (drag - linear * this.heliTop) / (this.heliTop * this.heliTop);
 			// Capping at spd/dt means one step's drag can at most stop the horizontal motion,
@@ -223,7 +223,7 @@ namespace BriteNor
 			float yawCmd = yaw * this.heliYaw * Deg;
 			if (easy && !onGround)
 			{
-				float drag2 = this.G * Mathf.Tan(this.heliTilt * Deg);
+				float drag2 = G * Mathf.Tan(this.heliTilt * Deg);
 				float easyTilt = Mathf.Min(this.heliTilt, 15f) * Deg;
 				if (spd > 1f)
 				{
@@ -248,8 +248,8 @@ namespace BriteNor
 				rb.AddForce(havail - accel - dome, ForceMode.Acceleration);
 				// Attitude is still tilted to match the asked-for acceleration, limited to 15 deg
 				// or heliTilt, whichever is smaller.
-				pitchCmd = Mathf.Clamp(Mathf.Atan2(Vector3.Dot(shortfall, fwd), this.G), -easyTilt, easyTilt);
-				rollCmd = -Mathf.Clamp(Mathf.Atan2(Vector3.Dot(shortfall, right), this.G), -easyTilt, easyTilt);
+				pitchCmd = Mathf.Clamp(Mathf.Atan2(Vector3.Dot(shortfall, fwd), G), -easyTilt, easyTilt);
+				rollCmd = -Mathf.Clamp(Mathf.Atan2(Vector3.Dot(shortfall, right), G), -easyTilt, easyTilt);
 			}
 			Vector3 locAv = Quaternion.Inverse(rb.rotation) * rb.angularVelocity;
 			float rate = this.heliTiltRate * Deg;

@@ -71,7 +71,7 @@ namespace BriteNor
 					// While still tilting, adds up to 2 G of lift, scaled by how far the nacelles
 					// are still up and how far speed is below stall. At 0.5 and standing still
 					// this gives 1 G, fading to zero at stall speed or full tilt.
-					rb.AddForce(Vector3.up * this.G * (1f - this.nacelle) * 2f * Mathf.Clamp01(1f - rb.velocity.magnitude / Mathf.Max(1f, this.stallSpeed)), ForceMode.Acceleration);
+					rb.AddForce(Vector3.up * G * (1f - this.nacelle) * 2f * Mathf.Clamp01(1f - rb.velocity.magnitude / Mathf.Max(1f, this.stallSpeed)), ForceMode.Acceleration);
 				}
 				return;
 			}

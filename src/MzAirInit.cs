@@ -38,6 +38,7 @@ namespace BriteNor
 			MzAirHaze.Patch();
 			MzDroneSave.Patch();
 			MzAirChunkFly.Patch();
+			MzAirBlast.Patch();
 			GameObject gob = new GameObject("PellavioAirGround");
 			// DontDestroyOnLoad keeps the object alive across scene loads.
 			UnityEngine.Object.DontDestroyOnLoad(gob);
@@ -50,7 +51,6 @@ namespace BriteNor
 			}
 			MzDroneTablet.Patch();
 			MzAirChute.Patch();
-			MzAirBlast.Patch();
 			GameObject go = new GameObject("PellavioAir");
 			UnityEngine.Object.DontDestroyOnLoad(go);
 			go.AddComponent<MzAirPlanes>();

@@ -1750,7 +1750,9 @@ namespace BriteNor {
         private void Hold(Plane p, EntityPlayerLocal player) {
             if (p.loading || Time.time < p.nextShot)
                 return;
+            int turn = p.gunTurn;
             int station = p.NextOf(p.pick);
+            p.gunTurn = turn;
             MzAirWeapon w = station >= 0 ? MzAirWeapons.Get(p.slot[station]) : null;
             if (w == null || w.rpm <= 0f)
                 return;

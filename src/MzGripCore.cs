@@ -749,7 +749,7 @@ namespace BriteNor
 				float th = centre + d;
 				float rp = ProfAt(th);
 				if (rp <= 0) continue;
-				float c = Mathf.Abs(d - pref) * 0.01f + SpokeOver(th) * Deadband - rp;
+				float c = Mathf.Abs(th - pref) * 0.01f + SpokeOver(th) * Deadband - rp;
 				if (c < cost) { cost = c; best = th; }
 			}
 			return best;

@@ -1,0 +1,380 @@
+// Stand-in for the game's start. It does what the game does when it loads mods and a world, in
+// that order: reads the mods folders (a sub-folder a mod, with ModInfo.xml), loads each mod's DLLs,
+// calls every IModApi.InitMod, registers the console commands, reads every mod's config (items,
+// blocks, recipes, entity classes, vehicles, XUi styles), creates the world with flat ground and,
+// unless --dedicated, the local player with a humanoid skeleton. Then it runs typed commands from
+// standard input, one a line (see Help), and prints what each did.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using UnityEngine;
+
+public static class Program
+{
+    // Height of the flat ground's top; the add-on treats a ground height of 0 or less as none.
+    public const float Ground = 40f;
+
+    static World world;
+    static EntityPlayerLocal player;
+
+    public static int Main(string[] args)
+    {
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        List<string> folders = new List<string>();
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--dedicated")
+            {
+                GameManager.IsDedicatedServer = true;
+            }
+            else if (args[i] == "--data" && i + 1 < args.Length)
+            {
+                GameIO.UserDataDir = args[++i];
+            }
+            else
+            {
+                folders.Add(args[i]);
+            }
+        }
+        if (folders.Count == 0)
+        {
+            folders.Add("Mods");
+        }
+        Start(folders);
+        string line;
+        while ((line = Console.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#"))
+            {
+                continue;
+            }
+            if (line == "quit")
+            {
+                break;
+            }
+            try
+            {
+                Run(line);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine("ERR command '" + line + "': " + e);
+            }
+        }
+        if (GameManager.Instance != null && GameManager.Instance.World != null)
+        {
+            GameManager.Instance.SaveAndCleanupWorld();
+        }
+        Console.WriteLine("bye");
+        return 0;
+    }
+
+    static void Start(List<string> _folders)
+    {
+        List<Mod> mods = new List<Mod>();
+        List<Assembly> assemblies = new List<Assembly>();
+        Dictionary<Assembly, Mod> owner = new Dictionary<Assembly, Mod>();
+        foreach (string folder in _folders)
+        {
+            if (!Directory.Exists(folder))
+            {
+                Console.WriteLine("WRN no mods folder " + folder);
+                continue;
+            }
+            foreach (string dir in Directory.GetDirectories(folder).OrderBy(d => d, StringComparer.Ordinal))
+            {
+                string info = Path.Combine(dir, "ModInfo.xml");
+                if (!File.Exists(info))
+                {
+                    continue;
+                }
+                XmlDocument doc = new XmlDocument();
+                doc.Load(info);
+                XmlElement name = doc.DocumentElement["Name"];
+                Mod mod = new Mod { Name = name != null ? name.GetAttribute("value") : Path.GetFileName(dir), Path = Path.GetFullPath(dir) };
+                ModManager.RegisterMod(mod);
+                mods.Add(mod);
+                foreach (string dll in Directory.GetFiles(dir, "*.dll").OrderBy(d => d, StringComparer.Ordinal))
+                {
+                    if (Path.GetFileName(dll) == "0Harmony.dll")
+                    {
+                        continue;
+                    }
+                    Assembly a = Assembly.LoadFrom(Path.GetFullPath(dll));
+                    owner[a] = mod;
+                    assemblies.Add(a);
+                }
+                Console.WriteLine("mod " + mod.Name + " (" + mod.Path + ")");
+            }
+        }
+        GameObject gmObject = new GameObject("GameManager");
+        UnityEngine.Object.DontDestroyOnLoad(gmObject);
+        GameManager gm = gmObject.AddComponent<GameManager>();
+        ((Platform.HostPlatform)Platform.PlatformManager.NativePlatform).Input = new PlayerInputManager();
+        foreach (Assembly a in assemblies)
+        {
+            foreach (Type t in a.GetTypes())
+            {
+                if (typeof(IModApi).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface)
+                {
+                    ((IModApi)Activator.CreateInstance(t)).InitMod(owner[a]);
+                }
+            }
+        }
+        foreach (Assembly a in assemblies)
+        {
+            SdtdConsole.Instance.RegisterCommands(a);
+        }
+        foreach (Mod mod in mods)
+        {
+            string config = Path.Combine(mod.Path, "Config");
+            Load(Path.Combine(config, "items.xml"), p => ItemClass.LoadXml(p));
+            Load(Path.Combine(config, "blocks.xml"), p => Block.LoadXml(p));
+        }
+        foreach (Mod mod in mods)
+        {
+            string config = Path.Combine(mod.Path, "Config");
+            Load(Path.Combine(config, "recipes.xml"), p => CraftingManager.LoadXml(p));
+            Load(Path.Combine(config, "entityclasses.xml"), p => EntityClass.LoadXml(p));
+            Load(Path.Combine(config, "vehicles.xml"), p => Vehicle.LoadXml(p));
+            Load(Path.Combine(config, "XUi", "styles.xml"), p => XUiFromXml.LoadStyles(p));
+        }
+        world = gm.CreateWorld(Ground);
+        GameObject ground = new GameObject("Terrain");
+        ground.layer = 16;
+        ground.transform.position = new Vector3(0f, Ground - 50f, 0f);
+        ground.AddComponent<BoxCollider>().size = new Vector3(20000f, 100f, 20000f);
+        if (!GameManager.IsDedicatedServer)
+        {
+            int cls = EntityClass.Add("playerLocal", typeof(EntityPlayerLocal));
+            player = (EntityPlayerLocal)EntityFactory.CreateEntity(cls, new Vector3(0f, Ground, 0f), Vector3.zero);
+            Skeleton(player.ModelTransform);
+            world.SpawnEntityInWorld(player);
+            LocalPlayerUI.Create(player, Platform.PlatformManager.NativePlatform.Input.PrimaryPlayer);
+            Console.WriteLine("player " + player.entityId + " at " + player.position);
+        }
+        HostLoop.Frame();
+        Console.WriteLine("ready");
+    }
+
+    static void Load(string _path, Action<string> _load)
+    {
+        if (File.Exists(_path))
+        {
+            _load(_path);
+        }
+    }
+
+    // The humanoid bones under the player's model, named as the game's player rig names them.
+    static readonly string[] Bones =
+    {
+        "Hips|Model|0,1,0", "Spine|Hips|0,0.1,0", "Spine1|Spine|0,0.15,0", "Spine2|Spine1|0,0.15,0",
+        "Neck|Spine2|0,0.15,0", "Head|Neck|0,0.1,0",
+        "LeftUpLeg|Hips|-0.1,-0.05,0", "LeftLeg|LeftUpLeg|0,-0.42,0", "LeftFoot|LeftLeg|0,-0.42,0", "LeftToeBase|LeftFoot|0,-0.05,0.12",
+        "RightUpLeg|Hips|0.1,-0.05,0", "RightLeg|RightUpLeg|0,-0.42,0", "RightFoot|RightLeg|0,-0.42,0", "RightToeBase|RightFoot|0,-0.05,0.12",
+        "LeftShoulder|Spine2|-0.05,0.12,0", "LeftArm|LeftShoulder|-0.12,0,0", "LeftForeArm|LeftArm|-0.28,0,0", "LeftHand|LeftForeArm|-0.25,0,0",
+        "RightShoulder|Spine2|0.05,0.12,0", "RightArm|RightShoulder|0.12,0,0", "RightForeArm|RightArm|0.28,0,0", "RightHand|RightForeArm|0.25,0,0"
+    };
+
+    static void Skeleton(Transform _model)
+    {
+        Dictionary<string, Transform> made = new Dictionary<string, Transform> { { "Model", _model } };
+        List<string> all = new List<string>(Bones);
+        foreach (string side in new[] { "Left", "Right" })
+        {
+            float s = side == "Left" ? -1f : 1f;
+            string[] fingers = { "Thumb", "Index", "Middle", "Ring", "Pinky" };
+            for (int f = 0; f < fingers.Length; f++)
+            {
+                string parent = side + "Hand";
+                for (int j = 1; j <= 3; j++)
+                {
+                    string bone = side + "Hand" + fingers[f] + j;
+                    string off = j == 1 ? (s * 0.08f).ToString(CultureInfo.InvariantCulture) + ",0," + (0.03f - f * 0.015f).ToString(CultureInfo.InvariantCulture) : (s * 0.03f).ToString(CultureInfo.InvariantCulture) + ",0,0";
+                    all.Add(bone + "|" + parent + "|" + off);
+                    parent = bone;
+                }
+            }
+        }
+        foreach (string b in all)
+        {
+            string[] p = b.Split('|');
+            string[] v = p[2].Split(',');
+            Transform t = new GameObject(p[0]).transform;
+            t.SetParent(made[p[1]], false);
+            t.localPosition = new Vector3(F(v[0]), F(v[1]), F(v[2]));
+            made[p[0]] = t;
+        }
+    }
+
+    static float F(string _s)
+    {
+        return float.Parse(_s, CultureInfo.InvariantCulture);
+    }
+
+    static Vector3 V(string[] _w, int _at)
+    {
+        return new Vector3(F(_w[_at]), F(_w[_at + 1]), F(_w[_at + 2]));
+    }
+
+    static void Help()
+    {
+        Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
+            + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
+            + " | block <x> <y> <z> <block> [owned] | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+    }
+
+    static void Run(string _line)
+    {
+        string[] w = _line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        switch (w[0])
+        {
+            case "help":
+                Help();
+                break;
+            case "spawn":
+            {
+                Entity e = EntityFactory.CreateEntity(EntityClass.FromString(w[1]), V(w, 2), new Vector3(0f, w.Length > 5 ? F(w[5]) : 0f, 0f));
+                if (e == null)
+                {
+                    Console.WriteLine("no entity class " + w[1]);
+                    break;
+                }
+                world.SpawnEntityInWorld(e);
+                Console.WriteLine("spawned " + w[1] + " " + e.entityId + " at " + e.position);
+                break;
+            }
+            case "enter":
+            {
+                Entity v = world.GetEntity(int.Parse(w[1]));
+                player.StartAttachToEntity(v, w.Length > 2 ? int.Parse(w[2]) : -1);
+                HostLoop.Frame();
+                Console.WriteLine(player.AttachedToEntity != null ? "seated in " + v.entityId + " seat " + ((EntityVehicle)v).FindAttachSlot(player) : "not seated");
+                break;
+            }
+            case "exit":
+                player.SendDetach();
+                HostLoop.Frame();
+                Console.WriteLine("out at " + player.position);
+                break;
+            case "press":
+                Key(w[1], true);
+                HostLoop.Frame();
+                Key(w[1], false);
+                HostLoop.Frame();
+                break;
+            case "hold":
+                Key(w[1], true);
+                break;
+            case "release":
+                Key(w[1], false);
+                break;
+            case "mouse":
+                Input.HostMouseMove(F(w[1]), F(w[2]));
+                break;
+            case "scroll":
+                Input.HostScroll(F(w[1]));
+                break;
+            case "step":
+                for (int i = int.Parse(w[1]); i > 0; i--)
+                {
+                    HostLoop.Frame();
+                }
+                break;
+            case "wait":
+                HostLoop.Run(F(w[1]));
+                break;
+            case "give":
+                Console.WriteLine(player.bag.AddItem(new ItemStack(ItemClass.GetItem(w[1]), int.Parse(w[2]))) ? "given" : "bag full");
+                break;
+            case "store":
+                Console.WriteLine(((EntityVehicle)world.GetEntity(int.Parse(w[1]))).bag.AddItem(new ItemStack(ItemClass.GetItem(w[2]), int.Parse(w[3]))) ? "stored" : "storage full");
+                break;
+            case "block":
+            {
+                Vector3i pos = new Vector3i(int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3]));
+                world.SetBlockRPC(pos, Block.GetBlockValue(w[4]));
+                if (w.Length > 5 && w[5] == "owned")
+                {
+                    TileEntity te = world.GetTileEntity(pos);
+                    TEFeatureLockable lockable;
+                    if (te != null && te.TryGetSelfOrFeature(out lockable) && player != null)
+                    {
+                        lockable.SetOwner(GameManager.Instance.persistentPlayers.GetPlayerDataFromEntityID(player.entityId).PrimaryId);
+                    }
+                }
+                Console.WriteLine("block " + w[4] + " at " + pos);
+                break;
+            }
+            case "tp":
+                player.SetPosition(V(w, 1));
+                HostLoop.Frame();
+                break;
+            case "show":
+            {
+                Entity e = w.Length > 1 ? world.GetEntity(int.Parse(w[1])) : player;
+                Console.WriteLine(Show(e));
+                break;
+            }
+            case "object":
+            {
+                GameObject go = GameObject.Find(w[1]);
+                Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
+                break;
+            }
+            case "screen":
+                foreach (string s in GUI.Drawn)
+                {
+                    Console.WriteLine("| " + s);
+                }
+                break;
+            case "console":
+                SdtdConsole.Instance.ExecuteSync(_line.Substring(_line.IndexOf(' ') + 1));
+                break;
+            default:
+                Console.WriteLine("unknown command " + w[0]);
+                Help();
+                break;
+        }
+    }
+
+    static void Key(string _name, bool _down)
+    {
+        if (_name.StartsWith("Mouse", StringComparison.OrdinalIgnoreCase))
+        {
+            Input.HostMouseButton(int.Parse(_name.Substring(5)), _down);
+            return;
+        }
+        Input.HostKey((KeyCode)Enum.Parse(typeof(KeyCode), _name, true), _down);
+    }
+
+    static string Show(Entity _e)
+    {
+        if (_e == null)
+        {
+            return "no such entity";
+        }
+        string s = _e.GetType().Name + " " + _e.entityId + " pos " + _e.position + " rot " + _e.rotation;
+        EntityAlive alive = _e as EntityAlive;
+        if (alive != null)
+        {
+            s += " health " + alive.Health;
+        }
+        EntityVehicle v = _e as EntityVehicle;
+        if (v != null)
+        {
+            s += " speed " + (v.vehicleRB != null ? v.vehicleRB.velocity.magnitude.ToString("0.0", CultureInfo.InvariantCulture) : "-");
+        }
+        if (_e.AttachedToEntity != null)
+        {
+            s += " in " + _e.AttachedToEntity.entityId;
+        }
+        return s;
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace BriteNor.Tests
+{
+    // Starts the stand-in game as its Main does (Mods/BriteNor and stubs/Mods), feeds it typed
+    // commands and returns what it printed.
+    public static class Host
+    {
+        public static readonly string Root = FindRoot();
+
+        static string FindRoot()
+        {
+            string d = AppContext.BaseDirectory;
+            while (d != null && !File.Exists(Path.Combine(d, "src", "BriteNor.csproj")))
+            {
+                d = Path.GetDirectoryName(d);
+            }
+            return d;
+        }
+
+        // A fresh user data folder for one test (keys, options and saves live there).
+        public static string NewData()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "britenor-test-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        public static string Run(string commands, bool dedicated = false, string data = null, bool debug = false)
+        {
+            string game = Path.Combine(AppContext.BaseDirectory, "Game.dll");
+            var psi = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+                WorkingDirectory = Root
+            };
+            psi.ArgumentList.Add(game);
+            if (dedicated)
+            {
+                psi.ArgumentList.Add("--dedicated");
+            }
+            psi.ArgumentList.Add("--data");
+            psi.ArgumentList.Add(data ?? NewData());
+            psi.ArgumentList.Add(Path.Combine(Root, "Mods"));
+            psi.ArgumentList.Add(Path.Combine(Root, "stubs", "Mods"));
+            psi.Environment["PELLAVIO_DEBUG"] = debug ? "1" : "0";
+            using (Process p = Process.Start(psi))
+            {
+                Task<string> err = p.StandardError.ReadToEndAsync();
+                Task<string> output = p.StandardOutput.ReadToEndAsync();
+                p.StandardInput.Write(commands.Replace(";", "\n") + "\nquit\n");
+                p.StandardInput.Close();
+                if (!p.WaitForExit(180000))
+                {
+                    p.Kill(true);
+                    throw new TimeoutException("the host did not quit: " + output.Result);
+                }
+                return output.Result + err.Result;
+            }
+        }
+    }
+}
