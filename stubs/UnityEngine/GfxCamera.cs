@@ -113,20 +113,34 @@ namespace UnityEngine
             return new Ray(origin, dir.normalized);
         }
 
-        // One render of this camera: the engine's callbacks around culling and drawing.
+        // One render of this camera: the engine's callbacks around culling and drawing (a throwing
+        // callback is reported and the others still run).
         private void HostRender()
         {
-            if (onPreCull != null)
+            HostInvoke(onPreCull);
+            HostInvoke(onPostRender);
+        }
+
+        private void HostInvoke(CameraCallback callback)
+        {
+            if (callback == null)
             {
-                onPreCull(this);
+                return;
             }
-            if (onPostRender != null)
+            foreach (CameraCallback one in callback.GetInvocationList())
             {
-                onPostRender(this);
+                try
+                {
+                    one(this);
+                }
+                catch (System.Exception e)
+                {
+                    HostLoop.HostReport(e);
+                }
             }
         }
 
-        // For the frame loop: renders every enabled camera on an active object, lowest depth first.
+        // For the frame loop (after LateUpdate, before OnGUI): renders every enabled camera on an active object, lowest depth first.
         internal static void HostRenderAll()
         {
             List<Camera> list = HostAll<Camera>();
