@@ -28,6 +28,7 @@ public class EntityPlayerLocal : EntityPlayer
         Transform camT = transform.Find("Camera");
         GameObject camGo = camT != null ? camT.gameObject : new GameObject("Camera");
         camGo.transform.SetParent(null, true);
+        camGo.tag = "MainCamera";
         playerCamera = camGo.GetComponent<Camera>() ?? camGo.AddComponent<Camera>();
         vp_FPController = gameObject.GetComponent<vp_FPController>() ?? gameObject.AddComponent<vp_FPController>();
         vp_FPController.localPlayer = this;

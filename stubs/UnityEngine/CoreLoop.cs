@@ -42,6 +42,7 @@ namespace UnityEngine
             Each("Update");
             Coroutine.HostRunAll();
             Each("LateUpdate");
+            Camera.HostRenderAll();
             GUI.BeginPass();
             Each("OnGUI");
             Object.HostFlushDestroys();

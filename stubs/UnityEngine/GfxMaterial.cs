@@ -144,7 +144,7 @@ namespace UnityEngine
             props[name] = value;
         }
 
-        public void SetTexture(string name, Texture value)
+        private void SetTexture(string name, Texture value)
         {
             props[name] = value;
         }

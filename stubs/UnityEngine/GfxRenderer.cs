@@ -49,40 +49,6 @@ namespace UnityEngine
                 mats[0] = Own(mats[0]);
                 return mats[0];
             }
-            set
-            {
-                sharedMaterial = value;
-                if (value != null)
-                {
-                    own.Add(value);
-                }
-            }
-        }
-
-        public Material[] materials
-        {
-            get
-            {
-                for (int i = 0; i < mats.Length; i++)
-                {
-                    if (mats[i] != null)
-                    {
-                        mats[i] = Own(mats[i]);
-                    }
-                }
-                return (Material[])mats.Clone();
-            }
-            set
-            {
-                sharedMaterials = value;
-                foreach (Material m in mats)
-                {
-                    if (m != null)
-                    {
-                        own.Add(m);
-                    }
-                }
-            }
         }
 
         private Material Own(Material m)
