@@ -17,6 +17,9 @@
 //   wheel <path> <radius> <suspensionDistance>                                     wheel collider
 //   mesh <path> <file.obj>               mesh from an OBJ file beside the model (v and f lines)
 //   tag <path> <tag>
+//   audio <path> <volume>                an AudioSource
+// The path "." is the root itself. "@:<path>" names the game's own assets, in Data/ beside the
+// game (a prefab there is a .model file of the same name).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -68,6 +71,11 @@ public static class DataLoader
         string dot = Path.GetExtension(shortName);
         string baseName = dot.Length > 0 ? shortName.Substring(0, shortName.Length - dot.Length) : shortName;
         string dir = ModFolder(_uri, q);
+        if (dir == null && _uri.StartsWith("@:", StringComparison.Ordinal))
+        {
+            // The game's own assets: Data/<path> beside the game.
+            dir = Path.Combine(AppContext.BaseDirectory, "Data", Path.GetDirectoryName(name.Substring(2)));
+        }
         if (dir != null)
         {
             string model = Path.Combine(dir, baseName + ".model");
@@ -161,7 +169,7 @@ public static class DataLoader
             }
             try
             {
-                Transform t = f[0] == "node" ? Node(root.transform, f[1]) : root.transform.Find(f[1]);
+                Transform t = f[1] == "." ? root.transform : f[0] == "node" ? Node(root.transform, f[1]) : root.transform.Find(f[1]);
                 if (t == null)
                 {
                     throw new FormatException("no node " + f[1]);
@@ -196,6 +204,9 @@ public static class DataLoader
                         break;
                     case "tag":
                         t.gameObject.tag = f[2];
+                        break;
+                    case "audio":
+                        t.gameObject.AddComponent<AudioSource>().volume = F(f[2]);
                         break;
                     default:
                         throw new FormatException("unknown item " + f[0]);

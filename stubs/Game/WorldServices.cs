@@ -213,11 +213,11 @@ public static class StringParsers
         throw new FormatException("not a bool: " + s);
     }
 
-    // "x, y, z", optionally in brackets.
+    // "x, y, z" or "x y z", optionally in brackets.
     public static UnityEngine.Vector3 ParseVector3(string _input, int _startIndex = 0, int _endIndex = -1)
     {
         string s = Cut(_input, _startIndex, _endIndex).Trim('(', ')', ' ');
-        string[] p = s.Split(',');
+        string[] p = s.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (p.Length < 3)
         {
             throw new FormatException("not a vector: " + s);

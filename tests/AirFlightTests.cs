@@ -1,0 +1,51 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace BriteNor.Tests
+{
+    // Flying jobs of issue 12 (J32-J37), each run from the start on the stand-in aircraft.
+    public class AirFlightTests
+    {
+        // The data strips a run drew, in order ("THR ..% RALT .. VS .. km/h GEAR ..").
+        static string[] Strips(string log)
+        {
+            return log.Replace("\r", "").Split('\n').Where(l => l.StartsWith("| THR ")).ToArray();
+        }
+
+        static float Num(string strip, string pattern)
+        {
+            return float.Parse(Regex.Match(strip, pattern).Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        // J32: the built-in bombs 12 and 27 plus the mod's airweapon.<id>= lines make the library.
+        [Fact]
+        public void WeaponLibraryHoldsTheBuiltInsAndTheModLines()
+        {
+            string log = Host.Run("");
+            Assert.Contains("[PellavioAir] weapon library: 12 GBU-12, 27 GBU-27, 40 Rocket pod, 41 20 mm gun, 42 AGM, 214 25 mm cannon", log);
+        }
+
+        // J33: full throttle runs the plane down the ground below its stall speed; past it the
+        // nose comes up, it lifts off, climbs and the gear comes up on its own above 25 m.
+        [Fact]
+        public void PlaneRunsDownTheGroundLiftsOffAndClimbs()
+        {
+            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;hold W;wait 2;screen;wait 6;screen;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen");
+            Assert.Contains("[PellavioAir] flight model on 172: top 80 m/s, stall 26 m/s, thrust 9 m/s2", log);
+            string[] s = Strips(log);
+            Assert.Equal(3, s.Length);
+            // on the ground, full throttle, below the stall speed (26 m/s = 94 km/h)
+            Assert.StartsWith("| THR 100%   RALT 0 m", s[0]);
+            Assert.EndsWith("GEAR DOWN", s[0]);
+            Assert.InRange(Num(s[0], @"(\d+) km/h"), 20f, 93f);
+            // still rolling, now past the stall speed
+            Assert.StartsWith("| THR 100%   RALT 0 m", s[1]);
+            Assert.True(Num(s[1], @"(\d+) km/h") > 94f, s[1]);
+            // in the air, climbing, the gear up
+            Assert.True(Num(s[2], @"RALT (\d+) m") > 25f, s[2]);
+            Assert.True(Num(s[2], @"VS \+([\d.]+) m/s") > 0f, s[2]);
+            Assert.Contains("GEAR UP", s[2]);
+        }
+    }
+}
