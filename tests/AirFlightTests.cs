@@ -72,5 +72,29 @@ namespace BriteNor.Tests
             Assert.Contains("mzAirSound: Transform AudioSource", log);
             Assert.DoesNotContain("jet sound off", log);
         }
+            // J35: a kart left in the tilt-rotor's shut cabin is tied down once it holds still there,
+        // rides with the hull (at rest, kept at its spot in the cabin as the aircraft moves), and
+        // is let go when the ramp (airDoors Period) opens.
+        [Fact]
+        public void CargoIsTiedDownInTheCabinAndLetGoWhenTheRampOpens()
+        {
+            string log = Host.Run("spawn pellavioTilt 0 40.05 0;enter 172;wait 2;spawn pellavioKart 0 41.2 0;wait 4;show 172;show 173;press Period;wait 2;show 173");
+            Match tied = Regex.Match(log, @"\[PellavioAir\] cargo: pellavioKart 173 tied down in 172 at \(0\.00, ([\d.]+), ([\d.]+)\) \(5 of its colliders against 10\)");
+            Assert.True(tied.Success, log);
+            float[] hull = Pos(log, "EntityMzTilt 172 pos ");
+            float[] kart = Pos(log, "EntityVJeep 173 pos ");
+            Assert.Contains(" at rest", Regex.Match(log, "EntityVJeep 173 pos .*").Value);
+            // on the floor, at its tied spot (the cabin is level, so model and world offsets agree)
+            Assert.InRange(kart[1] - hull[1] - Num(tied.Value, @"at \(0\.00, ([\d.]+)"), -0.05f, 0.05f);
+            Assert.InRange(kart[2] - hull[2] - Num(tied.Value, @"at \(0\.00, [\d.]+, ([\d.]+)"), -0.1f, 0.1f);
+            Assert.Contains("[PellavioAir] cargo: pellavioKart 173 let go in 172 (door opened)", log);
+            Assert.DoesNotContain(" at rest", Regex.Matches(log, "EntityVJeep 173 pos .*")[1].Value);
+        }
+
+        static float[] Pos(string log, string head)
+        {
+            Match m = Regex.Match(log, Regex.Escape(head) + @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+            return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        }
     }
 }

@@ -28,7 +28,9 @@ public class EntityVehicle : EntityAlive
     public float wheelDir;
     public bool hasDriver;
     public float velocityMax = 15f;
-    public bool RBActive;
+    // Physics on. With it off the vehicle is at rest (parked, or tied down as cargo): its body is
+    // kinematic, held where it is, until RBActive is on again.
+    public bool RBActive = true;
     public float RBNoDriverSleepTime;
     public float RBNoDriverGndTime;
     public Vector3 lastRBVel;
@@ -368,7 +370,13 @@ public class EntityVehicle : EntityAlive
 
     public override void Update()
     {
-        if (PhysicsTransform != null && PhysicsTransform != transform)
+        if (PhysicsTransform != null && PhysicsTransform != transform && !RBActive)
+        {
+            // At rest: the kinematic body is placed where the entity is.
+            transform.rotation = Quaternion.Euler(rotation);
+            PhysicsTransform.SetPositionAndRotation(transform.position, transform.rotation);
+        }
+        else if (PhysicsTransform != null && PhysicsTransform != transform)
         {
             transform.position = PhysicsTransform.position;
             transform.rotation = PhysicsTransform.rotation;
@@ -416,6 +424,11 @@ public class EntityVehicle : EntityAlive
         {
             return;
         }
+        vehicleRB.isKinematic = !RBActive;
+        if (!RBActive)
+        {
+            return;
+        }
         CheckForOutOfWorld();
         if (hasDriver)
         {
@@ -445,7 +458,6 @@ public class EntityVehicle : EntityAlive
         {
             vehicleRB.velocity = v.normalized * velocityMax;
         }
-        RBActive = !vehicleRB.isKinematic && (hasDriver || vehicleRB.velocity.sqrMagnitude > 0.01f);
         lastRBVel = vehicleRB.velocity;
         for (int i = 0; i < wheels.Length; i++)
         {

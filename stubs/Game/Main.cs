@@ -385,6 +385,7 @@ public static class Program
         if (v != null)
         {
             s += " speed " + (v.vehicleRB != null ? v.vehicleRB.velocity.magnitude.ToString("0.0", CultureInfo.InvariantCulture) : "-");
+            s += v.RBActive ? "" : " at rest";
         }
         if (_e.AttachedToEntity != null)
         {
