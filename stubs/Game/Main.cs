@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -337,6 +337,10 @@ public static class Program
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
                 break;
             }
+            case "recipes":
+                // What the crafting window lists.
+                Console.WriteLine("crafting window: " + string.Join(" ", CraftingManager.nonScrapableRecipes.Select(r => r.GetName() + (r.craftingArea != null ? "@" + r.craftingArea : ""))));
+                break;
             case "screen":
                 foreach (string s in GUI.Drawn)
                 {

@@ -550,7 +550,7 @@ public static class CraftingManager
     public static List<Recipe> recipes = new List<Recipe>();
 
     // What the crafting window lists: every recipe that is not a scrap recipe.
-    private static List<Recipe> nonScrapableRecipes = new List<Recipe>();
+    internal static List<Recipe> nonScrapableRecipes = new List<Recipe>();
 
     public static void AddRecipe(Recipe _recipe)
     {
