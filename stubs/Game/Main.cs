@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -296,6 +296,62 @@ public static class Program
             case "store":
                 Console.WriteLine(((EntityVehicle)world.GetEntity(int.Parse(w[1]))).bag.AddItem(new ItemStack(ItemClass.GetItem(w[2]), int.Parse(w[3]))) ? "stored" : "storage full");
                 break;
+            case "assemble":
+            {
+                // The assemble screen with a vehicle's item open on it (its cosmetic slots); closed
+                // without an id.
+                LocalPlayerUI ui = LocalPlayerUI.GetUIForPlayer(player);
+                if (w.Length < 2)
+                {
+                    ui.windowManager.Close(XUi.AssembleGroup);
+                    Console.WriteLine("assemble screen closed");
+                    break;
+                }
+                ui.windowManager.Open(XUi.AssembleGroup, true);
+                XUiC_AssembleWindowGroup.GetWindowGroup(ui.xui).ItemStack = new ItemStack(((EntityVehicle)world.GetEntity(int.Parse(w[1]))).GetVehicle().itemValue, 1);
+                HostLoop.Frame();
+                Console.WriteLine(Cells(ui.xui));
+                break;
+            }
+            case "slot":
+            {
+                // A part from the bag dropped on a cosmetic cell of the grid shown, or the cell's
+                // part taken back into the bag ("empty").
+                XUi xui = LocalPlayerUI.GetUIForPlayer(player).xui;
+                if (!xui.playerUI.windowManager.IsWindowOpen(XUi.AssembleGroup))
+                {
+                    Console.WriteLine("the assemble screen is not open");
+                    break;
+                }
+                XUiC_ItemCosmeticStack cell = ShownGrid(xui).GetChildById("cosmetic" + w[1]) as XUiC_ItemCosmeticStack;
+                if (w[2] == "empty")
+                {
+                    ItemStack had = cell.ItemStack;
+                    if (!had.IsEmpty() && cell.SwapItem(ItemStack.Empty))
+                    {
+                        player.bag.AddItem(had);
+                    }
+                }
+                else
+                {
+                    ItemStack one = new ItemStack(ItemClass.GetItem(w[2]), 1);
+                    if (player.bag.GetItemCount(one.itemValue) < 1)
+                    {
+                        Console.WriteLine("no " + w[2] + " in the bag");
+                    }
+                    else if (cell.SwapItem(one))
+                    {
+                        player.bag.DecItem(one.itemValue, 1);
+                    }
+                    else
+                    {
+                        Console.WriteLine("slot " + w[1] + " does not take " + w[2]);
+                    }
+                }
+                HostLoop.Frame();
+                Console.WriteLine(Cells(xui));
+                break;
+            }
             case "block":
             {
                 Vector3i pos = new Vector3i(int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3]));
@@ -337,6 +393,16 @@ public static class Program
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
                 break;
             }
+            case "materials":
+                // Each renderer of an entity's model with its materials and their colours.
+                foreach (Renderer r in world.GetEntity(int.Parse(w[1])).gameObject.GetComponentsInChildren<Renderer>(true))
+                {
+                    if (r.sharedMaterials.Length > 0)
+                    {
+                        Console.WriteLine(r.name + ": " + string.Join(", ", r.sharedMaterials.Select(m => m == null ? "none" : m.name + " #" + ColorUtility.ToHtmlStringRGB(m.color))));
+                    }
+                }
+                break;
             case "recipes":
                 // What the crafting window lists.
                 Console.WriteLine("crafting window: " + string.Join(" ", CraftingManager.nonScrapableRecipes.Select(r => r.GetName() + (r.craftingArea != null ? "@" + r.craftingArea : ""))));
@@ -355,6 +421,35 @@ public static class Program
                 Help();
                 break;
         }
+    }
+
+    // The cosmetic grid the assemble screen shows (the game's own or the add-on's beside it).
+    static XUiC_ItemCosmeticStackGrid ShownGrid(XUi _xui)
+    {
+        return _xui.AssembleItem.AssembleWindow.GetChildControllers<XUiC_ItemCosmeticStackGrid>("").FirstOrDefault(g => g.ViewComponent.IsVisible);
+    }
+
+    // The shown grid's cells as its window binds them: slot, role (the add-on's mzslotrole) and part.
+    static string Cells(XUi _xui)
+    {
+        XUiC_ItemCosmeticStackGrid grid = ShownGrid(_xui);
+        if (grid == null || grid.CurrentItem == null || grid.CurrentItem.IsEmpty())
+        {
+            return "assemble screen: nothing open";
+        }
+        string s = "cosmetic slots of " + grid.CurrentItem.itemValue.ItemClass.Name + " (" + grid.ViewComponent.ID + "):";
+        foreach (XUiC_ItemCosmeticStack c in grid.GetChildControllers<XUiC_ItemCosmeticStack>(""))
+        {
+            if (!c.ViewComponent.IsVisible)
+            {
+                continue;
+            }
+            string role = "", item = "";
+            c.GetBindingValueInternal(ref role, "mzslotrole");
+            c.GetBindingValueInternal(ref item, "itemname");
+            s += " " + c.SlotNumber + (role.Length > 0 ? " " + role : "") + ": " + (item.Length > 0 ? item : "empty") + ";";
+        }
+        return s;
     }
 
     static void Key(string _name, bool _down)

@@ -16,6 +16,10 @@
 //   box <path> <centreX> <centreY> <centreZ> <sizeX> <sizeY> <sizeZ>               box collider
 //   wheel <path> <radius> <suspensionDistance>                                     wheel collider
 //   mesh <path> <file.obj>               mesh from an OBJ file beside the model (v and f lines)
+//   material <path> <name> [<r> <g> <b>] a material slot added to the path's renderer: the model's
+//                                        material of that name ("Standard" shader, colour r g b
+//                                        from 0 to 1, white by default), shared by every line
+//                                        that names it
 //   tag <path> <tag>
 using System;
 using System.Collections.Generic;
@@ -144,6 +148,7 @@ public static class DataLoader
     {
         GameObject root = new GameObject(_name);
         string dir = Path.GetDirectoryName(_file);
+        Dictionary<string, Material> materials = new Dictionary<string, Material>();
         int lineNo = 0;
         foreach (string raw in File.ReadAllLines(_file))
         {
@@ -194,6 +199,26 @@ public static class DataLoader
                         mf.sharedMesh = ReadObj(Path.Combine(dir, f[2]));
                         t.gameObject.AddComponent<MeshRenderer>();
                         break;
+                    case "material":
+                    {
+                        Renderer r = t.GetComponent<Renderer>();
+                        if (r == null)
+                        {
+                            throw new FormatException("no mesh at " + f[1]);
+                        }
+                        Material m;
+                        if (!materials.TryGetValue(f[2], out m))
+                        {
+                            m = new Material(Shader.Find("Standard"));
+                            m.name = f[2];
+                            m.color = f.Length >= 6 ? new Color(F(f[3]), F(f[4]), F(f[5])) : Color.white;
+                            materials[f[2]] = m;
+                        }
+                        List<Material> slots = new List<Material>(r.sharedMaterials);
+                        slots.Add(m);
+                        r.sharedMaterials = slots.ToArray();
+                        break;
+                    }
                     case "tag":
                         t.gameObject.tag = f[2];
                         break;
