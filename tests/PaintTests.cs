@@ -11,12 +11,13 @@ namespace BriteNor.Tests
         [Fact]
         public void SlotsPaintTheZoneAndEmptySlotsBringTheFactoryLookBack()
         {
-            string log = Host.Run(Paint + "slot 1 mzPaintRed;slot 0 mzPaintRed;slot 1 mzFinishMetallic;assemble;step 60;materials 172;"
+            string log = Host.Run(Paint + "slot 1 mzPaintRed;slot 0 mzPaintRed;shift mzFinishMetallic;assemble;step 60;materials 172;"
                 + "assemble 172;slot 0 empty;slot 1 empty;assemble;step 60;materials 172").Replace("\r", "");
             Assert.Contains("spawned pellavioCar 172", log);
             Assert.Contains("WRN [PellavioPaint] pellavioKart: zone 2 is empty in \"Body;\"", log);
             Assert.Contains("[PellavioPaint] paint zones for 2 vehicle classes", log);
             Assert.Contains("slot 1 does not take mzPaintRed", log);
+            Assert.Contains("[PellavioPaint] shift mzFinishMetallic on pellavioCarPlaceable: slot 1", log);
             Assert.Contains("(mzcosmeticparts): 0 mzPaintSlotColour: mzPaintRed; 1 mzPaintSlotFinish: mzFinishMetallic;", log);
             Assert.Contains("[PellavioPaint] pellavioCar #172: primary colour #C81E1E, finish metallic (mode 2, metal 0.80, smooth 0.70); "
                 + "secondary colour factory, finish none | on the vehicle: 1 painted materials, colour only (Standard)", log);

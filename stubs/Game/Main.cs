@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -347,6 +347,28 @@ public static class Program
                     {
                         Console.WriteLine("slot " + w[1] + " does not take " + w[2]);
                     }
+                }
+                HostLoop.Frame();
+                Console.WriteLine(Cells(xui));
+                break;
+            }
+            case "shift":
+            {
+                // A shift-click on a part in the bag: the open item takes it where the screen puts it.
+                XUi xui = LocalPlayerUI.GetUIForPlayer(player).xui;
+                ItemStack one = new ItemStack(ItemClass.GetItem(w[1]), 1);
+                ItemStack rest;
+                if (!xui.playerUI.windowManager.IsWindowOpen(XUi.AssembleGroup) || player.bag.GetItemCount(one.itemValue) < 1)
+                {
+                    Console.WriteLine("no open item or no " + w[1] + " in the bag");
+                }
+                else if (xui.AssembleItem.AddPartToItem(one, out rest))
+                {
+                    player.bag.DecItem(one.itemValue, 1);
+                }
+                else
+                {
+                    Console.WriteLine("the open item does not take " + w[1]);
                 }
                 HostLoop.Frame();
                 Console.WriteLine(Cells(xui));
