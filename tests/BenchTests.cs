@@ -5,28 +5,22 @@ namespace BriteNor.Tests
 {
     public class BenchTests
     {
-        // J31: the filter hides the add-on's ammunition recipes that no installed mod names, both
+        // J31: with the car mod alone installed, the filter hides the add-on's ammunition recipes
+        // that no installed mod names (the aircraft's), both
         // benches stay craftable, and PellavioAmmoAll.txt beside the DLL shows every recipe.
         [Fact]
         public void FilterHidesUnusedAmmoKeepsBenchesAndAmmoAllSwitchesItOff()
         {
-            string log = Host.Run("recipes");
+            string mods = Host.NewMods("PellavioCars");
+            string log = Host.Run("recipes", mods: mods);
             Assert.Contains("[PellavioCore] ammo recipes: 2 kept for 1 installed mod(s) that use them, 3 hidden (3 in the crafting window; "
                 + "no installed mod uses that ammunition; PellavioAmmoAll.txt in the Core folder shows all): mzAmmo25mmAPDS mzF117GBU12 mzF117GBU27", log);
             Assert.Contains("[PellavioCore] benches: 2 of 2 craftable", log);
             Assert.Contains("crafting window: mzMechBench mzAviationBench mzAmmo50BMG@mzMechBench mzAmmo120HEAT@mzMechBench\n", log.Replace("\r", ""));
             Assert.DoesNotContain("no such item", log);
 
-            string all = Path.Combine(Host.Root, "Mods", "BriteNor", "PellavioAmmoAll.txt");
-            File.WriteAllText(all, "");
-            try
-            {
-                log = Host.Run("recipes");
-            }
-            finally
-            {
-                File.Delete(all);
-            }
+            File.WriteAllText(Path.Combine(mods, "BriteNor", "PellavioAmmoAll.txt"), "");
+            log = Host.Run("recipes", mods: mods);
             Assert.Contains("[PellavioCore] ammo recipes: all shown (PellavioAmmoAll.txt)", log);
             Assert.Contains("[PellavioCore] benches: 2 of 2 craftable", log);
             Assert.Contains("crafting window: mzMechBench mzAviationBench mzAmmo50BMG@mzMechBench mzAmmo120HEAT@mzMechBench mzAmmo25mmAPDS@mzMechBench mzF117GBU12@mzAviationBench mzF117GBU27@mzAviationBench", log);

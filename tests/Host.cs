@@ -29,7 +29,27 @@ namespace BriteNor.Tests
             return d;
         }
 
-        public static string Run(string commands, bool dedicated = false, string data = null, bool debug = false)
+        // A mods folder of its own holding a copy of the add-on's folder and the named stand-in
+        // mods, for a test that changes what is installed.
+        public static string NewMods(params string[] standInMods)
+        {
+            string d = NewData();
+            string core = Path.Combine(d, "BriteNor");
+            Directory.CreateDirectory(Path.Combine(core, "Config"));
+            foreach (string f in Directory.GetFiles(Path.Combine(Root, "Mods", "BriteNor"), "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(core, Path.GetRelativePath(Path.Combine(Root, "Mods", "BriteNor"), f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            foreach (string m in standInMods)
+            {
+                Directory.CreateSymbolicLink(Path.Combine(d, m), Path.Combine(Root, "stubs", "Mods", m));
+            }
+            return d;
+        }
+
+        public static string Run(string commands, bool dedicated = false, string data = null, bool debug = false, string mods = null)
         {
             string game = Path.Combine(AppContext.BaseDirectory, "Game.dll");
             var psi = new ProcessStartInfo("dotnet")
@@ -47,8 +67,15 @@ namespace BriteNor.Tests
             }
             psi.ArgumentList.Add("--data");
             psi.ArgumentList.Add(data ?? NewData());
-            psi.ArgumentList.Add(Path.Combine(Root, "Mods"));
-            psi.ArgumentList.Add(Path.Combine(Root, "stubs", "Mods"));
+            if (mods != null)
+            {
+                psi.ArgumentList.Add(mods);
+            }
+            else
+            {
+                psi.ArgumentList.Add(Path.Combine(Root, "Mods"));
+                psi.ArgumentList.Add(Path.Combine(Root, "stubs", "Mods"));
+            }
             psi.Environment["PELLAVIO_DEBUG"] = debug ? "1" : "0";
             using (Process p = Process.Start(psi))
             {
