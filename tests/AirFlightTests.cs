@@ -96,5 +96,21 @@ namespace BriteNor.Tests
             Match m = Regex.Match(log, Regex.Escape(head) + @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
             return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         }
+            // J36: an enemy that has the pilot as its target follows the plane down the runway; once
+        // the plane (airStealth) climbs past 50 m above the ground it ignores the pilot, drops
+        // the target and stands.
+        [Fact]
+        public void StealthyPlaneIsIgnoredByEnemiesAbove50m()
+        {
+            string log = Host.Run("spawn pellavioStriker 0 41 0;spawn pellavioZombie 12 40 -20;enter 172;hold W;wait 8;show 173;hold UpArrow;wait 1.5;release UpArrow;wait 2;screen;show 173;wait 1;show 173", debug: true);
+            string[] z = Regex.Matches(log, "EntityZombie 173 .*").Select(m => m.Value.TrimEnd('\r')).ToArray();
+            Assert.EndsWith(" target 171", z[0]);
+            Match on = Regex.Match(log, @"\[PellavioAir\] 172 stealth on at (\d+) m");
+            Assert.True(on.Success, log);
+            Assert.InRange(int.Parse(on.Groups[1].Value), 50, 60);
+            Assert.EndsWith("   STEALTH", Strips(log)[0].TrimEnd('\r'));
+            Assert.DoesNotContain(" target ", z[1]);
+            Assert.Equal(z[1], z[2]);
+        }
     }
 }

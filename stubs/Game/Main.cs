@@ -512,6 +512,10 @@ public static class Program
         {
             s += " in " + _e.AttachedToEntity.entityId;
         }
+        if (alive != null && alive.GetAttackTarget() != null)
+        {
+            s += " target " + alive.GetAttackTarget().entityId;
+        }
         return s;
     }
 }
