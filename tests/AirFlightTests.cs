@@ -112,5 +112,26 @@ namespace BriteNor.Tests
             Assert.DoesNotContain(" target ", z[1]);
             Assert.Equal(z[1], z[2]);
         }
+            // J37: in the jet the biome hazard timers are held over their maximum and a hit on the
+        // pilot is logged; Z held for a second throws the pilot out, the chute holds the sink to
+        // 5 m/s (20 m/s with Shift) and after landing the timers are given back.
+        [Fact]
+        public void EjectParachutePilotHitAndHazardHold()
+        {
+            string log = Host.Run("cvar $DesertHazardTimerMax 100;cvar $DesertHazardTimer 40;spawn pellavioStriker 0 41 0;enter 172;wait 1;explode 1 42 2 mzAmmo25mmHEI;cvar $DesertHazardTimer;"
+                + "hold W;wait 8;hold UpArrow;wait 1.5;release UpArrow;wait 2;hold Z;wait 1.2;release Z;wait 3;show;wait 1;show;hold LeftShift;wait 1;show;wait 1;show;wait 10;show;cvar $DesertHazardTimer");
+            Assert.Contains("[PellavioAir] biome hazards held off the pilot (timers 0 / 40 / 0 / 0)", log);
+            Assert.Contains("[PellavioAir] pilot hit: 45 Heat / External, from entity 171, in the jet", log);
+            Assert.Contains("cvar $DesertHazardTimer = 105", log);
+            Assert.Contains("TOOLTIP EJECT! Parachute opens at the top (hold Shift to drop faster)", log);
+            Assert.Matches(@"\[PellavioAir\] pilot ejected from 172 at \d+ m, \d+ m/s", log);
+            float[] y = Regex.Matches(log, @"EntityPlayerLocal 171 pos \(\S+ (\S+), ").Select(m => float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.Equal(5, y.Length);
+            Assert.InRange(y[0] - y[1], 4.5f, 5.5f);
+            Assert.InRange(y[2] - y[3], 18f, 20.5f);
+            Assert.Equal(40f, y[4]);
+            Assert.Contains("[PellavioAir] biome hazard timers given back to the pilot", log);
+            Assert.EndsWith("cvar $DesertHazardTimer = 40", log.Replace("\r", "").Split('\n').Last(l => l.StartsWith("cvar ")));
+        }
     }
 }

@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | pose <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | pose <name> | cvar <name> [value] | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -415,6 +415,14 @@ public static class Program
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
                 break;
             }
+            case "cvar":
+                // A custom variable of the local player's buffs, set first when a value is given.
+                if (w.Length > 2)
+                {
+                    player.Buffs.SetCustomVar(w[1], F(w[2]));
+                }
+                Console.WriteLine("cvar " + w[1] + " = " + player.Buffs.GetCustomVar(w[1]).ToString("0.##", CultureInfo.InvariantCulture));
+                break;
             case "pose":
             {
                 GameObject go = GameObject.Find(w[1]);
