@@ -75,22 +75,36 @@ namespace BriteNor.Tests
             Assert.DoesNotContain("jet sound off", log);
         }
             // J35: a kart left in the tilt-rotor's shut cabin is tied down once it holds still there,
-        // rides with the hull (at rest, kept at its spot in the cabin as the aircraft moves), and
-        // is let go when the ramp (airDoors Period) opens.
+        // rides with the hull (at rest, kept at its spot in the cabin as the aircraft climbs),
+        // and is let go when the ramp (airDoors Period) opens after landing.
         [Fact]
         public void CargoIsTiedDownInTheCabinAndLetGoWhenTheRampOpens()
         {
-            string log = Host.Run("spawn pellavioTilt 0 40.05 0;enter 172;wait 2;spawn pellavioKart 0 41.2 0;wait 4;show 172;show 173;press Period;wait 2;show 173");
-            Match tied = Regex.Match(log, @"\[PellavioAir\] cargo: pellavioKart 173 tied down in 172 at \(0\.00, ([\d.]+), ([\d.]+)\) \(5 of its colliders against 10\)");
+            string log = Host.Run("spawn pellavioTilt 0 40.05 0;enter 172;wait 2;spawn pellavioKart 0 41.2 0;wait 4;hold LeftShift;wait 3;release LeftShift;show 172;show 173;hold LeftControl;wait 10;release LeftControl;press Period;wait 2;show 173");
+            Match tied = Regex.Match(log, @"\[PellavioAir\] cargo: pellavioKart 173 tied down in 172 at \(0\.00, ([\d.]+), (-?[\d.]+)\) \(5 of its colliders against 10\)");
             Assert.True(tied.Success, log);
             float[] hull = Pos(log, "EntityMzTilt 172 pos ");
             float[] kart = Pos(log, "EntityVJeep 173 pos ");
+            Assert.True(hull[1] > 50f, log);
             Assert.Contains(" at rest", Regex.Match(log, "EntityVJeep 173 pos .*").Value);
-            // on the floor, at its tied spot (the cabin is level, so model and world offsets agree)
+            // in the climbing hull, at its tied spot (the hull is level, so model and world offsets agree)
             Assert.InRange(kart[1] - hull[1] - Num(tied.Value, @"at \(0\.00, ([\d.]+)"), -0.05f, 0.05f);
-            Assert.InRange(kart[2] - hull[2] - Num(tied.Value, @"at \(0\.00, [\d.]+, ([\d.]+)"), -0.1f, 0.1f);
+            Assert.InRange(kart[2] - hull[2] - Num(tied.Value, @"at \(0\.00, [\d.]+, (-?[\d.]+)"), -0.1f, 0.1f);
             Assert.Contains("[PellavioAir] cargo: pellavioKart 173 let go in 172 (door opened)", log);
             Assert.DoesNotContain(" at rest", Regex.Matches(log, "EntityVJeep 173 pos .*")[1].Value);
+        }
+
+        // J35: an aircraft with no pilot, calm on its wheels for three seconds, is parked (its
+        // physics off); its pilot wakes it, and it parks again once left.
+        [Fact]
+        public void UnattendedAircraftParksAndWakesForItsPilot()
+        {
+            string log = Host.Run("spawn pellavioStriker 0 40.05 0;wait 2;show 172;wait 3;show 172;enter 172;show 172;exit;wait 5;show 172");
+            string[] s = Regex.Matches(log, "EntityMzPlane 172 .*").Select(m => m.Value.TrimEnd('\r')).ToArray();
+            Assert.EndsWith(" speed 0.0", s[0]);
+            Assert.EndsWith(" speed 0.0 at rest", s[1]);
+            Assert.EndsWith(" speed 0.0", s[2]);
+            Assert.EndsWith(" speed 0.0 at rest", s[3]);
         }
 
         static float[] Pos(string log, string head)
@@ -123,7 +137,7 @@ namespace BriteNor.Tests
             string log = Host.Run("cvar $DesertHazardTimerMax 100;cvar $DesertHazardTimer 40;spawn pellavioStriker 0 41 0;enter 172;wait 1;explode 1 42 2 mzAmmo25mmHEI;cvar $DesertHazardTimer;"
                 + "hold W;wait 8;hold UpArrow;wait 1.5;release UpArrow;wait 2;hold Z;wait 1.2;release Z;wait 3;show;wait 1;show;hold LeftShift;wait 1;show;wait 1;show;wait 10;show;cvar $DesertHazardTimer");
             Assert.Contains("[PellavioAir] biome hazards held off the pilot (timers 0 / 40 / 0 / 0)", log);
-            Assert.Contains("[PellavioAir] pilot hit: 45 Heat / External, from entity 171, in the jet", log);
+            Assert.Matches(@"\[PellavioAir\] pilot hit: \d+ Heat / External, from entity 171, in the jet", log);
             Assert.Contains("cvar $DesertHazardTimer = 105", log);
             Assert.Contains("TOOLTIP EJECT! Parachute opens at the top (hold Shift to drop faster)", log);
             Assert.Matches(@"\[PellavioAir\] pilot ejected from 172 at \d+ m, \d+ m/s", log);

@@ -127,10 +127,10 @@ namespace UnityEngine
                         down++;
                     }
                 }
-                float share = kv.Key.mass / Mathf.Max(down, 1);
-                foreach (WheelCollider w in kv.Value)
+                float[] shares = SprungShares(kv.Key, kv.Value, down);
+                for (int i = 0; i < kv.Value.Count; i++)
                 {
-                    w.Drive(kv.Key, step, gravity, share, Mathf.Max(down, 1));
+                    kv.Value[i].Drive(kv.Key, step, gravity, shares[i], Mathf.Max(down, 1));
                 }
             }
 
@@ -535,6 +535,63 @@ namespace UnityEngine
                 }
             }
             return found;
+        }
+
+        // The mass each grounded wheel carries, from where the centre of mass lies between them
+        // (as the engine's sprung masses are): the least-squares split whose sum is the body's
+        // mass and whose moments about the centre of mass cancel. Equal parts when the wheels
+        // are fewer than three or in a line.
+        private static float[] SprungShares(Rigidbody _rb, List<WheelCollider> _wheels, int _down)
+        {
+            int n = _wheels.Count;
+            float[] m = new float[n];
+            float[] x = new float[n];
+            float[] z = new float[n];
+            float equal = _rb.mass / Mathf.Max(_down, 1);
+            double sx = 0, sz = 0, sxx = 0, sxz = 0, szz = 0;
+            Vector3 com = _rb.centerOfMass;
+            for (int i = 0; i < n; i++)
+            {
+                m[i] = equal;
+                if (!_wheels[i].isGrounded)
+                {
+                    continue;
+                }
+                Vector3 at = _rb.transform.InverseTransformPoint(_wheels[i].transform.TransformPoint(_wheels[i].center)) - com;
+                x[i] = at.x;
+                z[i] = at.z;
+                sx += at.x;
+                sz += at.z;
+                sxx += at.x * at.x;
+                sxz += at.x * at.z;
+                szz += at.z * at.z;
+            }
+            // [[n, sx, sz], [sx, sxx, sxz], [sz, sxz, szz]] l = [mass, 0, 0], by Cramer's rule.
+            double d = _down * (sxx * szz - sxz * sxz) - sx * (sx * szz - sxz * sz) + sz * (sx * sxz - sxx * sz);
+            if (_down < 3 || Math.Abs(d) < 1e-6)
+            {
+                return m;
+            }
+            double l0 = _rb.mass * (sxx * szz - sxz * sxz) / d;
+            double l1 = -_rb.mass * (sx * szz - sxz * sz) / d;
+            double l2 = _rb.mass * (sx * sxz - sxx * sz) / d;
+            float sum = 0f;
+            for (int i = 0; i < n; i++)
+            {
+                if (_wheels[i].isGrounded)
+                {
+                    m[i] = Mathf.Max(0f, (float)(l0 + l1 * x[i] + l2 * z[i]));
+                    sum += m[i];
+                }
+            }
+            for (int i = 0; i < n && sum > 0f; i++)
+            {
+                if (_wheels[i].isGrounded)
+                {
+                    m[i] *= _rb.mass / sum;
+                }
+            }
+            return m;
         }
     }
 }
