@@ -5,7 +5,8 @@
 //
 // DataLoader.LoadAsset resolves "#@modfolder(Mod):Resources/bundle.unity3d?path/name" to the
 // folder Resources/bundle (the bundle's name without its extension) inside that mod's folder, and
-// looks there for "name.model" (a GameObject), "name.wav" (an AudioClip). Anything else, or a
+// looks there for "name.model" (a GameObject), "name.wav" (an AudioClip). The game's sound-source
+// prefabs ("@:Sounds/Prefabs/...") are a GameObject with an AudioSource. Anything else, or a
 // missing file, is a blank placeholder: an empty GameObject, a blank 1x1 Texture2D, an empty
 // AudioClip, a Shader of the asked name, a Material with such a shader. A second load of the same
 // uri gives the same asset; GameObjects are kept as prefabs (under an inactive holder).
@@ -80,6 +81,13 @@ public static class DataLoader
             {
                 return ReadWav(wav) as T;
             }
+        }
+        if (typeof(T) == typeof(GameObject) && _uri.StartsWith("@:Sounds/Prefabs/", StringComparison.Ordinal))
+        {
+            // The game's own sound-source prefabs carry an AudioSource.
+            GameObject source = new GameObject(baseName);
+            source.AddComponent<AudioSource>();
+            return source as T;
         }
         return Placeholder(typeof(T), baseName) as T;
     }
