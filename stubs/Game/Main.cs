@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | pose <name> | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -348,6 +348,12 @@ public static class Program
             {
                 GameObject go = GameObject.Find(w[1]);
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
+                break;
+            }
+            case "pose":
+            {
+                GameObject go = GameObject.Find(w[1]);
+                Console.WriteLine(go == null ? "no object " + w[1] : w[1] + " local pos " + go.transform.localPosition + " rot " + go.transform.localRotation.eulerAngles);
                 break;
             }
             case "screen":

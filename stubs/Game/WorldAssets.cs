@@ -5,8 +5,7 @@
 //
 // DataLoader.LoadAsset resolves "#@modfolder(Mod):Resources/bundle.unity3d?path/name" to the
 // folder Resources/bundle (the bundle's name without its extension) inside that mod's folder, and
-// looks there for "name.model" (a GameObject), "name.wav" (an AudioClip). The game's sound-source
-// prefabs ("@:Sounds/Prefabs/...") are a GameObject with an AudioSource. Anything else, or a
+// looks there for "name.model" (a GameObject), "name.wav" (an AudioClip). Anything else, or a
 // missing file, is a blank placeholder: an empty GameObject, a blank 1x1 Texture2D, an empty
 // AudioClip, a Shader of the asked name, a Material with such a shader. A second load of the same
 // uri gives the same asset; GameObjects are kept as prefabs (under an inactive holder).
@@ -18,6 +17,9 @@
 //   wheel <path> <radius> <suspensionDistance>                                     wheel collider
 //   mesh <path> <file.obj>               mesh from an OBJ file beside the model (v and f lines)
 //   tag <path> <tag>
+//   audio <path> <volume>                an AudioSource
+// The path "." is the root itself. "@:<path>" names the game's own assets, in Data/ beside the
+// game (a prefab there is a .model file of the same name).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -69,6 +71,11 @@ public static class DataLoader
         string dot = Path.GetExtension(shortName);
         string baseName = dot.Length > 0 ? shortName.Substring(0, shortName.Length - dot.Length) : shortName;
         string dir = ModFolder(_uri, q);
+        if (dir == null && _uri.StartsWith("@:", StringComparison.Ordinal))
+        {
+            // The game's own assets: Data/<path> beside the game.
+            dir = Path.Combine(AppContext.BaseDirectory, "Data", Path.GetDirectoryName(name.Substring(2)));
+        }
         if (dir != null)
         {
             string model = Path.Combine(dir, baseName + ".model");
@@ -81,13 +88,6 @@ public static class DataLoader
             {
                 return ReadWav(wav) as T;
             }
-        }
-        if (typeof(T) == typeof(GameObject) && _uri.StartsWith("@:Sounds/Prefabs/", StringComparison.Ordinal))
-        {
-            // The game's own sound-source prefabs carry an AudioSource.
-            GameObject source = new GameObject(baseName);
-            source.AddComponent<AudioSource>();
-            return source as T;
         }
         return Placeholder(typeof(T), baseName) as T;
     }
@@ -169,7 +169,7 @@ public static class DataLoader
             }
             try
             {
-                Transform t = f[0] == "node" ? Node(root.transform, f[1]) : root.transform.Find(f[1]);
+                Transform t = f[1] == "." ? root.transform : f[0] == "node" ? Node(root.transform, f[1]) : root.transform.Find(f[1]);
                 if (t == null)
                 {
                     throw new FormatException("no node " + f[1]);
@@ -204,6 +204,9 @@ public static class DataLoader
                         break;
                     case "tag":
                         t.gameObject.tag = f[2];
+                        break;
+                    case "audio":
+                        t.gameObject.AddComponent<AudioSource>().volume = F(f[2]);
                         break;
                     default:
                         throw new FormatException("unknown item " + f[0]);
