@@ -334,6 +334,25 @@ public static class Program
             case "receive":
                 Receive(w);
                 break;
+            case "reach":
+            {
+                // The check an open window of the vehicle (its storage) makes each frame.
+                EntityVehicle v = (EntityVehicle)world.GetEntity(int.Parse(w[1]));
+                Console.WriteLine(v.CheckUIInteraction() ? "windows of " + v.entityId + " stay open" : "windows of " + v.entityId + " close: out of reach");
+                break;
+            }
+            case "collider":
+            {
+                // A box collider of an object that stands at the world origin, on a layer, as the
+                // game leaves the collider of a pooled tree: collider <name> <layer> <centre> <size>.
+                GameObject stray = new GameObject(w[1]);
+                stray.layer = int.Parse(w[2]);
+                BoxCollider box = stray.AddComponent<BoxCollider>();
+                box.center = V(w, 3);
+                box.size = V(w, 6);
+                Console.WriteLine("collider " + w[1] + " on layer " + stray.layer + " at " + box.center);
+                break;
+            }
             case "tp":
                 player.SetPosition(V(w, 1));
                 HostLoop.Frame();
