@@ -375,6 +375,22 @@ public static class Program
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + " local pos " + go.transform.localPosition + " rot " + go.transform.localRotation.eulerAngles);
                 break;
             }
+            case "lines":
+            {
+                // The lines drawn by the first active object of that name: each LineRenderer in
+                // it and below, with its first and last points.
+                GameObject go = GameObject.Find(w[1]);
+                if (go == null)
+                {
+                    Console.WriteLine("no object " + w[1]);
+                    break;
+                }
+                foreach (LineRenderer lr in go.GetComponentsInChildren<LineRenderer>())
+                {
+                    Console.WriteLine(w[1] + "/" + lr.name + ": " + lr.positionCount + " points " + lr.GetPosition(0) + " .. " + lr.GetPosition(lr.positionCount - 1));
+                }
+                break;
+            }
             case "screen":
                 foreach (string s in GUI.Drawn)
                 {
