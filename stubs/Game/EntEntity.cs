@@ -392,8 +392,10 @@ public class EntityEnemy : EntityAlive
 {
     public float SightRange = 40f;
     public float MoveSpeed = 2f;
+    private float nextLook;
 
-    // Plain AI: picks the nearest player it may see and walks toward it on the ground.
+    // Plain AI: picks the nearest player it may see (looking once a second while it has no
+    // target, as the game's AI tasks run on a timer) and walks toward it on the ground.
     public override void Update()
     {
         base.Update();
@@ -405,8 +407,9 @@ public class EntityEnemy : EntityAlive
         {
             attackTarget = null;
         }
-        if (attackTarget == null)
+        if (attackTarget == null && Time.time >= nextLook)
         {
+            nextLook = Time.time + 1f;
             float best = SightRange * SightRange;
             foreach (EntityPlayer p in world.Players.list)
             {

@@ -377,6 +377,10 @@ public static class Program
         if (alive != null)
         {
             s += " health " + alive.Health;
+            if (alive.Buffs != null && alive.Buffs.ActiveBuffs.Count > 0)
+            {
+                s += " buffs " + string.Join(",", alive.Buffs.ActiveBuffs.Keys);
+            }
         }
         EntityVehicle v = _e as EntityVehicle;
         if (v != null)
