@@ -379,6 +379,7 @@ public static class Program
         if (v != null)
         {
             s += " speed " + (v.vehicleRB != null ? v.vehicleRB.velocity.magnitude.ToString("0.0", CultureInfo.InvariantCulture) : "-");
+            s += " steer " + v.wheelDir.ToString("0.0", CultureInfo.InvariantCulture);
         }
         if (_e.AttachedToEntity != null)
         {
