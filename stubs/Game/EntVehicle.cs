@@ -568,7 +568,8 @@ public class EntityVehicle : EntityAlive
     }
 
     // A collision of the vehicle's body (forwarded from the physics object): entities hit take
-    // damage at once; blocks touched are collected with the impact damage for the physics step.
+    // damage at once; blocks touched are collected with the impact damage for the physics step,
+    // which gives each of them that damage and the vehicle a tenth of it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCollisionForward(Collision collision, bool isStay)
     {
@@ -622,9 +623,26 @@ public class EntityVehicle : EntityAlive
     private void ApplyCollisions()
     {
         float dmg = collisionBlockDamage;
-        if (dmg >= 1f)
+        if (dmg >= 1f && collisionHits.Count > 0)
         {
             ApplyDamage((int)(dmg * 0.1f));
+            HashSet<Vector3i> done = new HashSet<Vector3i>();
+            foreach (WorldRayHitInfo hi in collisionHits)
+            {
+                Vector3i p = hi.hit.blockPos;
+                BlockValue bv = world.GetBlock(p);
+                if (bv.ischild)
+                {
+                    p = bv.Block.multiBlockPos.GetParentPos(p, bv);
+                    bv = world.GetBlock(p);
+                }
+                if (bv.isair || bv.Block == null || !done.Add(p))
+                {
+                    continue;
+                }
+                bv.damage += (int)dmg;
+                world.SetBlockRPC(p, bv.damage >= bv.Block.MaxDamage ? BlockValue.Air : bv);
+            }
         }
         collisionHits.Clear();
         contactPoints.Clear();

@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -299,6 +299,12 @@ public static class Program
             case "block":
             {
                 Vector3i pos = new Vector3i(int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3]));
+                if (w.Length == 4)
+                {
+                    BlockValue at = world.GetBlock(pos);
+                    Console.WriteLine("block at " + pos + ": " + (at.Block != null ? at.Block.blockName + " damage " + at.damage + " of " + at.Block.MaxDamage : "?"));
+                    break;
+                }
                 world.SetBlockRPC(pos, Block.GetBlockValue(w[4]));
                 if (w.Length > 5 && w[5] == "owned")
                 {
@@ -380,6 +386,7 @@ public static class Program
         {
             s += " speed " + (v.vehicleRB != null ? v.vehicleRB.velocity.magnitude.ToString("0.0", CultureInfo.InvariantCulture) : "-");
             s += " steer " + v.wheelDir.ToString("0.0", CultureInfo.InvariantCulture);
+            s += " torque " + v.wheels.Sum(wh => wh.wheelC != null ? wh.wheelC.motorTorque : 0f).ToString("0", CultureInfo.InvariantCulture);
         }
         if (_e.AttachedToEntity != null)
         {

@@ -406,7 +406,7 @@ public static class Voxel
         }
         Vector3i bp;
         float t;
-        if (_world != null && BlockMarch(_world, _ray.origin, dir, Mathf.Min(_distance, best), out bp, out t))
+        if (_world != null && BlockMarch(_world, _ray.origin, dir, Mathf.Min(_distance, best + 1e-3f), out bp, out t))
         {
             info.bHitValid = true;
             info.transform = null;

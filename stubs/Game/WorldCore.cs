@@ -103,6 +103,9 @@ public class World
 
     readonly Dictionary<Vector3i, BlockValue> blocks = new Dictionary<Vector3i, BlockValue>();
     readonly Dictionary<Vector3i, TileEntity> tileEntities = new Dictionary<Vector3i, TileEntity>();
+    // The collision of each solid block cell placed in the world: a box on layer 16, as the
+    // chunk's collision mesh is, so that bodies run into it.
+    readonly Dictionary<Vector3i, GameObject> cells = new Dictionary<Vector3i, GameObject>();
     readonly Dictionary<long, Chunk> chunks = new Dictionary<long, Chunk>();
     EntityPlayerLocal primaryPlayer;
 
@@ -235,7 +238,7 @@ public class World
         BlockValue old = GetBlock(_pos);
         if (!old.ischild && old.Block != null && old.Block.isMultiBlock && old.type != _bv.type)
         {
-            ForEachChild(_pos, old.Block.multiBlockPos.dim, c => blocks.Remove(c));
+            ForEachChild(_pos, old.Block.multiBlockPos.dim, c => { blocks.Remove(c); Cell(c, false); });
         }
         if (old.type != _bv.type)
         {
@@ -243,6 +246,7 @@ public class World
         }
         blocks[_pos] = _bv;
         Block b = _bv.Block;
+        Cell(_pos, b != null && !_bv.isair && !b.IsTerrain);
         if (b == null || _bv.ischild)
         {
             return;
@@ -257,12 +261,33 @@ public class World
                 child.parenty = _pos.y - c.y;
                 child.parentz = _pos.z - c.z;
                 blocks[c] = child;
+                Cell(c, true);
             });
         }
         if (b.HasTileEntity && !tileEntities.ContainsKey(_pos))
         {
             tileEntities[_pos] = b.CreateTileEntity(_pos);
         }
+    }
+
+    void Cell(Vector3i _pos, bool _solid)
+    {
+        GameObject go;
+        if (cells.TryGetValue(_pos, out go) == _solid)
+        {
+            return;
+        }
+        if (!_solid)
+        {
+            UnityEngine.Object.Destroy(go);
+            cells.Remove(_pos);
+            return;
+        }
+        go = new GameObject("Block " + _pos);
+        go.layer = 16;
+        go.transform.position = _pos.ToVector3() + new Vector3(0.5f, 0.5f, 0.5f);
+        go.AddComponent<BoxCollider>().size = Vector3.one;
+        cells[_pos] = go;
     }
 
     static void ForEachChild(Vector3i _parent, Vector3i _dim, Action<Vector3i> _act)
