@@ -51,5 +51,27 @@ namespace BriteNor.Tests
             float watts = Shown(log, 172, "torque") / 0.33f * Shown(log, 172, "speed");
             Assert.InRange(watts, 104000f, 116000f);
         }
+
+        // J23: the APC's shield (armor.pellavioApc: shield 3000) soaks eight blasts of about 390
+        // before the hull takes the rest; the bars and the note show it; a repair of 1000 mends
+        // the hull first and gives the shield what is left over.
+        [Fact]
+        public void ShieldSoaksDamageAndRepairFillsHullThenShield()
+        {
+            string blasts = string.Concat(Enumerable.Repeat(";explode 0 40 20 mzAmmo120HEAT;show 172", 8));
+            string log = Host.Run("spawn pellavioApc 0 40.5 20;step 30" + blasts + ";enter 172 0;step 2;screen;repair 172 1000;step 1;screen");
+            Assert.Contains("[PellavioArmor] armour shields on 1 vehicle classes (pellavioApc)", log);
+            string[] health = Regex.Matches(log, "EntityVJeep 172 .* health ([0-9]+) ").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(Enumerable.Repeat("6000", 7), health.Take(7));
+            int hull = int.Parse(health[7]);
+            Assert.InRange(hull, 5000, 5999);
+            Assert.Contains("| Armour shield is down: the hull now takes the damage (repair kits fix it)", log);
+            Assert.Contains("| Armour  0 / 3,000  DOWN", log);
+            Assert.Contains("| Hull  " + hull.ToString("N0", CultureInfo.InvariantCulture) + " / 6,000", log);
+            Assert.Contains("repair needed " + (6000 - hull + 3000), log);
+            string shield = (1000 - (6000 - hull)).ToString("N0", CultureInfo.InvariantCulture);
+            Assert.Contains("| Armour: hull 6,000 / 6,000   shield " + shield + " / 3,000", log);
+            Assert.Contains("| Armour  " + shield + " / 3,000", log);
+        }
     }
 }

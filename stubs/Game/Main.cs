@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | repair <id> <amount> | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -324,6 +324,19 @@ public static class Program
                 ItemValue iv = ItemClass.GetItem(w[4]);
                 Vector3 at = V(w, 1);
                 GameManager.Instance.ExplosionServer(at, World.worldToBlockPos(at), Quaternion.Euler(0f, w.Length > 5 ? F(w[5]) : 0f, 0f), new ExplosionData(iv.ItemClass.Properties), player != null ? player.entityId : -1, 0f, false, iv);
+                HostLoop.Frame();
+                break;
+            }
+            case "repair":
+            {
+                // The player's repair action on a vehicle: what it needs, then a repair by the amount.
+                Vehicle rv = ((EntityVehicle)world.GetEntity(int.Parse(w[1]))).GetVehicle();
+                int need = rv.GetRepairAmountNeeded();
+                Console.WriteLine("repair needed " + need);
+                if (need > 0)
+                {
+                    rv.RepairParts(int.Parse(w[2]), 0f);
+                }
                 HostLoop.Frame();
                 break;
             }
