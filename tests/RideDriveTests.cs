@@ -73,5 +73,18 @@ namespace BriteNor.Tests
             Assert.Contains("| Armour: hull 6,000 / 6,000   shield " + shield + " / 3,000", log);
             Assert.Contains("| Armour  " + shield + " / 3,000", log);
         }
+
+        // J24: the horn (X) opens the owned door 5.7 m away, passing over a nearer door that nobody
+        // owns; a second horn within a second is dropped; one after it shuts the door.
+        [Fact]
+        public void HornTogglesTheNearestOwnedDoor()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;block 3 40 14 pellavioDoor owned;block -2 40 12 pellavioDoor;enter 172 0;step 30"
+                + ";press X;block 3 40 14;block -2 40 12;press X;block 3 40 14;wait 1;press X;block 3 40 14");
+            Assert.Contains("[PellavioCore] horn opens doors: on", log);
+            string[] owned = Regex.Matches(log, "block at 3, 40, 14: pellavioDoor damage 0 of 800 (open|shut)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(new[] { "open", "open", "shut" }, owned);
+            Assert.Contains("block at -2, 40, 12: pellavioDoor damage 0 of 800 shut", log);
+        }
     }
 }

@@ -302,7 +302,10 @@ public static class Program
                 if (w.Length == 4)
                 {
                     BlockValue at = world.GetBlock(pos);
-                    Console.WriteLine("block at " + pos + ": " + (at.Block != null ? at.Block.blockName + " damage " + at.damage + " of " + at.Block.MaxDamage : "?"));
+                    TileEntity dte = world.GetTileEntity(pos);
+                    TEFeatureDoor door;
+                    string state = dte != null && dte.TryGetSelfOrFeature(out door) ? (door.IsOpen() ? " open" : " shut") : "";
+                    Console.WriteLine("block at " + pos + ": " + (at.Block != null ? at.Block.blockName + " damage " + at.damage + " of " + at.Block.MaxDamage : "?") + state);
                     break;
                 }
                 world.SetBlockRPC(pos, Block.GetBlockValue(w[4]));
