@@ -86,5 +86,19 @@ namespace BriteNor.Tests
             Assert.Equal(new[] { "open", "open", "shut" }, owned);
             Assert.Contains("block at -2, 40, 12: pellavioDoor damage 0 of 800 shut", log);
         }
+
+        // J25: the kart (fuelItem mzEVBatteryCell) is charged with battery cells, the car keeps
+        // the game's gas can, and the APC's fuelItem names no item: reported, gas kept.
+        [Fact]
+        public void ElectricKartTakesBatteryCells()
+        {
+            string log = Host.Run("spawn pellavioKart 0 40.5 10;spawn pellavioCar 6 40.5 10;spawn pellavioApc -8 40.5 10"
+                + ";give mzEVBatteryCell 3;give ammoGasCan 3;enter 172 0;hold W;wait 2;release W;refuel 172;refuel 173;refuel 174");
+            Assert.Contains("[PellavioCore] pellavioKart is charged with mzEVBatteryCell", log);
+            Assert.Contains("refuel with mzEVBatteryCell: 1 used, fuel 20.00 of 20.00", log);
+            Assert.Contains("refuel with ammoGasCan: 0 used, fuel 60.00 of 60.00", log);
+            Assert.Contains("WRN [PellavioCore] fuel item 'mzDieselCan' (vehicle pellavioApc) does not exist: the vehicle keeps ammoGasCan", log);
+            Assert.Contains("refuel with ammoGasCan: 0 used, fuel 200.00 of 200.00", log);
+        }
     }
 }

@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | repair <id> <amount> | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -341,6 +341,22 @@ public static class Program
                     rv.RepairParts(int.Parse(w[2]), 0f);
                 }
                 HostLoop.Frame();
+                break;
+            }
+            case "refuel":
+            {
+                // The player's refuel action on a vehicle: one of its fuel item from the bag per
+                // unit of fuel missing.
+                Vehicle fv = ((EntityVehicle)world.GetEntity(int.Parse(w[1]))).GetVehicle();
+                string fuel = fv.GetFuelItem();
+                ItemValue fi = ItemClass.GetItem(fuel);
+                int use = Mathf.Min(player.bag.GetItemCount(fi), Mathf.CeilToInt(fv.GetMaxFuelLevel() - fv.GetFuelLevel()));
+                if (use > 0)
+                {
+                    player.bag.DecItem(fi, use);
+                    fv.AddFuel(use);
+                }
+                Console.WriteLine("refuel with " + fuel + ": " + use + " used, fuel " + fv.GetFuelLevel().ToString("0.00", CultureInfo.InvariantCulture) + " of " + fv.GetMaxFuelLevel().ToString("0.00", CultureInfo.InvariantCulture));
                 break;
             }
             case "tp":
