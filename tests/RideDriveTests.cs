@@ -74,6 +74,18 @@ namespace BriteNor.Tests
             Assert.Contains("| Armour  " + shield + " / 3,000", log);
         }
 
+        // J23, NetPackageMzShield: with clients connected, the server ships a shield change to
+        // them; a client's package from a player beside the APC sets the shield (and is shipped
+        // on), one from a player 40 m away is ignored.
+        [Fact]
+        public void ShieldPackagesGoToClientsAndComeFromNearOnes()
+        {
+            string log = Host.Run("spawn pellavioApc 0 40.5 20;step 30;join 3 40 20;join 0 40 60;explode 0 40 20 mzAmmo120HEAT;step 2"
+                + ";receive 173 NetPackageMzShield 172 1000 false;step 30;receive 174 NetPackageMzShield 172 2500 false;step 30;enter 172 0;step 2;screen");
+            Assert.Equal(2, Regex.Matches(log, "sent NetPackageMzShield to the other clients").Count);
+            Assert.Contains("| Armour  2,000 / 3,000", log);
+        }
+
         // J24: the horn (X) opens the owned door 5.7 m away, passing over a nearer door that nobody
         // owns; a second horn within a second is dropped; one after it shuts the door.
         [Fact]

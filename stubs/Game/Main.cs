@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -330,6 +330,19 @@ public static class Program
                 HostLoop.Frame();
                 break;
             }
+            case "join":
+            {
+                // A remote client connects: its player stands at the place.
+                EntityPlayer other = (EntityPlayer)EntityFactory.CreateEntity(EntityClass.Add("player", typeof(EntityPlayer)), V(w, 1), Vector3.zero);
+                world.SpawnEntityInWorld(other);
+                ConnectionManager cm = SingletonMonoBehaviour<ConnectionManager>.Instance;
+                cm.Clients.Add(new ClientInfo { entityId = other.entityId, InternalId = GameManager.Instance.persistentPlayers.GetPlayerDataFromEntityID(other.entityId).PrimaryId, playerName = "Player" + other.entityId });
+                Console.WriteLine("client joined as player " + other.entityId + " at " + other.position);
+                break;
+            }
+            case "receive":
+                Receive(w);
+                break;
             case "repair":
             {
                 // The player's repair action on a vehicle: what it needs, then a repair by the amount.
@@ -389,6 +402,40 @@ public static class Program
                 Help();
                 break;
         }
+    }
+
+    // A package that a remote client sent reaches this host: receive <player id> <package type>
+    // <Setup arguments> (a Vector3 is three numbers). It is made with the type's Setup, written
+    // out and read back, then processed with that client as its sender.
+    static void Receive(string[] _w)
+    {
+        ConnectionManager cm = SingletonMonoBehaviour<ConnectionManager>.Instance;
+        ClientInfo sender = cm.Clients.FirstOrDefault(c => c.entityId == int.Parse(_w[1]));
+        Type t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes()).FirstOrDefault(x => x.Name == _w[2] && typeof(NetPackage).IsAssignableFrom(x));
+        if (sender == null || t == null)
+        {
+            Console.WriteLine(sender == null ? "no client with player " + _w[1] : "no package type " + _w[2]);
+            return;
+        }
+        MethodInfo setup = t.GetMethod("Setup");
+        List<object> args = new List<object>();
+        int at = 3;
+        foreach (ParameterInfo p in setup.GetParameters())
+        {
+            if (p.ParameterType == typeof(Vector3))
+            {
+                args.Add(V(_w, at));
+                at += 3;
+                continue;
+            }
+            args.Add(Convert.ChangeType(_w[at++], p.ParameterType, CultureInfo.InvariantCulture));
+        }
+        NetPackage package = (NetPackage)Activator.CreateInstance(t);
+        setup.Invoke(package, args.ToArray());
+        NetPackage copy = NetPackageManager.RoundTrip(package);
+        copy.Sender = sender;
+        copy.ProcessPackage(world, GameManager.Instance);
+        HostLoop.Frame();
     }
 
     static void Key(string _name, bool _down)

@@ -1,7 +1,8 @@
 // Stand-in for the game's networking: NetPackage, NetPackageManager, ConnectionManager, ClientInfo,
 // PooledBinaryWriter/Reader and SingletonMonoBehaviour. This process is a listen host, the server
 // and its only client: SendToServer processes the package here after writing it out and reading it
-// back; a send to other clients reaches nobody (it is only recorded in SentToClients).
+// back; a send to other clients reaches nobody (it is recorded in SentToClients, and printed
+// while remote clients are connected: the start's `join` adds them).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -146,5 +147,9 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
     public void SendPackage(NetPackage _package, bool _onlyClientsAttachedToAnEntity = false, int _attachedToEntityId = -1, int _allButAttachedToEntityId = -1, int _entitiesInRangeOfEntity = -1, Vector3? _entitiesInRangeOfWorldPos = null, int _range = 192, bool _onlyClientsNotAttachedToAnEntity = false)
     {
         SentToClients.Add(_package);
+        if (Clients.Count > 0)
+        {
+            Console.WriteLine("sent " + _package.GetType().Name + " to the other clients (all but player " + _allButAttachedToEntityId + ")");
+        }
     }
 }
