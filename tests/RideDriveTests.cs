@@ -32,14 +32,16 @@ namespace BriteNor.Tests
 
         // J22: the car (ram 1400 kg, limit 150) pushing at a fence (MaxDamage 120) breaks it; at
         // a door (MaxDamage 800, sturdier than the limit) a slow push adds nothing after the first
-        // touch; on the open road the wheels' drive power is held to drive.pellavioCar = 110 kW.
+        // touch; on the open road the wheels' drive power is held to drive.pellavioCar = 110 kW;
+        // at the start, traction control takes the torque off wheels that spin (under 4 m/s,
+        // where the power limit does not act).
         // The kart's ram line does not parse: it is logged and the other lines load.
         [Fact]
         public void RammingTakesTheClassMassAndDrivePowerIsLimited()
         {
             string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioCar 10 40.5 10;step 30"
                 + ";block -1 40 12 pellavioFence;block 0 40 12 pellavioFence;block 9 40 12 pellavioDoor;block 10 40 12 pellavioDoor"
-                + ";enter 172 0;hold W;wait 1;block 0 40 12;wait 2;show 172;release W;exit"
+                + ";enter 172 0;hold W;step 1;show 172;step 1;show 172;step 1;show 172;wait 1;block 0 40 12;wait 2;show 172;release W;exit"
                 + ";enter 173 0;hold W;wait 1;block 10 40 12;wait 1;block 10 40 12;show 173");
             Assert.Contains("WRN [PellavioRam] PellavioCars: bad line ram.pellavioKart = heavy", log);
             Assert.Contains("[PellavioRam] real mass ramming and traction control for 2 vehicle classes, power limit for 3", log);
@@ -48,6 +50,9 @@ namespace BriteNor.Tests
             Assert.Equal(2, door.Length);
             Assert.Equal(door[0], door[1]);
             Assert.Equal(0f, Shown(log, 173, "speed"));
+            string[] start = Regex.Matches(log, "EntityVJeep 172 .* torque ([0-9]+)").Take(3).Select(m => m.Groups[1].Value).ToArray();
+            Assert.Contains("0", start);
+            Assert.Contains("7200", start);
             float watts = Shown(log, 172, "torque") / 0.33f * Shown(log, 172, "speed");
             Assert.InRange(watts, 104000f, 116000f);
         }
