@@ -91,16 +91,19 @@ namespace BriteNor.Tests
             Assert.Contains("| Armour  2,000 / 3,000", log);
         }
 
-        // J24: the horn (X) opens the owned door 5.7 m away, passing over a nearer door that nobody
-        // owns; a second horn within a second is dropped; one after it shuts the door.
+        // J24: the horn (X) opens the owned garage door 12.5 m ahead (a wide gate: 15 m reach),
+        // passing over a nearer door that nobody owns; a second horn within a second is dropped;
+        // the car drives through the open gate, and a horn from beyond it shuts it.
         [Fact]
-        public void HornTogglesTheNearestOwnedDoor()
+        public void HornOpensTheOwnedGateAndShutsIt()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;block 3 40 14 pellavioDoor owned;block -2 40 12 pellavioDoor;enter 172 0;step 30"
-                + ";press X;block 3 40 14;block -2 40 12;press X;block 3 40 14;wait 1;press X;block 3 40 14");
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;block -1 40 22 pellavioGarageDoor owned;block -2 40 12 pellavioDoor;enter 172 0;step 30"
+                + ";press X;press X;block -1 40 22;hold W;wait 2;release W;hold Space;wait 1;release Space;show 172;press X;block -1 40 22;block -2 40 12");
             Assert.Contains("[PellavioCore] horn opens doors: on", log);
-            string[] owned = Regex.Matches(log, "block at 3, 40, 14: pellavioDoor damage 0 of 800 (open|shut)").Select(m => m.Groups[1].Value).ToArray();
-            Assert.Equal(new[] { "open", "open", "shut" }, owned);
+            string[] gate = Regex.Matches(log, "block at -1, 40, 22: pellavioGarageDoor damage 0 of 2000 (open|shut)").Select(m => m.Groups[1].Value).ToArray();
+            Assert.Equal(new[] { "open", "shut" }, gate);
+            Assert.InRange(Shown(log, 172, "pos \\([-0-9.]+, [-0-9.]+,"), 25f, 37f);
+            Assert.Equal(1500f, Shown(log, 172, "health"));
             Assert.Contains("block at -2, 40, 12: pellavioDoor damage 0 of 800 shut", log);
         }
 

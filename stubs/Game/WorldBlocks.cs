@@ -255,7 +255,7 @@ public class Block
             return null;
         }
         TileEntity te = tileClass == "PoweredDoor" ? new TileEntityPowered(_blockPos) : new TileEntity(_blockPos);
-        te.features.Add(new TEFeatureDoor());
+        te.features.Add(new TEFeatureDoor { blockPos = _blockPos });
         te.features.Add(new TEFeatureLockable());
         return te;
     }
@@ -346,6 +346,8 @@ public abstract class TEFeatureAbs
 public class TEFeatureDoor : TEFeatureAbs
 {
     bool open;
+    // The door's block: the world lets bodies through its cells while it is open.
+    internal Vector3i blockPos;
 
     public bool IsOpen()
     {
@@ -355,6 +357,11 @@ public class TEFeatureDoor : TEFeatureAbs
     public void SetOpen(bool _open, bool _broadcast = true)
     {
         open = _open;
+        World w = GameManager.Instance != null ? GameManager.Instance.World : null;
+        if (w != null)
+        {
+            w.DoorMoved(blockPos);
+        }
     }
 }
 

@@ -103,8 +103,8 @@ public class World
 
     readonly Dictionary<Vector3i, BlockValue> blocks = new Dictionary<Vector3i, BlockValue>();
     readonly Dictionary<Vector3i, TileEntity> tileEntities = new Dictionary<Vector3i, TileEntity>();
-    // The collision of each solid block cell placed in the world: a box on layer 16, as the
-    // chunk's collision mesh is, so that bodies run into it.
+    // The collision of each solid block cell placed in the world (not an open door): a box on
+    // layer 16, as the chunk's collision mesh is, so that bodies run into it.
     readonly Dictionary<Vector3i, GameObject> cells = new Dictionary<Vector3i, GameObject>();
     readonly Dictionary<long, Chunk> chunks = new Dictionary<long, Chunk>();
     EntityPlayerLocal primaryPlayer;
@@ -246,7 +246,7 @@ public class World
         }
         blocks[_pos] = _bv;
         Block b = _bv.Block;
-        Cell(_pos, b != null && !_bv.isair && !b.IsTerrain);
+        Cell(_pos, Solid(_pos, _bv));
         if (b == null || _bv.ischild)
         {
             return;
@@ -267,6 +267,34 @@ public class World
         if (b.HasTileEntity && !tileEntities.ContainsKey(_pos))
         {
             tileEntities[_pos] = b.CreateTileEntity(_pos);
+        }
+    }
+
+    bool Solid(Vector3i _pos, BlockValue _bv)
+    {
+        Block b = _bv.Block;
+        if (b == null || _bv.isair || b.IsTerrain)
+        {
+            return false;
+        }
+        TileEntity te = GetTileEntity(_bv.ischild ? b.multiBlockPos.GetParentPos(_pos, _bv) : _pos);
+        TEFeatureDoor door;
+        return te == null || !te.TryGetSelfOrFeature(out door) || !door.IsOpen();
+    }
+
+    // A door opened or shut: its cells let bodies through or stop them again.
+    internal void DoorMoved(Vector3i _pos)
+    {
+        BlockValue bv = GetBlock(_pos);
+        Block b = bv.Block;
+        if (b == null)
+        {
+            return;
+        }
+        Cell(_pos, Solid(_pos, bv));
+        if (b.isMultiBlock)
+        {
+            ForEachChild(_pos, b.multiBlockPos.dim, c => Cell(c, Solid(c, GetBlock(c))));
         }
     }
 
