@@ -1,6 +1,7 @@
 // Stand-in for the game's GameManager and World: the entities and players, a world of blocks
 // (a dictionary of positions to block values over flat ground: terrain blocks fill every column
-// below World.GroundHeight), chunks that are always loaded inside the world's extent, world time,
+// below World.GroundHeight; each placed solid cell but an open door is a box collider), chunks
+// that are always loaded inside the world's extent, world time,
 // explosions (ExplosionServer -> explode on the server -> ExplosionClient for the effects),
 // tooltips (printed as "TOOLTIP " + text), chunk observers, saving and unloading vehicles.
 //
