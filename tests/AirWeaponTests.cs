@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BriteNor.Tests
@@ -32,6 +34,31 @@ namespace BriteNor.Tests
             Assert.True(doorsOpening > 0 && released > doorsOpening, log);
             Assert.Matches(@"GBU-12 hit at \(2\.6, 40\.0, \d+\.\d\) after \d\.\d s", log);
             Assert.Contains("172=0,0,1012,1041", File.ReadAllText(Path.Combine(data, "Saves", "World", "Game", "PellavioF117_bombs.txt")));
+        }
+
+        // A weapon property that does not parse (a station's z, a weapon id) is warned about;
+        // the plane keeps its stations and the weapons it knows, and still takes off and climbs.
+        [Fact]
+        public void UnreadableWeaponPropertiesAreWarnedAboutAndThePlaneStillFlies()
+        {
+            string mods = Host.NewMods("PellavioCars");
+            string air = Path.Combine(mods, "PellavioAircraft");
+            foreach (string f in Directory.GetFiles(Path.Combine(Host.Root, "stubs", "Mods", "PellavioAircraft"), "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(air, Path.GetRelativePath(Path.Combine(Host.Root, "stubs", "Mods", "PellavioAircraft"), f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            string xml = Path.Combine(air, "Config", "vehicles.xml");
+            string text = File.ReadAllText(xml);
+            Assert.Contains("\"12,27,40,41,42\"", text);
+            File.WriteAllText(xml, text.Replace("\"12,27,40,41,42\"", "\"12,27,40,41,42,99\"").Replace("\"-2.6 1.1 0.2 : 12,40,42;", "\"-2.6 1.1 wing : 12,40,42;"));
+            string log = Host.Run("spawn pellavioStriker 0 40 0;enter 172;hold W;wait 7;hold UpArrow;wait 1.5;release UpArrow;wait 3;show 172", mods: mods);
+            Assert.Contains("WRN [PellavioAir] airWeapons: unknown weapon '99'", log);
+            Assert.Contains("WRN [PellavioAir] airStations: cannot read '-2.6 1.1 wing : 12,40,42'", log);
+            Assert.Contains("attached to pellavioStriker 172: 4 stations, bay doors True, weapons 12,27,40,41,42, loaded - / - / - / 20 mm gun", log);
+            Match m = Regex.Match(log, @"EntityMzPlane 172 pos \([-\d.]+, ([\d.]+), ");
+            Assert.True(float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) > 60f, log);
         }
     }
 }
