@@ -36,6 +36,17 @@ namespace BriteNor.Tests
             Assert.Contains("172=0,0,1012,1041", File.ReadAllText(Path.Combine(data, "Saves", "World", "Game", "PellavioF117_bombs.txt")));
         }
 
+        // The helicopter's rocket pod: one pod item loads seven rockets on a station; with no bay
+        // each press of Space fires one at once, and its motor carries it far before it hits.
+        [Fact]
+        public void HelicopterRocketPodFiresOneRocketAPress()
+        {
+            string log = Host.Run("spawn pellavioHawk 0 40 0;enter 172;step 70;give mzRocket70 1;press R;wait 4;hold LeftShift;wait 3;release LeftShift;press Space;step 30;press Space;wait 7");
+            Assert.Contains("plane 172: loaded a Rocket pod in 3 s, stations - / Rocket pod x7", log);
+            Assert.Equal(2, Regex.Matches(log, @"plane 172: Rocket pod released at \(1\.6, ").Count);
+            Assert.Matches(@"Rocket pod hit at \(1\.6, 40\.0, \d{3}\.\d\) after [\d.]+ s", log);
+        }
+
         // A weapon property that does not parse (a station's z, a weapon id) is warned about;
         // the plane keeps its stations and the weapons it knows, and still takes off and climbs.
         [Fact]
