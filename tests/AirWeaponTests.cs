@@ -13,7 +13,7 @@ namespace BriteNor.Tests
         // the picked store on a free station (3 s each on the ground, the next one by itself);
         // Space on the ground is safe; the loads are saved in the save folder and come back in
         // the next start, where, in the air, Space opens the bay and the bomb leaves once the
-        // doors are open, falls and hits the ground.
+        // doors are open, falls and hits the ground; the doors shut after it.
         [Fact]
         public void PilotLoadsSavesAndDropsABomb()
         {
@@ -27,11 +27,17 @@ namespace BriteNor.Tests
             Assert.Contains("TOOLTIP pellavioStriker: weapons are safe on the ground", log);
             Assert.Contains("172=0,1012,1012,1041", File.ReadAllText(Path.Combine(data, "Saves", "World", "Game", "PellavioF117_bombs.txt")));
 
-            log = Host.Run("spawn pellavioStriker 0 300 0;enter 172;hold W;step 70;press Space;step 30;show 172;wait 7", data: data);
+            log = Host.Run("spawn pellavioStriker 0 300 0;enter 172;hold W;step 70;press Space;step 30;pose BayL_Hinge;show 172;wait 1;pose BayL_Hinge;wait 6;pose BayL_Hinge", data: data);
             Assert.Contains("attached to pellavioStriker 172: 4 stations, bay doors True, weapons 12,27,40,41,42, loaded - / GBU-12 / GBU-12 / 20 mm gun", log);
             int doorsOpening = log.IndexOf("EntityMzPlane 172 pos", StringComparison.Ordinal);
             int released = log.IndexOf("plane 172: GBU-12 released at (2.6, 2", StringComparison.Ordinal);
             Assert.True(doorsOpening > 0 && released > doorsOpening, log);
+            // the left bay door swings to -90 degrees about x, eased, and shuts after the drop
+            MatchCollection bay = Regex.Matches(log, @"BayL_Hinge local pos \(-0\.35, 0\.95, -0\.50\) rot \(([-\d.]+), ");
+            Assert.Equal(3, bay.Count);
+            Assert.InRange(float.Parse(bay[0].Groups[1].Value, CultureInfo.InvariantCulture), 300f, 320f);
+            Assert.Equal("270.00", bay[1].Groups[1].Value);
+            Assert.Equal(0f, float.Parse(bay[2].Groups[1].Value, CultureInfo.InvariantCulture), 1);
             Assert.Matches(@"GBU-12 hit at \(2\.6, 40\.0, \d+\.\d\) after \d\.\d s", log);
             Assert.Contains("172=0,0,1012,1041", File.ReadAllText(Path.Combine(data, "Saves", "World", "Game", "PellavioF117_bombs.txt")));
         }
