@@ -417,21 +417,23 @@ public class EntityVehicle : EntityAlive
             return;
         }
         CheckForOutOfWorld();
+        // Runs with or without a driver (an aircraft's autopilot flies it with nobody aboard).
+        PhysicsInputMove();
         if (hasDriver)
         {
-            PhysicsInputMove();
             RBNoDriverSleepTime = 0f;
         }
         else
         {
-            motorTorque = 0f;
-            brakeTorque = vehicle.BrakeTorque;
-            wheelDir = Mathf.MoveTowards(wheelDir, 0f, vehicle.SteerRate * Time.fixedDeltaTime);
             RBNoDriverSleepTime += Time.fixedDeltaTime;
             if (GetWheelsOnGround() > 0)
             {
                 RBNoDriverGndTime += Time.fixedDeltaTime;
             }
+            // A vehicle nobody drives is slowed: a base drag on the horizontal velocity and the
+            // vehicle's air drag on the vertical.
+            Vector3 nv = vehicleRB.velocity;
+            vehicleRB.velocity = new Vector3(nv.x * 0.98f, nv.y * vehicle.AirDragVelScale, nv.z * 0.98f);
         }
         UpdateWheelsSteering();
         float torque = IsEngineRunning ? motorTorque : 0f;
@@ -479,6 +481,14 @@ public class EntityVehicle : EntityAlive
     // Turns the driver's input into steering, motor and brake for this step.
     public virtual void PhysicsInputMove()
     {
+        if (!hasDriver)
+        {
+            // Nobody aboard: no motor, the brake on, the wheels coming straight.
+            motorTorque = 0f;
+            brakeTorque = vehicle.BrakeTorque;
+            wheelDir = Mathf.MoveTowards(wheelDir, 0f, vehicle.SteerRate * Time.fixedDeltaTime);
+            return;
+        }
         float fwd = movementInput.moveForward;
         float speedAlong = Vector3.Dot(vehicleRB.velocity, PhysicsTransform.forward);
         float steerTarget = movementInput.moveStrafe * vehicle.SteerAngleMax;
