@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | camera | object <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | object <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -377,6 +377,15 @@ public static class Program
             case "block":
             {
                 Vector3i pos = new Vector3i(int.Parse(w[1]), int.Parse(w[2]), int.Parse(w[3]));
+                if (w.Length == 4)
+                {
+                    BlockValue at = world.GetBlock(pos);
+                    TileEntity dte = world.GetTileEntity(pos);
+                    TEFeatureDoor door;
+                    string state = dte != null && dte.TryGetSelfOrFeature(out door) ? (door.IsOpen() ? " open" : " shut") : "";
+                    Console.WriteLine("block at " + pos + ": " + (at.Block != null ? at.Block.blockName + " damage " + at.damage + " of " + at.Block.MaxDamage : "?") + state);
+                    break;
+                }
                 world.SetBlockRPC(pos, Block.GetBlockValue(w[4]));
                 if (w.Length > 5 && w[5] == "owned")
                 {
@@ -397,6 +406,48 @@ public static class Program
                 Vector3 at = V(w, 1);
                 GameManager.Instance.ExplosionServer(at, World.worldToBlockPos(at), Quaternion.Euler(0f, w.Length > 5 ? F(w[5]) : 0f, 0f), new ExplosionData(iv.ItemClass.Properties), player != null ? player.entityId : -1, 0f, false, iv);
                 HostLoop.Frame();
+                break;
+            }
+            case "join":
+            {
+                // A remote client connects: its player stands at the place.
+                EntityPlayer other = (EntityPlayer)EntityFactory.CreateEntity(EntityClass.Add("player", typeof(EntityPlayer)), V(w, 1), Vector3.zero);
+                world.SpawnEntityInWorld(other);
+                ConnectionManager cm = SingletonMonoBehaviour<ConnectionManager>.Instance;
+                cm.Clients.Add(new ClientInfo { entityId = other.entityId, InternalId = GameManager.Instance.persistentPlayers.GetPlayerDataFromEntityID(other.entityId).PrimaryId, playerName = "Player" + other.entityId });
+                Console.WriteLine("client joined as player " + other.entityId + " at " + other.position);
+                break;
+            }
+            case "receive":
+                Receive(w);
+                break;
+            case "repair":
+            {
+                // The player's repair action on a vehicle: what it needs, then a repair by the amount.
+                Vehicle rv = ((EntityVehicle)world.GetEntity(int.Parse(w[1]))).GetVehicle();
+                int need = rv.GetRepairAmountNeeded();
+                Console.WriteLine("repair needed " + need);
+                if (need > 0)
+                {
+                    rv.RepairParts(int.Parse(w[2]), 0f);
+                }
+                HostLoop.Frame();
+                break;
+            }
+            case "refuel":
+            {
+                // The player's refuel action on a vehicle: one of its fuel item from the bag per
+                // unit of fuel missing.
+                Vehicle fv = ((EntityVehicle)world.GetEntity(int.Parse(w[1]))).GetVehicle();
+                string fuel = fv.GetFuelItem();
+                ItemValue fi = ItemClass.GetItem(fuel);
+                int use = Mathf.Min(player.bag.GetItemCount(fi), Mathf.CeilToInt(fv.GetMaxFuelLevel() - fv.GetFuelLevel()));
+                if (use > 0)
+                {
+                    player.bag.DecItem(fi, use);
+                    fv.AddFuel(use);
+                }
+                Console.WriteLine("refuel with " + fuel + ": " + use + " used, fuel " + fv.GetFuelLevel().ToString("0.00", CultureInfo.InvariantCulture) + " of " + fv.GetMaxFuelLevel().ToString("0.00", CultureInfo.InvariantCulture));
                 break;
             }
             case "tp":
@@ -477,6 +528,40 @@ public static class Program
         return s;
     }
 
+    // A package that a remote client sent reaches this host: receive <player id> <package type>
+    // <Setup arguments> (a Vector3 is three numbers). It is made with the type's Setup, written
+    // out and read back, then processed with that client as its sender.
+    static void Receive(string[] _w)
+    {
+        ConnectionManager cm = SingletonMonoBehaviour<ConnectionManager>.Instance;
+        ClientInfo sender = cm.Clients.FirstOrDefault(c => c.entityId == int.Parse(_w[1]));
+        Type t = AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetTypes()).FirstOrDefault(x => x.Name == _w[2] && typeof(NetPackage).IsAssignableFrom(x));
+        if (sender == null || t == null)
+        {
+            Console.WriteLine(sender == null ? "no client with player " + _w[1] : "no package type " + _w[2]);
+            return;
+        }
+        MethodInfo setup = t.GetMethod("Setup");
+        List<object> args = new List<object>();
+        int at = 3;
+        foreach (ParameterInfo p in setup.GetParameters())
+        {
+            if (p.ParameterType == typeof(Vector3))
+            {
+                args.Add(V(_w, at));
+                at += 3;
+                continue;
+            }
+            args.Add(Convert.ChangeType(_w[at++], p.ParameterType, CultureInfo.InvariantCulture));
+        }
+        NetPackage package = (NetPackage)Activator.CreateInstance(t);
+        setup.Invoke(package, args.ToArray());
+        NetPackage copy = NetPackageManager.RoundTrip(package);
+        copy.Sender = sender;
+        copy.ProcessPackage(world, GameManager.Instance);
+        HostLoop.Frame();
+    }
+
     static void Key(string _name, bool _down)
     {
         if (_name.StartsWith("Mouse", StringComparison.OrdinalIgnoreCase))
@@ -507,6 +592,8 @@ public static class Program
         if (v != null)
         {
             s += " speed " + (v.vehicleRB != null ? v.vehicleRB.velocity.magnitude.ToString("0.0", CultureInfo.InvariantCulture) : "-");
+            s += " steer " + v.wheelDir.ToString("0.0", CultureInfo.InvariantCulture);
+            s += " torque " + v.wheels.Sum(wh => wh.wheelC != null ? wh.wheelC.motorTorque : 0f).ToString("0", CultureInfo.InvariantCulture);
         }
         if (_e.AttachedToEntity != null)
         {
