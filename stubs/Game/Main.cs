@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | object <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -462,6 +462,9 @@ public static class Program
             }
             case "camera":
                 Console.WriteLine("camera " + player.playerCamera.transform.position + " rot " + player.playerCamera.transform.eulerAngles);
+                break;
+            case "fog":
+                Console.WriteLine("fog " + RenderSettings.fogDensity.ToString("0.0000", CultureInfo.InvariantCulture) + ", drawn " + (Camera.main != null ? Camera.main.HostFogDrawn.ToString("0.0000", CultureInfo.InvariantCulture) : "-"));
                 break;
             case "object":
             {

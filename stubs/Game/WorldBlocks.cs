@@ -6,7 +6,7 @@
 //   <blocks><block name="X"><property name="K" value="V"/></block></blocks>
 // with K one of MaxDamage (int, 100), Hardness (1), ExplosionResistance (0), DamageCategory
 // (stone), Terrain (false), MultiBlockDim ("x,y,z"), Class (DoorSecure: a lockable door;
-// PoweredDoor: a powered lockable door).
+// PoweredDoor: a powered lockable door), Collide (true; false: bodies pass through it, as a plant).
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
@@ -144,6 +144,8 @@ public class Block
     public MultiBlockPos multiBlockPos;
     public int MaxDamage = 100;
     public bool IsTerrain;
+    // False for a block that bodies pass through (a plant).
+    public bool Collide = true;
     float hardness = 1f;
     float explosionResistance;
     // "DoorSecure", "PoweredDoor" or null.
@@ -177,6 +179,7 @@ public class Block
         _props.ParseFloat("ExplosionResistance", ref b.explosionResistance);
         _props.ParseString("DamageCategory", ref b.blockMaterial.DamageCategory);
         _props.ParseBool("Terrain", ref b.IsTerrain);
+        _props.ParseBool("Collide", ref b.Collide);
         _props.ParseString("Class", ref b.tileClass);
         string dim = null;
         _props.ParseString("MultiBlockDim", ref dim);

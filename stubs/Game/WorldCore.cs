@@ -274,7 +274,7 @@ public class World
     bool Solid(Vector3i _pos, BlockValue _bv)
     {
         Block b = _bv.Block;
-        if (b == null || _bv.isair || b.IsTerrain)
+        if (b == null || _bv.isair || b.IsTerrain || !b.Collide)
         {
             return false;
         }

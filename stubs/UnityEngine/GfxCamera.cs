@@ -113,11 +113,15 @@ namespace UnityEngine
             return new Ray(origin, dir.normalized);
         }
 
+        // The fog density this camera's last render drew with (read between its callbacks).
+        public float HostFogDrawn { get; private set; }
+
         // One render of this camera: the engine's callbacks around culling and drawing (a throwing
         // callback is reported and the others still run).
         private void HostRender()
         {
             HostInvoke(onPreCull);
+            HostFogDrawn = RenderSettings.fogDensity;
             HostInvoke(onPostRender);
         }
 
