@@ -101,10 +101,11 @@ namespace BriteNor.Tests
         {
             string log = Host.Run("spawn pellavioStriker 0 40.05 0;wait 2;show 172;wait 3;show 172;enter 172;show 172;exit;wait 5;show 172");
             string[] s = Regex.Matches(log, "EntityMzPlane 172 .*").Select(m => m.Value.TrimEnd('\r')).ToArray();
-            Assert.EndsWith(" speed 0.0", s[0]);
-            Assert.EndsWith(" speed 0.0 at rest", s[1]);
-            Assert.EndsWith(" speed 0.0", s[2]);
-            Assert.EndsWith(" speed 0.0 at rest", s[3]);
+            Assert.DoesNotContain(" at rest", s[0]);
+            Assert.EndsWith(" at rest", s[1]);
+            Assert.DoesNotContain(" at rest", s[2]);
+            Assert.EndsWith(" at rest", s[3]);
+            Assert.All(s, l => Assert.Contains(" speed 0.0 ", l));
         }
 
         static float[] Pos(string log, string head)
@@ -120,7 +121,7 @@ namespace BriteNor.Tests
         {
             string log = Host.Run("spawn pellavioStriker 0 41 0;spawn pellavioZombie 12 40 -20;enter 172;hold W;wait 8;show 173;hold UpArrow;wait 1.5;release UpArrow;wait 2;screen;show 173;wait 1;show 173", debug: true);
             string[] z = Regex.Matches(log, "EntityZombie 173 .*").Select(m => m.Value.TrimEnd('\r')).ToArray();
-            Assert.EndsWith(" target 171", z[0]);
+            Assert.Contains(" target 171 health ", z[0]);
             Match on = Regex.Match(log, @"\[PellavioAir\] 172 stealth on at (\d+) m");
             Assert.True(on.Success, log);
             Assert.InRange(int.Parse(on.Groups[1].Value), 50, 60);

@@ -430,21 +430,23 @@ public class EntityVehicle : EntityAlive
             return;
         }
         CheckForOutOfWorld();
+        // Runs with or without a driver (an aircraft's autopilot flies it with nobody aboard).
+        PhysicsInputMove();
         if (hasDriver)
         {
-            PhysicsInputMove();
             RBNoDriverSleepTime = 0f;
         }
         else
         {
-            motorTorque = 0f;
-            brakeTorque = vehicle.BrakeTorque;
-            wheelDir = Mathf.MoveTowards(wheelDir, 0f, vehicle.SteerRate * Time.fixedDeltaTime);
             RBNoDriverSleepTime += Time.fixedDeltaTime;
             if (GetWheelsOnGround() > 0)
             {
                 RBNoDriverGndTime += Time.fixedDeltaTime;
             }
+            // A vehicle nobody drives is slowed: a base drag on the horizontal velocity and the
+            // vehicle's air drag on the vertical.
+            Vector3 nv = vehicleRB.velocity;
+            vehicleRB.velocity = new Vector3(nv.x * 0.98f, nv.y * vehicle.AirDragVelScale, nv.z * 0.98f);
         }
         UpdateWheelsSteering();
         float torque = IsEngineRunning ? motorTorque : 0f;
@@ -491,6 +493,14 @@ public class EntityVehicle : EntityAlive
     // Turns the driver's input into steering, motor and brake for this step.
     public virtual void PhysicsInputMove()
     {
+        if (!hasDriver)
+        {
+            // Nobody aboard: no motor, the brake on, the wheels coming straight.
+            motorTorque = 0f;
+            brakeTorque = vehicle.BrakeTorque;
+            wheelDir = Mathf.MoveTowards(wheelDir, 0f, vehicle.SteerRate * Time.fixedDeltaTime);
+            return;
+        }
         float fwd = movementInput.moveForward;
         float speedAlong = Vector3.Dot(vehicleRB.velocity, PhysicsTransform.forward);
         float steerTarget = movementInput.moveStrafe * vehicle.SteerAngleMax;
@@ -580,7 +590,8 @@ public class EntityVehicle : EntityAlive
     }
 
     // A collision of the vehicle's body (forwarded from the physics object): entities hit take
-    // damage at once; blocks touched are collected with the impact damage for the physics step.
+    // damage at once; blocks touched are collected with the impact damage for the physics step,
+    // which gives each of them that damage and the vehicle a tenth of it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnCollisionForward(Collision collision, bool isStay)
     {
@@ -634,9 +645,26 @@ public class EntityVehicle : EntityAlive
     private void ApplyCollisions()
     {
         float dmg = collisionBlockDamage;
-        if (dmg >= 1f)
+        if (dmg >= 1f && collisionHits.Count > 0)
         {
             ApplyDamage((int)(dmg * 0.1f));
+            HashSet<Vector3i> done = new HashSet<Vector3i>();
+            foreach (WorldRayHitInfo hi in collisionHits)
+            {
+                Vector3i p = hi.hit.blockPos;
+                BlockValue bv = world.GetBlock(p);
+                if (bv.ischild)
+                {
+                    p = bv.Block.multiBlockPos.GetParentPos(p, bv);
+                    bv = world.GetBlock(p);
+                }
+                if (bv.isair || bv.Block == null || !done.Add(p))
+                {
+                    continue;
+                }
+                bv.damage += (int)dmg;
+                world.SetBlockRPC(p, bv.damage >= bv.Block.MaxDamage ? BlockValue.Air : bv);
+            }
         }
         collisionHits.Clear();
         contactPoints.Clear();
