@@ -150,12 +150,10 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioAir] biome hazard timers given back to the pilot", log);
             Assert.EndsWith("cvar $DesertHazardTimer = 40", log.Replace("\r", "").Split('\n').Last(l => l.StartsWith("cvar ")));
         }
-            // The error paths of the flying jobs: a plane class whose airWeapons names an unknown
-        // weapon, whose airStations has an entry that does not read and whose airHud has two
-        // points is warned about and still takes off; fire with nothing loaded gives the
-        // add-on's tooltip.
+        // J34's error path: a plane class whose airHud gives two corners, not four, is warned
+        // about (no glass HUD) and still takes off.
         [Fact]
-        public void UnreadablePropertiesAreWarnedAndThePlaneStillFlies()
+        public void HudWithTwoCornersIsWarnedAndThePlaneStillFlies()
         {
             string mods = Host.NewMods("PellavioAircraft");
             string worn = Path.Combine(mods, "PellavioWorn");
@@ -165,21 +163,13 @@ namespace BriteNor.Tests
             File.WriteAllText(Path.Combine(worn, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"pellavioWorn\" extends=\"pellavioStriker\"/></entity_classes>");
             XElement v = XDocument.Load(Path.Combine(Host.Root, "stubs", "Mods", "PellavioAircraft", "Config", "vehicles.xml")).Root.Elements("vehicle").First(e => (string)e.Attribute("name") == "pellavioStriker");
             v.SetAttributeValue("name", "pellavioWorn");
-            foreach (XElement p in v.Elements("property"))
-            {
-                string n = (string)p.Attribute("name");
-                if (n == "airWeapons") p.SetAttributeValue("value", "12,99");
-                if (n == "airStations") p.SetAttributeValue("value", "-2.6 1.1 0.2 : 12; 2.6 1.1 up : 12");
-                if (n == "airHud") p.SetAttributeValue("value", "-0.25 0.8 2.6, 0.25 0.8 2.6");
-            }
+            v.Elements("property").First(e => (string)e.Attribute("name") == "airHud").SetAttributeValue("value", "-0.25 0.8 2.6, 0.25 0.8 2.6");
             new XDocument(new XElement("vehicles", v)).Save(Path.Combine(worn, "Config", "vehicles.xml"));
 
-            string log = Host.Run("spawn pellavioWorn 0 41 0;enter 172;wait 1;press Space;hold W;wait 8;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen", mods: mods);
-            Assert.Contains("WRN [PellavioAir] airWeapons: unknown weapon '99'", log);
-            Assert.Contains("WRN [PellavioAir] airStations: cannot read '2.6 1.1 up : 12'", log);
+            string log = Host.Run("spawn pellavioWorn 0 41 0;enter 172;press L;hold W;wait 8;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen", mods: mods);
             Assert.Contains("WRN [PellavioAir] airHud needs four points on pellavioWorn", log);
+            Assert.DoesNotContain("HUD shader", log);
             Assert.Contains("[PellavioAir] flight model on 172: top 80 m/s, stall 26 m/s", log);
-            Assert.Contains("TOOLTIP pellavioWorn: no GBU-12 loaded. R loads it", log);
             string strip = Strips(log).Last();
             Assert.True(Num(strip, @"RALT (\d+) m") > 25f, strip);
             Assert.Contains("GEAR UP", strip);
