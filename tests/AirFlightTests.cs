@@ -52,11 +52,11 @@ namespace BriteNor.Tests
             // J34: Comma swings the canopy (airDoors) by its -50 degrees, the prop spins (airSpin),
         // the elevator follows the stick (airSurfaces), the gear comes up by itself past 25 m and
         // G lowers it again (airGear: GearL turns 85 degrees about z); the glass HUD (airHud) is
-        // made in the first-person view, and the engine sound has its sources.
+        // made in the first-person view, and the engine sound's loops follow the throttle.
         [Fact]
         public void GearMovingPartsGlassHudAndEngineSound()
         {
-            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;pose Prop;hold W;hold UpArrow;wait 1;pose Prop;pose Elevator;release UpArrow;wait 7;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
+            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold UpArrow;wait 1;pose Prop;pose Elevator;release UpArrow;wait 7;sounds 172;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
             Assert.Contains("[PellavioAir] landing gear on 172: 4 moving parts", log);
             Assert.Contains("[PellavioAir] moving parts on 172: 1 spinning, 1 doors, 4 control surfaces, 0 not found", log);
             Assert.Contains("CanopyHinge local pos (0.00, 2.25, 2.90) rot (310.00, 0.00, 0.00)", log);
@@ -72,6 +72,11 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioAir] HUD shader: Hidden/Internal-Colored", log);
             Assert.Contains("PellavioF117Hud: Transform MeshFilter MeshRenderer", log);
             Assert.Contains("mzAirSound: Transform AudioSource", log);
+            // idle: the idle loop carries the sound; full throttle: the idle loop drops to 45 %
+            // at 1.25 pitch and the power loop plays full at 1.2
+            Assert.Matches(@"sound mzAirSound jet_idle playing volume 0\.9\d pitch 1\.0\d\s+sound mzAirSound jet_power playing volume 0\.\d\d pitch 0\.8\d", log);
+            Assert.Contains("sound mzAirSound jet_idle playing volume 0.45 pitch 1.25", log);
+            Assert.Contains("sound mzAirSound jet_power playing volume 1.00 pitch 1.20", log);
             Assert.DoesNotContain("jet sound off", log);
         }
             // J35: a kart left in the tilt-rotor's shut cabin is tied down once it holds still there,

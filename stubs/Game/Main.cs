@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | pose <name> | lines <name> | cvar <name> [value] | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | pose <name> | lines <name> | cvar <name> [value] | sounds <id> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -499,6 +499,22 @@ public static class Program
                 }
                 Console.WriteLine("cvar " + w[1] + " = " + player.Buffs.GetCustomVar(w[1]).ToString("0.##", CultureInfo.InvariantCulture));
                 break;
+            case "sounds":
+            {
+                // The sound sources of an entity (and of its physics body): clip, playing or not,
+                // volume and pitch.
+                Entity e = world.GetEntity(int.Parse(w[1]));
+                List<AudioSource> all = new List<AudioSource>(e.GetComponentsInChildren<AudioSource>(true));
+                if (e.PhysicsTransform != null && e.PhysicsTransform != e.transform)
+                {
+                    all.AddRange(e.PhysicsTransform.GetComponentsInChildren<AudioSource>(true));
+                }
+                foreach (AudioSource a in all)
+                {
+                    Console.WriteLine("sound " + a.name + " " + (a.clip != null ? a.clip.name : "-") + (a.isPlaying ? " playing" : " stopped") + " volume " + a.volume.ToString("0.00", CultureInfo.InvariantCulture) + " pitch " + a.pitch.ToString("0.00", CultureInfo.InvariantCulture));
+                }
+                break;
+            }
             case "pose":
             {
                 GameObject go = GameObject.Find(w[1]);
