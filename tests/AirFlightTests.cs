@@ -155,6 +155,22 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioAir] biome hazard timers given back to the pilot", log);
             Assert.EndsWith("cvar $DesertHazardTimer = 40", log.Replace("\r", "").Split('\n').Last(l => l.StartsWith("cvar ")));
         }
+        // J34, retracting gear (airRetractGear with an animator on M/Gear, the tilt-rotor): G
+        // keeps it down on the ground, raises it in the air, and sinking through 20 m (airGearDown)
+        // lowers it again.
+        [Fact]
+        public void RetractingGearRunsItsAnimator()
+        {
+            string log = Host.Run("spawn pellavioTilt 0 40.05 0;enter 172;wait 1;press G;wait 0.5;screen;hold LeftShift;wait 5;release LeftShift;press G;wait 6;screen;hold LeftControl;wait 10.5;screen");
+            Assert.DoesNotContain("gear animator M/Gear not found", log);
+            string[] s = Strips(log);
+            Assert.EndsWith("GEAR DOWN", s[0].TrimEnd());
+            Assert.EndsWith("GEAR UP", s[1].TrimEnd());
+            Assert.True(Num(s[1], @"RALT (\d+) m") > 30f, s[1]);
+            Assert.True(Num(s[2], @"RALT (\d+) m") < 20f, s[2]);
+            Assert.Matches("GEAR (MOVING|DOWN)$", s[2].TrimEnd());
+        }
+
         // J34's error path: a plane class whose airHud gives two corners, not four, is warned
         // about (no glass HUD) and still takes off.
         [Fact]

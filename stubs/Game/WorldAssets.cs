@@ -22,6 +22,7 @@
 //                                        that names it
 //   tag <path> <tag>
 //   audio <path> <volume>                an AudioSource
+//   animator <path>                      an Animator (it holds the state played on it)
 // The path "." is the root itself. "@:<path>" names the game's own assets, in Data/ beside the
 // game (a prefab there is a .model file of the same name).
 using System;
@@ -232,6 +233,9 @@ public static class DataLoader
                         break;
                     case "audio":
                         t.gameObject.AddComponent<AudioSource>().volume = F(f[2]);
+                        break;
+                    case "animator":
+                        t.gameObject.AddComponent<Animator>();
                         break;
                     default:
                         throw new FormatException("unknown item " + f[0]);
