@@ -49,10 +49,12 @@ namespace BriteNor.Tests
             Assert.True(Num(s[2], @"VS \+([\d.]+) m/s") > 0f, s[2]);
             Assert.Contains("GEAR UP", s[2]);
         }
-            // J34: Comma swings the canopy (airDoors) by its -50 degrees, the prop spins (airSpin),
+
+        // J34: Comma swings the canopy (airDoors) by its -50 degrees, the prop spins (airSpin),
         // the elevator follows the stick (airSurfaces), the gear comes up by itself past 25 m and
         // G lowers it again (airGear: GearL turns 85 degrees about z); the glass HUD (airHud) is
-        // made in the first-person view, and the engine sound's loops follow the throttle.
+        // made in the first-person view, and the engine sound's loops follow the throttle; a
+        // helicopter's doors slide (airSlide).
         [Fact]
         public void GearMovingPartsGlassHudAndEngineSound()
         {
@@ -77,9 +79,17 @@ namespace BriteNor.Tests
             Assert.Matches(@"sound mzAirSound jet_idle playing volume 0\.9\d pitch 1\.0\d\s+sound mzAirSound jet_power playing volume 0\.\d\d pitch 0\.8\d", log);
             Assert.Contains("sound mzAirSound jet_idle playing volume 0.45 pitch 1.25", log);
             Assert.Contains("sound mzAirSound jet_power playing volume 1.00 pitch 1.20", log);
+
+            // the helicopter's doors slide (airSlide: Comma moves both 1.2 m back in 1.5 s)
+            log = Host.Run("spawn pellavioHawk 0 40.05 0;enter 172;wait 1;pose DoorL;press Comma;wait 2;pose DoorL;pose DoorR");
+            Assert.Contains("[PellavioAir] moving parts on 172: 2 spinning, 2 doors, 0 control surfaces, 0 not found", log);
+            Assert.Contains("DoorL local pos (-1.02, 1.90, 1.00)", log);
+            Assert.Contains("DoorL local pos (-1.02, 1.90, -0.20)", log);
+            Assert.Contains("DoorR local pos (1.02, 1.90, -0.20)", log);
             Assert.DoesNotContain("jet sound off", log);
         }
-            // J35: a kart left in the tilt-rotor's shut cabin is tied down once it holds still there,
+
+        // J35: a kart left in the tilt-rotor's shut cabin is tied down once it holds still there,
         // rides with the hull (at rest, kept at its spot in the cabin as the aircraft climbs),
         // and is let go when the ramp (airDoors Period) opens after landing.
         [Fact]
@@ -118,7 +128,8 @@ namespace BriteNor.Tests
             Match m = Regex.Match(log, Regex.Escape(head) + @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
             return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         }
-            // J36: an enemy that has the pilot as its target follows the plane down the runway; once
+
+        // J36: an enemy that has the pilot as its target follows the plane down the runway; once
         // the plane (airStealth) climbs past 50 m above the ground it ignores the pilot, drops
         // the target and stands.
         [Fact]
@@ -134,7 +145,8 @@ namespace BriteNor.Tests
             Assert.DoesNotContain(" target ", z[1]);
             Assert.Equal(z[1], z[2]);
         }
-            // J37: in the jet the biome hazard timers are held over their maximum and a hit on the
+
+        // J37: in the jet the biome hazard timers are held over their maximum and a hit on the
         // pilot is logged; Z held for a second throws the pilot out, the chute holds the sink to
         // 5 m/s (20 m/s with Shift) and after landing the timers are given back.
         [Fact]
@@ -155,6 +167,7 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioAir] biome hazard timers given back to the pilot", log);
             Assert.EndsWith("cvar $DesertHazardTimer = 40", log.Replace("\r", "").Split('\n').Last(l => l.StartsWith("cvar ")));
         }
+
         // J34, retracting gear (airRetractGear with an animator on M/Gear, the tilt-rotor): G
         // keeps it down on the ground, raises it in the air, and sinking through 20 m (airGearDown)
         // lowers it again.
