@@ -110,17 +110,21 @@ namespace BriteNor.Tests
         }
 
         // J35: an aircraft with no pilot, calm on its wheels for three seconds, is parked (its
-        // physics off); its pilot wakes it, and it parks again once left.
+        // physics off); its pilot wakes it, it parks again once left, and when what it stands on
+        // (a deck) is gone it is let go and falls.
         [Fact]
-        public void UnattendedAircraftParksAndWakesForItsPilot()
+        public void UnattendedAircraftParksWakesForItsPilotAndIsLetGoWithNothingUnder()
         {
-            string log = Host.Run("spawn pellavioStriker 0 40.05 0;wait 2;show 172;wait 3;show 172;enter 172;show 172;exit;wait 5;show 172");
+            string log = Host.Run("collider Deck 0 0 44 0 20 1 30;spawn pellavioStriker 0 44.55 0;wait 2;show 172;wait 3;show 172;enter 172;show 172;exit;wait 5;show 172;destroy Deck;wait 2.5;show 172");
             string[] s = Regex.Matches(log, "EntityMzPlane 172 .*").Select(m => m.Value.TrimEnd('\r')).ToArray();
             Assert.DoesNotContain(" at rest", s[0]);
             Assert.EndsWith(" at rest", s[1]);
             Assert.DoesNotContain(" at rest", s[2]);
             Assert.EndsWith(" at rest", s[3]);
-            Assert.All(s, l => Assert.Contains(" speed 0.0 ", l));
+            Assert.All(s.Take(4), l => Assert.Contains(" speed 0.0 ", l));
+            Assert.Contains("[PellavioAir] parked 172: nothing under it any more, it is let go", log);
+            Assert.DoesNotContain(" at rest", s[4]);
+            Assert.True(Pos(log.Substring(log.LastIndexOf("EntityMzPlane 172 ")), "EntityMzPlane 172 pos ")[1] < 44f, s[4]);
         }
 
         static float[] Pos(string log, string head)

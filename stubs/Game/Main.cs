@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | pose <name> | lines <name> | cvar <name> [value] | sounds <id> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | pose <name> | lines <name> | cvar <name> [value] | sounds <id> | destroy <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -499,6 +499,18 @@ public static class Program
                 }
                 Console.WriteLine("cvar " + w[1] + " = " + player.Buffs.GetCustomVar(w[1]).ToString("0.##", CultureInfo.InvariantCulture));
                 break;
+            case "destroy":
+            {
+                // Destroys the first active object of that name (a collider made with collider).
+                GameObject go = GameObject.Find(w[1]);
+                if (go != null)
+                {
+                    UnityEngine.Object.Destroy(go);
+                }
+                HostLoop.Frame();
+                Console.WriteLine(go == null ? "no object " + w[1] : "destroyed " + w[1]);
+                break;
+            }
             case "sounds":
             {
                 // The sound sources of an entity (and of its physics body): clip, playing or not,
