@@ -292,6 +292,64 @@ public class AvatarController : MonoBehaviour
     {
         ints[_animHash] = _pose;
     }
+
+    // The body's animation, before any LateUpdate: each frame the bones under the model go back to
+    // the pose they were built in, and while the entity rides a vehicle into the sitting pose
+    // (hips on the seat point, thighs forward, shins down, arms forward and down).
+    private Transform[] restBones;
+    private Vector3[] restPos;
+    private Quaternion[] restRot;
+
+    private void Update()
+    {
+        if (restBones == null)
+        {
+            restBones = GetComponentsInChildren<Transform>(true);
+            restPos = new Vector3[restBones.Length];
+            restRot = new Quaternion[restBones.Length];
+            for (int i = 0; i < restBones.Length; i++)
+            {
+                restPos[i] = restBones[i].localPosition;
+                restRot[i] = restBones[i].localRotation;
+            }
+        }
+        Entity e = GetComponentInParent<Entity>();
+        bool sit = e != null && e.AttachedToEntity != null;
+        for (int i = 0; i < restBones.Length; i++)
+        {
+            Transform b = restBones[i];
+            if (b == null || b == transform)
+            {
+                continue;
+            }
+            b.localPosition = restPos[i];
+            b.localRotation = restRot[i];
+            if (!sit)
+            {
+                continue;
+            }
+            switch (b.name)
+            {
+                case "Hips":
+                    b.localPosition = new Vector3(restPos[i].x, 0.1f, restPos[i].z);
+                    break;
+                case "LeftUpLeg":
+                case "RightUpLeg":
+                    b.localRotation = Quaternion.Euler(-90f, 0f, 0f) * restRot[i];
+                    break;
+                case "LeftLeg":
+                case "RightLeg":
+                    b.localRotation = Quaternion.Euler(90f, 0f, 0f) * restRot[i];
+                    break;
+                case "LeftArm":
+                    b.localRotation = Quaternion.Euler(0f, 90f, 30f) * restRot[i];
+                    break;
+                case "RightArm":
+                    b.localRotation = Quaternion.Euler(0f, -90f, -30f) * restRot[i];
+                    break;
+            }
+        }
+    }
 }
 
 // Stand-in for the game's IK controller on a body: the hand and foot targets it reaches for.

@@ -376,6 +376,17 @@ public class EntityVehicle : EntityAlive
         position = transform.position;
         rotation = transform.rotation.eulerAngles;
         base.Update();
+        if (vehicle != null)
+        {
+            foreach (VehiclePart part in vehicle.GetParts())
+            {
+                VPSteering steering = part as VPSteering;
+                if (steering != null)
+                {
+                    steering.Turn();
+                }
+            }
+        }
         EntityPlayerLocal lp = GetAttachedPlayerLocal();
         if (lp != null && FindAttachSlot(lp) == 0)
         {

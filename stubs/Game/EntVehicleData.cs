@@ -293,8 +293,24 @@ public class VPSteering : VehiclePart
         }
     }
 
+    private Quaternion jointRest = Quaternion.identity;
+
     internal void Bind()
     {
         steeringJoint = GetTransform("steerTransform");
+        if (steeringJoint != null)
+        {
+            jointRest = steeringJoint.localRotation;
+        }
+    }
+
+    // Turns the steering wheel with the steering: its joint by steerAngles (degrees at full
+    // lock) times the steering percent, from the joint's rest rotation.
+    internal void Turn()
+    {
+        if (steeringJoint != null)
+        {
+            steeringJoint.localRotation = jointRest * Quaternion.Euler(steerAngles * vehicle.CurrentSteeringPercent);
+        }
     }
 }

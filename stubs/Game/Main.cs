@@ -178,8 +178,8 @@ public static class Program
         "Neck|Spine2|0,0.15,0", "Head|Neck|0,0.1,0",
         "LeftUpLeg|Hips|-0.1,-0.05,0", "LeftLeg|LeftUpLeg|0,-0.42,0", "LeftFoot|LeftLeg|0,-0.42,0", "LeftToeBase|LeftFoot|0,-0.05,0.12",
         "RightUpLeg|Hips|0.1,-0.05,0", "RightLeg|RightUpLeg|0,-0.42,0", "RightFoot|RightLeg|0,-0.42,0", "RightToeBase|RightFoot|0,-0.05,0.12",
-        "LeftShoulder|Spine2|-0.05,0.12,0", "LeftArm|LeftShoulder|-0.12,0,0", "LeftForeArm|LeftArm|-0.28,0,0", "LeftHand|LeftForeArm|-0.25,0,0",
-        "RightShoulder|Spine2|0.05,0.12,0", "RightArm|RightShoulder|0.12,0,0", "RightForeArm|RightArm|0.28,0,0", "RightHand|RightForeArm|0.25,0,0"
+        "LeftShoulder|Spine2|-0.05,0.12,0", "LeftArm|LeftShoulder|-0.12,0,0", "LeftForeArm|LeftArm|-0.28,0,0", "LeftHand|LeftForeArm|-0.25,0,0.02",
+        "RightShoulder|Spine2|0.05,0.12,0", "RightArm|RightShoulder|0.12,0,0", "RightForeArm|RightArm|0.28,0,0", "RightHand|RightForeArm|0.25,0,0.02"
     };
 
     static void Skeleton(Transform _model)
@@ -193,7 +193,7 @@ public static class Program
             for (int f = 0; f < fingers.Length; f++)
             {
                 string parent = side + "Hand";
-                for (int j = 1; j <= 3; j++)
+                for (int j = 1; j <= 4; j++)
                 {
                     string bone = side + "Hand" + fingers[f] + j;
                     string off = j == 1 ? (s * 0.08f).ToString(CultureInfo.InvariantCulture) + ",0," + (0.03f - f * 0.015f).ToString(CultureInfo.InvariantCulture) : (s * 0.03f).ToString(CultureInfo.InvariantCulture) + ",0,0";
@@ -211,6 +211,81 @@ public static class Program
             t.localPosition = new Vector3(F(v[0]), F(v[1]), F(v[2]));
             made[p[0]] = t;
         }
+        Body(_model, made);
+    }
+
+    // The player's body: a skinned mesh of tubes, six rings of 12 vertices along each bone to
+    // each of its child bones (and up from the head), skinned to that bone and bound in the pose
+    // the rig was built in.
+    static void Body(Transform _model, Dictionary<string, Transform> _bones)
+    {
+        List<Transform> bones = new List<Transform>();
+        List<Vector3> verts = new List<Vector3>();
+        List<BoneWeight> weights = new List<BoneWeight>();
+        List<int> tris = new List<int>();
+        GameObject body = new GameObject("Body");
+        body.transform.SetParent(_model, false);
+        foreach (KeyValuePair<string, Transform> kv in _bones)
+        {
+            Transform b = kv.Value;
+            if (b == _model)
+            {
+                continue;
+            }
+            int bi = bones.Count;
+            bones.Add(b);
+            List<Vector3> ends = new List<Vector3>();
+            for (int c = 0; c < b.childCount; c++)
+            {
+                ends.Add(b.GetChild(c).position);
+            }
+            if (kv.Key == "Head")
+            {
+                ends.Add(b.position + Vector3.up * 0.22f);
+            }
+            string n = kv.Key;
+            float r = n.Contains("Hand") && n != "LeftHand" && n != "RightHand" ? 0.01f : n == "LeftHand" || n == "RightHand" ? 0.03f
+                : n.StartsWith("Spine") || n == "Hips" ? 0.13f : n == "Head" ? 0.1f : n.EndsWith("UpLeg") ? 0.08f
+                : n.EndsWith("Leg") ? 0.055f : n.EndsWith("ForeArm") ? 0.04f : 0.05f;
+            foreach (Vector3 end in ends)
+            {
+                Vector3 a = b.position, d = end - a;
+                if (d.sqrMagnitude < 1e-6f)
+                {
+                    continue;
+                }
+                Vector3 u = Vector3.Cross(d, Mathf.Abs(d.normalized.y) > 0.9f ? Vector3.right : Vector3.up).normalized;
+                Vector3 w = Vector3.Cross(d.normalized, u);
+                int first = verts.Count;
+                for (int k = 0; k < 6; k++)
+                {
+                    for (int j = 0; j < 12; j++)
+                    {
+                        float ang = j * Mathf.PI / 6f;
+                        verts.Add(body.transform.InverseTransformPoint(a + d * (k / 5f) + (u * Mathf.Cos(ang) + w * Mathf.Sin(ang)) * r));
+                        weights.Add(new BoneWeight { boneIndex0 = bi, weight0 = 1f });
+                        if (k > 0)
+                        {
+                            int p0 = first + (k - 1) * 12 + j, p1 = first + (k - 1) * 12 + (j + 1) % 12;
+                            tris.AddRange(new[] { p0, p0 + 12, p1, p1, p0 + 12, p1 + 12 });
+                        }
+                    }
+                }
+            }
+        }
+        Matrix4x4[] bind = new Matrix4x4[bones.Count];
+        for (int i = 0; i < bind.Length; i++)
+        {
+            bind[i] = bones[i].worldToLocalMatrix * body.transform.localToWorldMatrix;
+        }
+        Mesh mesh = new Mesh { name = "PlayerBody" };
+        mesh.vertices = verts.ToArray();
+        mesh.triangles = tris.ToArray();
+        mesh.boneWeights = weights.ToArray();
+        mesh.bindposes = bind;
+        SkinnedMeshRenderer smr = body.AddComponent<SkinnedMeshRenderer>();
+        smr.bones = bones.ToArray();
+        smr.sharedMesh = mesh;
     }
 
     static float F(string _s)

@@ -1,0 +1,23 @@
+using Xunit;
+
+namespace BriteNor.Tests
+{
+    // Riding a car, the rider's body and the car's cabin (J11-J20): each runs from the start on
+    // the stand-in car mod (pellavioCar 172, then pellavioKart / pellavioApc as spawned).
+    public class CabinTests
+    {
+        // J11: the driver's hands go to the griphome clocks of the fitted rim and follow the
+        // wheel as it turns; a car without a steering-wheel mesh keeps the game's hand pose.
+        [Fact]
+        public void DriverGripsTheWheelAndFollowsItsTurn()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 240;hold A;step 120;release A;enter 173 0;step 40");
+            Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel round, column axis from the steering joint (0 deg from the mesh's own), spokes 0, hands 215 / -35 deg", log);
+            Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel SteeringWheel rim r 19.0 cm, tube 2.5 cm, finger chains 5/5, rest pose read", log);
+            Assert.Contains("pellavioCar: wheel turned 0 deg, interior field", log);
+            Assert.Contains("| L wrapped at -145 deg (roll 15, diagonal 0)", log);
+            Assert.Contains("pellavioCar: wheel turned 90 deg, interior field", log);
+            Assert.Contains("[PellavioGrip:Core] pellavioKart: no readable steering-wheel mesh, the game's hand pose is kept", log);
+        }
+    }
+}
