@@ -19,5 +19,16 @@ namespace BriteNor.Tests
             Assert.Contains("pellavioCar: wheel turned 90 deg, interior field", log);
             Assert.Contains("[PellavioGrip:Core] pellavioKart: no readable steering-wheel mesh, the game's hand pose is kept", log);
         }
+
+        // J12: a passenger's hands rest on the thighs, whose radius is read from the body's bind
+        // pose; a seat that brings its own hand points (the APC gunner's grips) is left alone.
+        [Fact]
+        public void PassengerHandsRestOnTheThighs()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioApc 10 40.5 10;enter 172 1;step 60;enter 173 1;step 60");
+            Assert.Contains("[PellavioRest:Core] pellavioCar seat 2 passenger hands on the thighs (thigh 8.0 / 8.0 cm) | L elbow flex ", log);
+            Assert.Matches(@"pellavioCar seat 2 passenger .*\| R elbow flex \d+, forearm twist -?\d+, arm short 0\.0 cm", log);
+            Assert.Contains("[PellavioRest:Core] pellavioApc seat 2: the seat has its own hand points, the rest pose is not used", log);
+        }
     }
 }
