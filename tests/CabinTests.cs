@@ -30,5 +30,17 @@ namespace BriteNor.Tests
             Assert.Matches(@"pellavioCar seat 2 passenger .*\| R elbow flex \d+, forearm twist -?\d+, arm short 0\.0 cm", log);
             Assert.Contains("[PellavioRest:Core] pellavioApc seat 2: the seat has its own hand points, the rest pose is not used", log);
         }
+
+
+        // J13: seatfit.pellavioCar puts each rider's hips on the cushion found under them and the
+        // feet on the floor, per seat.
+        [Fact]
+        public void SeatFitPutsTheHipsOnTheCushion()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;step 120;enter 172 2;step 120");
+            Assert.Contains("[PellavioSeatFit] seat fit for 1 vehicle classes", log);
+            Assert.Contains("[PellavioSeatFit] pellavioCar seat 1: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -0.28 m, back -0.18 m); feet at (-0.47, 0.64, 0.70) / (-0.27, 0.64, 0.70) (L floor 0.55", log);
+            Assert.Contains("[PellavioSeatFit] pellavioCar seat 3: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -1.23 m, back -1.13 m); feet at (-0.47, 0.64, -0.25)", log);
+        }
     }
 }
