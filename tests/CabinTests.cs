@@ -42,5 +42,16 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 1: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -0.28 m, back -0.18 m); feet at (-0.47, 0.64, 0.70) / (-0.27, 0.64, 0.70) (L floor 0.55", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 3: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -1.23 m, back -1.13 m); feet at (-0.47, 0.64, -0.25)", log);
         }
+
+
+        // J14: hidecrew.pellavioApc = 1 3 hides the rider in seats 1 and 3 (driver and
+        // commander), not the gunner; leaving the seat shows the body again.
+        [Fact]
+        public void HiddenCrewSeatsHideTheRider()
+        {
+            string log = Host.Run("spawn pellavioApc 10 40.5 10;enter 172 0;step 10;show;enter 172 1;step 10;show;enter 172 2;step 10;show;exit;show");
+            Assert.Contains("[PellavioHideCrew] crew hidden in 1 vehicle classes", log);
+            Assert.Matches(@"health 100 body hidden in 172\r?\n(.*\r?\n)*.*health 100 body shown in 172\r?\n(.*\r?\n)*.*health 100 body hidden in 172\r?\n(.*\r?\n)*.*health 100 body shown\r?\n", log);
+        }
     }
 }

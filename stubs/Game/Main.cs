@@ -449,6 +449,11 @@ public static class Program
         if (alive != null)
         {
             s += " health " + alive.Health;
+            Renderer[] body = _e.GetComponentsInChildren<Renderer>(true);
+            if (body.Length > 0)
+            {
+                s += " body " + (body.Any(r => r.enabled) ? "shown" : "hidden");
+            }
         }
         EntityVehicle v = _e as EntityVehicle;
         if (v != null)
