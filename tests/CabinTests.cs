@@ -53,5 +53,17 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioHideCrew] crew hidden in 1 vehicle classes", log);
             Assert.Matches(@"health 100 body hidden in 172\r?\n(.*\r?\n)*.*health 100 body shown in 172\r?\n(.*\r?\n)*.*health 100 body hidden in 172\r?\n(.*\r?\n)*.*health 100 body shown\r?\n", log);
         }
+
+
+        // J15: prone.pellavioKart lays the driver's body onto its five targets; the APC's
+        // incomplete prone line keeps the seat pose, with the add-on's note.
+        [Fact]
+        public void ProneLineLaysTheDriverDown()
+        {
+            string log = Host.Run("spawn pellavioKart 10 40.5 10;spawn pellavioApc 20 40.5 10;enter 172 0;step 60;enter 173 0;step 10");
+            Assert.Contains("[PellavioProne] prone driving pose for pellavioKart, pellavioApc", log);
+            Assert.Contains("[PellavioProne] pellavioKart prone: neck (0.00, 0.46, 0.30) (target (0.00, 0.47, 0.38)), head (0.00, 0.48, 0.40), feet (-0.16, 0.36, -0.95) (0.16, 0.36, -0.95)", log);
+            Assert.Contains("[PellavioProne] pellavioApc: prone line not read or body bones not found, the seat pose is kept", log);
+        }
     }
 }
