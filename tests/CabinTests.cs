@@ -65,5 +65,18 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioProne] pellavioKart prone: neck (0.00, 0.46, 0.30) (target (0.00, 0.47, 0.38)), head (0.00, 0.48, 0.40), feet (-0.16, 0.36, -0.95) (0.16, 0.36, -0.95)", log);
             Assert.Contains("[PellavioProne] pellavioApc: prone line not read or body bones not found, the seat pose is kept", log);
         }
+
+
+        // J16: the car's too-bright head and tail lamp materials are toned down, its white lamp
+        // covers made clear, and its flare quads show only to an eye in front of the lamps.
+        [Fact]
+        public void LampsAreTonedAndFlaresFaceTheBeam()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;tp 0 40 20;step 130;materials 172;tp 0 40 0;step 30;materials 172");
+            Assert.Contains("[PellavioCore] lamp glow toned down for daylight (head 0.15, tail 0.6): 2 materials on pellavioCar", log);
+            Assert.Contains("[PellavioCore] lamp covers made clear: 1 materials (first on pellavioCar)", log);
+            Assert.Contains("CoverL: lampCover #0F0F0F", log);
+            Assert.Matches(@"MzFlareL: carFlare #FFFFFF\r?\n(.*\r?\n)*MzFlareL \(off\): carFlare", log);
+        }
     }
 }

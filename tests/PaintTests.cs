@@ -23,7 +23,7 @@ namespace BriteNor.Tests
                 + "secondary colour factory, finish none | on the vehicle: 1 painted materials, colour only (Standard)", log);
             Assert.Contains("Body: carPaint (Pellavio paint) #C81E1E\nRoof: carPaint #D9D9CC", log);
             Assert.Contains("[PellavioPaint] pellavioCar #172: primary colour factory, finish none; secondary colour factory, finish none | on the vehicle: 0 painted materials", log);
-            Assert.EndsWith("Body: carPaint #D9D9CC\nRoof: carPaint #D9D9CC\nDash: carTrim #1A1A1A\nbye\n", log);
+            Assert.StartsWith("Body: carPaint #D9D9CC\nRoof: carPaint #D9D9CC\nDash: carTrim #1A1A1A\n", log.Substring(log.LastIndexOf("Body: carPaint")));
         }
 
         // J27: mzpaint in the painted car prints its slots and what its materials carry.

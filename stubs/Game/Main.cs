@@ -496,7 +496,7 @@ public static class Program
                 {
                     if (r.sharedMaterials.Length > 0)
                     {
-                        Console.WriteLine(r.name + ": " + string.Join(", ", r.sharedMaterials.Select(m => m == null ? "none" : m.name + " #" + ColorUtility.ToHtmlStringRGB(m.color))));
+                        Console.WriteLine(r.name + (r.enabled ? "" : " (off)") + ": " + string.Join(", ", r.sharedMaterials.Select(m => m == null ? "none" : m.name + " #" + ColorUtility.ToHtmlStringRGB(m.color))));
                     }
                 }
                 break;

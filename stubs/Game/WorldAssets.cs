@@ -19,7 +19,9 @@
 //   material <path> <name> [<r> <g> <b>] a material slot added to the path's renderer: the model's
 //                                        material of that name ("Standard" shader, colour r g b
 //                                        from 0 to 1, white by default), shared by every line
-//                                        that names it
+//                                        that names it; then, for its first line, any of
+//                                        _Prop=v (a float), _Prop=r,g,b[,a] (a colour) and
+//                                        +KEYWORD (a shader keyword switched on)
 //   tag <path> <tag>
 using System;
 using System.Collections.Generic;
@@ -211,7 +213,29 @@ public static class DataLoader
                         {
                             m = new Material(Shader.Find("Standard"));
                             m.name = f[2];
-                            m.color = f.Length >= 6 ? new Color(F(f[3]), F(f[4]), F(f[5])) : Color.white;
+                            bool rgb = f.Length >= 6 && f[3].IndexOf('=') < 0 && !f[3].StartsWith("+");
+                            m.color = rgb ? new Color(F(f[3]), F(f[4]), F(f[5])) : Color.white;
+                            for (int i = rgb ? 6 : 3; i < f.Length; i++)
+                            {
+                                string[] kv = f[i].Split('=');
+                                string[] v = kv.Length == 2 ? kv[1].Split(',') : new string[0];
+                                if (f[i].StartsWith("+"))
+                                {
+                                    m.EnableKeyword(f[i].Substring(1));
+                                }
+                                else if (v.Length == 1)
+                                {
+                                    m.SetFloat(kv[0], F(v[0]));
+                                }
+                                else if (v.Length >= 3)
+                                {
+                                    m.SetColor(kv[0], new Color(F(v[0]), F(v[1]), F(v[2]), v.Length > 3 ? F(v[3]) : 1f));
+                                }
+                                else
+                                {
+                                    throw new FormatException("bad material item " + f[i]);
+                                }
+                            }
                             materials[f[2]] = m;
                         }
                         List<Material> slots = new List<Material>(r.sharedMaterials);
