@@ -78,5 +78,18 @@ namespace BriteNor.Tests
             Assert.Contains("CoverL: lampCover #0F0F0F", log);
             Assert.Matches(@"MzFlareL: carFlare #FFFFFF\r?\n(.*\r?\n)*MzFlareL \(off\): carFlare", log);
         }
+
+
+        // J17: the car's low body box (hitbox.pellavioCar = on) is cut to the axles and gets raised
+        // front and rear boxes; the kart's box is already high enough and is left as it is.
+        [Fact]
+        public void HitboxRaisesTheLowBodyBox()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;step 70;object MzHitFront;object MzHitRear");
+            Assert.Contains("[PellavioCore] hitbox pellavioCar: body box underside 0.28 m over 4.2 m: between the axles now 0.28 m, overhangs (0.7 m front, 0.7 m rear) 0.33 m", log);
+            Assert.Contains("[PellavioCore] hitbox pellavioKart: left as it is (lowest box already 0.22 m up)", log);
+            Assert.Contains("MzHitFront: Transform BoxCollider", log);
+            Assert.Contains("MzHitRear: Transform BoxCollider", log);
+        }
     }
 }
