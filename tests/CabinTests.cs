@@ -91,5 +91,16 @@ namespace BriteNor.Tests
             Assert.Contains("MzHitFront: Transform BoxCollider", log);
             Assert.Contains("MzHitRear: Transform BoxCollider", log);
         }
+
+
+        // J18: a drive of the car is summed up when the driver gets out; a drive under 5 s is
+        // not logged.
+        [Fact]
+        public void DriveSummaryIsLoggedWhenTheDriverGetsOut()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;hold W;wait 4;hold D;wait 2;release D;release W;wait 1;exit;step 10;enter 172 0;wait 2;exit;step 10");
+            Assert.Matches(@"\[PellavioDrive\] pellavioCar: 7 s, \d{3} m, top \d+ km/h, hardest corner \d+\.\d\d g, corners over 0\.5 g \d+, sliding \d+\.\d s \(worst \d+ deg\), max roll \d+ deg, wheel off the ground \d+\.\d s", log);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, @"\[PellavioDrive\]"));
+        }
     }
 }

@@ -571,7 +571,7 @@ public static class Program
         {
             s += " health " + alive.Health;
             Renderer[] body = _e.GetComponentsInChildren<Renderer>(true);
-            if (body.Length > 0)
+            if (body.Length > 0 && !(_e is EntityVehicle))
             {
                 s += " body " + (body.Any(r => r.enabled) ? "shown" : "hidden");
             }
