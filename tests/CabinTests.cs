@@ -102,5 +102,25 @@ namespace BriteNor.Tests
             Assert.Matches(@"\[PellavioDrive\] pellavioCar: 7 s, \d{3} m, top \d+ km/h, hardest corner \d+\.\d\d g, corners over 0\.5 g \d+, sliding \d+\.\d s \(worst \d+ deg\), max roll \d+ deg, wheel off the ground \d+\.\d s", log);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, @"\[PellavioDrive\]"));
         }
+
+
+        // J19: with PELLAVIO_DEBUG=1, 3 s in the driver's seat writes the sit-pose probe files and
+        // the drive writes its trace rows, under the user data folder.
+        [Fact]
+        public void DebugWritesTheSitPoseProbeAndTheDriveTrace()
+        {
+            string data = Host.NewData();
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;hold W;wait 1;release W;exit;step 60", data: data, debug: true);
+            Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 9 vehicle meshes near them written", log);
+            string poses = System.IO.Path.Combine(data, "PellavioPoses", "pellavioCar_seat0");
+            Assert.StartsWith("pellavioCar_seat0 time ", System.IO.File.ReadAllText(poses + ".txt"));
+            Assert.Contains("\n  bone Hips -0.37000 0.", System.IO.File.ReadAllText(poses + ".txt"));
+            Assert.Contains("o veh_SteeringWheel\n", System.IO.File.ReadAllText(poses + ".obj"));
+            Assert.Contains("o player_Body\n", System.IO.File.ReadAllText(poses + "_body.obj"));
+            string[] rows = System.IO.File.ReadAllLines(System.IO.Path.Combine(data, "logs", "Pellavio_Drive.csv"));
+            Assert.EndsWith("time,class,seat,speed,fwd,wheelDir,steerMax,frontWheelAngle,roll,pitch,yawRate,throttle,brake,grounded,hipsX,hipsY,hipsZ,headX,headY,headZ", rows[0]);
+            Assert.True(rows.Length > 15, rows.Length + " rows");
+            Assert.Matches(@"^\d+\.\d\d,pellavioCar,0,\d+\.\d\d,", rows[15]);
+        }
     }
 }

@@ -71,6 +71,7 @@ public static class Program
         {
             GameManager.Instance.SaveAndCleanupWorld();
         }
+        HostLoop.Quit();
         Console.WriteLine("bye");
         return 0;
     }
