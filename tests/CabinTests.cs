@@ -122,5 +122,18 @@ namespace BriteNor.Tests
             Assert.True(rows.Length > 15, rows.Length + " rows");
             Assert.Matches(@"^\d+\.\d\d,pellavioCar,0,\d+\.\d\d,", rows[15]);
         }
+
+
+        // J20: the kart's exit beside its body (0.95 m out) is clear for the game but too close
+        // for the rider's capsule with the add-on's margin, so it is pushed out; the car's exit
+        // 2 m out is left as it is.
+        [Fact]
+        public void ExitPointIsPushedOutOfTheBody()
+        {
+            string log = Host.Run("spawn pellavioKart 10 40.5 10;spawn pellavioCar 0 40.5 10;step 30;enter 172 0;step 5;exit;enter 173 0;step 5;exit").Replace("\r", "");
+            Assert.Contains("[PellavioExit] pellavioKart: exit point moved 0.05 m out of the body (player radius 0.30 m)\nout at (11.00, ", log);
+            Assert.Contains("seated in 173 seat 0\nout at (-2.00, ", log);
+            Assert.DoesNotContain("[PellavioExit] pellavioCar", log);
+        }
     }
 }

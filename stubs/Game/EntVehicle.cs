@@ -172,8 +172,15 @@ public class EntityVehicle : EntityAlive
         info.enterRotation = seat.localRotation.eulerAngles;
         Vector3 local = transform.InverseTransformPoint(seat.position);
         float side = local.x >= 0f ? 1f : -1f;
-        // Exits at ground level beside the seat, then the other side, then behind the vehicle.
+        // Exits at ground level beside the seat, then the other side, then behind the vehicle; or
+        // those that the seat part's "exit" property names (points in the vehicle's space, ';'
+        // between them).
         Vector3[] offs = new Vector3[] { new Vector3(side * 2f, 0f, local.z), new Vector3(-side * 2f, 0f, local.z), new Vector3(local.x, 0f, -4f) };
+        VehiclePart part = vehicle.FindPart("seat" + slots.Count);
+        if (part != null && part.properties.Contains("exit"))
+        {
+            offs = Array.ConvertAll(part.properties.GetString("exit").Split(';'), x => StringParsers.ParseVector3(x.Trim()));
+        }
         foreach (Vector3 o in offs)
         {
             AttachedToEntitySlotExit ex = new AttachedToEntitySlotExit();
