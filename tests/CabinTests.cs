@@ -14,9 +14,11 @@ namespace BriteNor.Tests
             string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 240;hold A;step 120;release A;enter 173 0;step 40");
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel round, column axis from the steering joint (0 deg from the mesh's own), spokes 0, hands 215 / -35 deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel SteeringWheel rim r 19.0 cm, tube 2.5 cm, finger chains 5/5, rest pose read", log);
-            Assert.Contains("pellavioCar: wheel turned 0 deg, interior field", log);
-            Assert.Contains("| L wrapped at -145 deg (roll 15, diagonal 0)", log);
-            Assert.Contains("pellavioCar: wheel turned 90 deg, interior field", log);
+            // The left hand holds near its home (215 = -145 deg; a few degrees lower while the
+            // seat fit, worked out on a worker thread, has not yet set the hips) and goes round
+            // with the wheel.
+            Assert.Matches(@"pellavioCar: wheel turned 0 deg, interior field [^|]*\| L wrapped at -1(4[5-9]|5\d|60) deg \(roll 15, diagonal 0\)", log);
+            Assert.Matches(@"pellavioCar: wheel turned 90 deg, interior field [^|]*\| L wrapped low at -11\d deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioKart: no readable steering-wheel mesh, the game's hand pose is kept", log);
         }
 
@@ -37,7 +39,7 @@ namespace BriteNor.Tests
         [Fact]
         public void SeatFitPutsTheHipsOnTheCushion()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;step 120;enter 172 2;step 120");
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3;enter 172 2;wait 3");
             Assert.Contains("[PellavioSeatFit] seat fit for 1 vehicle classes", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 1: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -0.28 m, back -0.18 m); feet at (-0.47, 0.64, 0.70) / (-0.27, 0.64, 0.70) (L floor 0.55", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 3: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -1.23 m, back -1.13 m); feet at (-0.47, 0.64, -0.25)", log);
