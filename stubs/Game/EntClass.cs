@@ -275,7 +275,8 @@ public class EModelBase : MonoBehaviour
     }
 }
 
-// Stand-in for the game's avatar controller: keeps the animation values set on it.
+// Stand-in for the game's avatar controller: keeps the animation values set on it and animates
+// the body (standing, or sitting while the entity rides).
 public class AvatarController : MonoBehaviour
 {
     public static readonly int vehiclePoseHash = EntityClass.FromString("VehiclePose");
