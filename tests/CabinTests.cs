@@ -11,7 +11,7 @@ namespace BriteNor.Tests
         [Fact]
         public void DriverGripsTheWheelAndFollowsItsTurn()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 240;hold A;step 120;release A;enter 173 0;step 40");
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 10;sleep 0.5;step 230;hold A;step 120;release A;enter 173 0;step 40");
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel round, column axis from the steering joint (0 deg from the mesh's own), spokes 0, hands 215 / -35 deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel SteeringWheel rim r 19.0 cm, tube 2.5 cm, finger chains 5/5, rest pose read", log);
             // The left hand holds near its home (215 = -145 deg; a few degrees lower while the
@@ -39,7 +39,7 @@ namespace BriteNor.Tests
         [Fact]
         public void SeatFitPutsTheHipsOnTheCushion()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3;enter 172 2;wait 3");
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;step 10;sleep 0.5;wait 3;enter 172 2;step 10;sleep 0.5;wait 3");
             Assert.Contains("[PellavioSeatFit] seat fit for 1 vehicle classes", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 1: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -0.28 m, back -0.18 m); feet at (-0.47, 0.64, 0.70) / (-0.27, 0.64, 0.70) (L floor 0.55", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 3: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -1.23 m, back -1.13 m); feet at (-0.47, 0.64, -0.25)", log);
@@ -112,7 +112,7 @@ namespace BriteNor.Tests
         public void DebugWritesTheSitPoseProbeAndTheDriveTrace()
         {
             string data = Host.NewData();
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;hold W;wait 1;release W;exit;step 60", data: data, debug: true);
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;sleep 1;hold W;wait 1;release W;exit;step 10", data: data, debug: true);
             Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 9 vehicle meshes near them written", log);
             string poses = System.IO.Path.Combine(data, "PellavioPoses", "pellavioCar_seat0");
             Assert.StartsWith("pellavioCar_seat0 time ", System.IO.File.ReadAllText(poses + ".txt"));
