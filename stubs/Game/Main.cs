@@ -303,7 +303,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | sleep <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | pose <name> | lines <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -502,6 +502,25 @@ public static class Program
             case "receive":
                 Receive(w);
                 break;
+            case "reach":
+            {
+                // The check an open window of the vehicle (its storage) makes each frame.
+                EntityVehicle v = (EntityVehicle)world.GetEntity(int.Parse(w[1]));
+                Console.WriteLine(v.CheckUIInteraction() ? "windows of " + v.entityId + " stay open" : "windows of " + v.entityId + " close: out of reach");
+                break;
+            }
+            case "collider":
+            {
+                // A box collider of an object that stands at the world origin, on a layer, as the
+                // game leaves the collider of a pooled tree: collider <name> <layer> <centre> <size>.
+                GameObject stray = new GameObject(w[1]);
+                stray.layer = int.Parse(w[2]);
+                BoxCollider box = stray.AddComponent<BoxCollider>();
+                box.center = V(w, 3);
+                box.size = V(w, 6);
+                Console.WriteLine("collider " + w[1] + " on layer " + stray.layer + " at " + box.center);
+                break;
+            }
             case "repair":
             {
                 // The player's repair action on a vehicle: what it needs, then a repair by the amount.
@@ -551,6 +570,28 @@ public static class Program
             {
                 GameObject go = GameObject.Find(w[1]);
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
+                break;
+            }
+            case "pose":
+            {
+                GameObject go = GameObject.Find(w[1]);
+                Console.WriteLine(go == null ? "no object " + w[1] : w[1] + " local pos " + go.transform.localPosition + " rot " + go.transform.localRotation.eulerAngles);
+                break;
+            }
+            case "lines":
+            {
+                // The lines drawn by the first active object of that name: each LineRenderer in
+                // it and below, with its first and last points.
+                GameObject go = GameObject.Find(w[1]);
+                if (go == null)
+                {
+                    Console.WriteLine("no object " + w[1]);
+                    break;
+                }
+                foreach (LineRenderer lr in go.GetComponentsInChildren<LineRenderer>())
+                {
+                    Console.WriteLine(w[1] + "/" + lr.name + ": " + lr.positionCount + " points " + lr.GetPosition(0) + " .. " + lr.GetPosition(lr.positionCount - 1));
+                }
                 break;
             }
             case "materials":
