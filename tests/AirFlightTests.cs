@@ -51,14 +51,14 @@ namespace BriteNor.Tests
         }
 
         // J34: Comma swings the canopy (airDoors) by its -50 degrees, the prop spins (airSpin),
-        // the elevator follows the stick (airSurfaces), the gear comes up by itself past 25 m and
-        // G lowers it again (airGear: GearL turns 85 degrees about z); the glass HUD (airHud) is
-        // made in the first-person view, and the engine sound's loops follow the throttle; a
-        // helicopter's doors slide (airSlide).
+        // elevator, rudder and ailerons follow the stick and the yaw keys (airSurfaces), the gear
+        // comes up by itself past 25 m and G lowers it again (airGear: GearL turns 85 degrees
+        // about z); the glass HUD (airHud) is made in the first-person view, and the engine
+        // sound's loops follow the throttle; a helicopter's doors slide (airSlide).
         [Fact]
         public void GearMovingPartsGlassHudAndEngineSound()
         {
-            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold UpArrow;wait 1;pose Prop;pose Elevator;release UpArrow;wait 7;sounds 172;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
+            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold UpArrow;hold D;hold RightArrow;wait 1;pose Prop;pose Elevator;pose Rudder;pose AileronL;pose AileronR;release UpArrow;release D;release RightArrow;wait 7;sounds 172;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
             Assert.Contains("[PellavioAir] landing gear on 172: 4 moving parts", log);
             Assert.Contains("[PellavioAir] moving parts on 172: 1 spinning, 1 doors, 4 control surfaces, 0 not found", log);
             Assert.Contains("CanopyHinge local pos (0.00, 2.25, 2.90) rot (310.00, 0.00, 0.00)", log);
@@ -66,6 +66,9 @@ namespace BriteNor.Tests
             Assert.Equal(2, prop.Length);
             Assert.NotEqual(prop[0], prop[1]);
             Assert.Contains("Elevator local pos (0.00, 1.80, -5.30) rot (20.00, 0.00, 0.00)", log);
+            Assert.Contains("Rudder local pos (0.00, 2.70, -5.30) rot (0.00, 20.00, 0.00)", log.Replace("-0.00", "0.00"));
+            Assert.Contains("AileronL local pos (-4.50, 1.50, -1.40) rot (20.00, 0.00, 0.00)", log);
+            Assert.Contains("AileronR local pos (4.50, 1.50, -1.40) rot (340.00, 0.00, 0.00)", log);
             string[] s = Strips(log);
             Assert.Contains("GEAR UP", s[0]);
             Assert.Contains("GearL local pos (-1.30, 1.00, -0.40) rot (0.00, 0.00, 85.00)", log.Replace("-0.00", "0.00"));
