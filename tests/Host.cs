@@ -29,7 +29,7 @@ namespace BriteNor.Tests
             return d;
         }
 
-        public static string Run(string commands, bool dedicated = false, string data = null, bool debug = false)
+        public static string Run(string commands, bool dedicated = false, string data = null, bool debug = false, string mods = null)
         {
             string game = Path.Combine(AppContext.BaseDirectory, "Game.dll");
             var psi = new ProcessStartInfo("dotnet")
@@ -49,6 +49,10 @@ namespace BriteNor.Tests
             psi.ArgumentList.Add(data ?? NewData());
             psi.ArgumentList.Add(Path.Combine(Root, "Mods"));
             psi.ArgumentList.Add(Path.Combine(Root, "stubs", "Mods"));
+            if (mods != null)
+            {
+                psi.ArgumentList.Add(mods); // a further mods folder a test lays out
+            }
             psi.Environment["PELLAVIO_DEBUG"] = debug ? "1" : "0";
             using (Process p = Process.Start(psi))
             {

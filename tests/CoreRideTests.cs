@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace BriteNor.Tests
+{
+    // Issue 11, the shared services and the first riding jobs: registry (J03), keys (J04), UI
+    // style (J05), camera views (J07), markers (J08), lean-out (J09), seat HUD and swap (J10).
+    public class CoreRideTests
+    {
+        // J03: each vehicle mod's PellavioVehicle.txt and entityclasses.xml fill the registry (the
+        // seat names reach the HUD); a mod still carrying its own PellavioCam_*.dll is left to it.
+        [Fact]
+        public void RegistryReadsVehicleModsAndLeavesOlderCameraModsAlone()
+        {
+            string mods = Host.NewData();
+            string old = Path.Combine(mods, "OldCars");
+            Directory.CreateDirectory(Path.Combine(old, "Config"));
+            File.WriteAllText(Path.Combine(old, "ModInfo.xml"), "<xml><Name value=\"OldCars\"/></xml>");
+            File.WriteAllText(Path.Combine(old, "PellavioVehicle.txt"), "seatnames.oldCar = Pilot\n");
+            File.WriteAllText(Path.Combine(old, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"oldCar\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
+            // Any loadable assembly stands for the older release's own camera DLL.
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "xunit.abstractions.dll"), Path.Combine(old, "PellavioCam_Old.dll"));
+            string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 1;step 5;screen", mods: mods);
+            Assert.Contains("[PellavioCore] PellavioCars: 3 vehicle classes", log);
+            Assert.Contains("[PellavioCore] PellavioAircraft: 4 vehicle classes", log);
+            Assert.Contains("[PellavioCore] OldCars has its own camera DLL (older release): left to it", log);
+            Assert.Contains("[PellavioCore] 7 vehicle classes from 2 vehicle mods", log);
+            Assert.Contains("| Front passenger  <color=", log);
+        }
+    }
+}
