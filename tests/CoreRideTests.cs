@@ -28,5 +28,23 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioCore] 7 vehicle classes from 2 vehicle mods", log);
             Assert.Contains("| Front passenger  <color=", log);
         }
+
+        // J04: the two key sets fill the "Pellavio vehicles" tab of Options > Controls; a saved
+        // change goes to keys.txt and is loaded at the next start, an unsaved one is dropped on close.
+        [Fact]
+        public void KeysShowInTheControlsTabAndSavedKeysLoadAtTheNextStart()
+        {
+            string data = Host.NewData();
+            string log = Host.Run("options open;options bind mzView K;options save;options bind mzLean Z;options close;options open", data: data);
+            Assert.Contains("[PellavioKeys] 8 vehicle and 19 aircraft keys, changeable in Options > Controls (tab Pellavio vehicles); saved in ", log);
+            Assert.Contains("tab Pellavio vehicles: Camera view = L; Swap seat (hold: seat picker) = R; Lean out of the window = V;", log);
+            Assert.Contains("[PellavioKeys] keys saved", log);
+            Assert.Contains("tab Pellavio vehicles: Camera view = K; Swap seat (hold: seat picker) = R; Lean out of the window = V;", log);
+            Assert.Contains("mzView=K;mzSeat=R;mzLean=V;", File.ReadAllText(Path.Combine(data, "BriteNor", "keys.txt")));
+
+            log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 5;press L;step 2;show;press K;step 2", data: data);
+            Assert.Contains("[PellavioKeys] your keys loaded", log);
+            Assert.True(log.IndexOf("[PellavioCam:Core] view First person") > log.IndexOf("EntityPlayerLocal 171"), log);
+        }
     }
 }

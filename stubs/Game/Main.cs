@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | object <name> | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -343,6 +343,36 @@ public static class Program
                     Console.WriteLine("| " + s);
                 }
                 break;
+            case "options":
+            {
+                // The Options > Controls page: open (prints its tabs), bind <action> <key> (that key
+                // pressed on the action's row), save (the page's save button), close.
+                LocalPlayerUI ui = LocalPlayerUI.primaryUI;
+                XUiC_OptionsControls page = ui.xui.GetChildByType<XUiC_OptionsControls>();
+                string what = w.Length > 1 ? w[1] : "open";
+                if (what == "open")
+                {
+                    ui.windowManager.Open(XUi.OptionsControlsGroup, true);
+                    foreach (XUiC_TabSelectorTab tab in page.TabSelector.Tabs)
+                    {
+                        Console.WriteLine("tab " + tab.Caption + ": " + string.Join("; ", tab.GetChildControllers<XUiC_OptionsControlsBase.XUiC_BindingEntry>("").Where(r => r.Action != null).Select(r => r.ActionText + " = " + r.BindingText)));
+                    }
+                }
+                else if (what == "bind")
+                {
+                    XUiC_OptionsControlsBase.XUiC_BindingEntry row = page.GetChildControllers<XUiC_OptionsControlsBase.XUiC_BindingEntry>("").FirstOrDefault(r => r.Action != null && r.Action.Name == w[2]);
+                    Console.WriteLine(row != null && row.Rebind((InControl.Key)Enum.Parse(typeof(InControl.Key), w[3], true)) ? w[2] + " bound to " + row.BindingText : "no row for " + w[2]);
+                }
+                else if (what == "save")
+                {
+                    page.SaveChanges();
+                }
+                else
+                {
+                    ui.windowManager.Close(XUi.OptionsControlsGroup);
+                }
+                break;
+            }
             case "console":
                 SdtdConsole.Instance.ExecuteSync(_line.Substring(_line.IndexOf(' ') + 1));
                 break;
