@@ -46,5 +46,20 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioKeys] your keys loaded", log);
             Assert.True(log.IndexOf("[PellavioCam:Core] view First person") > log.IndexOf("EntityPlayerLocal 171"), log);
         }
+
+        // J05: the UI style comes from the global XUi style entries: the add-on's own
+        // Config/XUi/styles.xml, here with a later mod's mzAccent over it, which the seat HUD shows.
+        [Fact]
+        public void UiStyleComesFromTheGlobalStyleEntries()
+        {
+            string mods = Host.NewData();
+            string skin = Path.Combine(mods, "BlueSkin");
+            Directory.CreateDirectory(Path.Combine(skin, "Config", "XUi"));
+            File.WriteAllText(Path.Combine(skin, "ModInfo.xml"), "<xml><Name value=\"BlueSkin\"/></xml>");
+            File.WriteAllText(Path.Combine(skin, "Config", "XUi", "styles.xml"), "<styles><global><style_entry name=\"mzAccent\" value=\"0,128,255\"/></global></styles>");
+            string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 5;screen", mods: mods);
+            Assert.Contains("[PellavioHud:Core] Pellavio UI style: plate 13,15,18,184, text 235,237,242, accent 0,128,255, font game default, scale 1.00", log);
+            Assert.Contains("| Driver  <color=#0080FF>", log);
+        }
     }
 }
