@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace BriteNor.Tests
@@ -60,6 +61,53 @@ namespace BriteNor.Tests
             string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 5;screen", mods: mods);
             Assert.Contains("[PellavioHud:Core] Pellavio UI style: plate 13,15,18,184, text 235,237,242, accent 0,128,255, font game default, scale 1.00", log);
             Assert.Contains("| Driver  <color=#0080FF>", log);
+        }
+
+        // The first "(x, y, z)" after the n-th occurrence of a prefix in the log.
+        static System.Numerics.Vector3 Vec(string log, string prefix, int n = 0)
+        {
+            int at = -1;
+            for (int i = 0; i <= n; i++)
+            {
+                at = log.IndexOf(prefix, at + 1, StringComparison.Ordinal);
+                Assert.True(at >= 0, "no '" + prefix + "' in: " + log);
+            }
+            int open = log.IndexOf('(', at), close = log.IndexOf(')', open);
+            float[] v = Array.ConvertAll(log.Substring(open + 1, close - open - 1).Split(','), x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture));
+            return new System.Numerics.Vector3(v[0], v[1], v[2]);
+        }
+
+        // J07: L cycles the four views and MzCam moves the camera to each: the hood point the
+        // mod's hood.pellavioCar line sets, bird's eye 1.3 * 4 + 7 m back from 0.6 m above M.
+        [Fact]
+        public void CameraViewsCycleWithLAndPlaceTheCamera()
+        {
+            string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 60;show 172;press L;step 2;screen;press L;step 2;camera;screen;press L;step 2;camera;press L;step 2");
+            Assert.Contains("[PellavioCam:Core] view First person", log);
+            Assert.Contains("| Camera: First person   (L)", log);
+            Assert.Contains("[PellavioCam:Core] hood view at (0.00, 1.32, 1.25) (set by the vehicle mod)", log);
+            Assert.Contains("| Camera: Hood   (L)", log);
+            Assert.Contains("[PellavioCam:Core] view Bird's eye", log);
+            Assert.Contains("[PellavioCam:Core] view Third person", log);
+            System.Numerics.Vector3 car = Vec(log, "EntityVJeep 172 pos ");
+            System.Numerics.Vector3 hood = Vec(log, "camera at ") - car;
+            Assert.True(System.Numerics.Vector3.Distance(hood, new System.Numerics.Vector3(0f, 1.32f, 1.25f)) < 0.02f, "hood camera at " + hood);
+            float bird = System.Numerics.Vector3.Distance(Vec(log, "camera at ", 1), car + new System.Numerics.Vector3(0f, 0.6f, 0f));
+            Assert.InRange(bird, 12.15f, 12.25f);
+        }
+
+        // J08: a marker is placed again from the camera where MzCam left it, so on the frame the
+        // view jumps it already stands where the next frame puts it; bird's eye hides it.
+        [Fact]
+        public void MarkersArePlacedFromTheFinalCamera()
+        {
+            string log = Host.Run("marker home 5 41 40;spawn pellavioCar 5 40 5;enter 172 0;step 60;markers;hold L;step 1;markers;release L;step 1;markers;press L;press L;step 2;markers");
+            Assert.Contains("[PellavioCam:Core] on-screen markers placed from the final camera (1 markers, pellavioCar)", log);
+            string[] at = System.Text.RegularExpressions.Regex.Matches(log, "marker home shown at \\(.*\\)").Select(m => m.Value).ToArray();
+            Assert.Equal(3, at.Length);
+            Assert.NotEqual(at[0], at[1]);
+            Assert.Equal(at[1], at[2]);
+            Assert.Contains("marker home hidden", log);
         }
     }
 }

@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | object <name> | screen | console <command line> | quit");
+            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | object <name> | marker <name> <x> <y> <z> | markers | camera | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -335,6 +335,22 @@ public static class Program
             {
                 GameObject go = GameObject.Find(w[1]);
                 Console.WriteLine(go == null ? "no object " + w[1] : w[1] + ": " + string.Join(" ", go.GetComponents<Component>().Select(c => c.GetType().Name)));
+                break;
+            }
+            case "marker":
+                LocalPlayerUI.primaryUI.xui.OnScreenIconsWindow.AddIcon(w[1], V(w, 2));
+                Console.WriteLine("marker " + w[1] + " at " + V(w, 2));
+                break;
+            case "markers":
+                foreach (XUiC_OnScreenIcons.OnScreenIcon icon in LocalPlayerUI.primaryUI.xui.OnScreenIconsWindow.screenIconList)
+                {
+                    Console.WriteLine("marker " + icon.Name + (icon.Transform.gameObject.activeSelf ? " shown at " + new Vector2(icon.Transform.localPosition.x, icon.Transform.localPosition.y) : " hidden"));
+                }
+                break;
+            case "camera":
+            {
+                Transform cam = player.playerCamera.transform;
+                Console.WriteLine("camera at " + cam.position + " looking " + cam.forward);
                 break;
             }
             case "screen":
