@@ -90,9 +90,9 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioCam:Core] view Bird's eye", log);
             Assert.Contains("[PellavioCam:Core] view Third person", log);
             System.Numerics.Vector3 car = Vec(log, "EntityVJeep 172 pos ");
-            System.Numerics.Vector3 hood = Vec(log, "camera at ") - car;
+            System.Numerics.Vector3 hood = Vec(log, "\ncamera (") - car;
             Assert.True(System.Numerics.Vector3.Distance(hood, new System.Numerics.Vector3(0f, 1.32f, 1.25f)) < 0.02f, "hood camera at " + hood);
-            float bird = System.Numerics.Vector3.Distance(Vec(log, "camera at ", 1), car + new System.Numerics.Vector3(0f, 0.6f, 0f));
+            float bird = System.Numerics.Vector3.Distance(Vec(log, "\ncamera (", 1), car + new System.Numerics.Vector3(0f, 0.6f, 0f));
             Assert.InRange(bird, 12.15f, 12.25f);
         }
 

@@ -227,7 +227,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | object <name> | marker <name> <x> <y> <z> | markers | camera | screen | console <command line> | quit");
+            + " | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | object <name> | marker <name> <x> <y> <z> | markers | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -331,6 +331,9 @@ public static class Program
                 Console.WriteLine(Show(e));
                 break;
             }
+            case "camera":
+                Console.WriteLine("camera " + player.playerCamera.transform.position + " rot " + player.playerCamera.transform.eulerAngles);
+                break;
             case "object":
             {
                 GameObject go = GameObject.Find(w[1]);
@@ -347,12 +350,6 @@ public static class Program
                     Console.WriteLine("marker " + icon.Name + (icon.Transform.gameObject.activeSelf ? " shown at " + new Vector2(icon.Transform.localPosition.x, icon.Transform.localPosition.y) : " hidden"));
                 }
                 break;
-            case "camera":
-            {
-                Transform cam = player.playerCamera.transform;
-                Console.WriteLine("camera at " + cam.position + " looking " + cam.forward);
-                break;
-            }
             case "screen":
                 foreach (string s in GUI.Drawn)
                 {
