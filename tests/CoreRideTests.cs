@@ -14,7 +14,7 @@ namespace BriteNor.Tests
         [Fact]
         public void RegistryReadsVehicleModsAndLeavesOlderCameraModsAlone()
         {
-            string mods = Host.NewData();
+            string mods = Host.NewMods("PellavioAircraft", "PellavioCars");
             string old = Path.Combine(mods, "OldCars");
             Directory.CreateDirectory(Path.Combine(old, "Config"));
             File.WriteAllText(Path.Combine(old, "ModInfo.xml"), "<xml><Name value=\"OldCars\"/></xml>");
@@ -53,10 +53,10 @@ namespace BriteNor.Tests
         [Fact]
         public void UiStyleComesFromTheGlobalStyleEntries()
         {
-            string mods = Host.NewData();
-            string skin = Path.Combine(mods, "BlueSkin");
+            string mods = Host.NewMods("PellavioCars");
+            string skin = Path.Combine(mods, "SkinBlue");
             Directory.CreateDirectory(Path.Combine(skin, "Config", "XUi"));
-            File.WriteAllText(Path.Combine(skin, "ModInfo.xml"), "<xml><Name value=\"BlueSkin\"/></xml>");
+            File.WriteAllText(Path.Combine(skin, "ModInfo.xml"), "<xml><Name value=\"SkinBlue\"/></xml>");
             File.WriteAllText(Path.Combine(skin, "Config", "XUi", "styles.xml"), "<styles><global><style_entry name=\"mzAccent\" value=\"0,128,255\"/></global></styles>");
             string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 5;screen", mods: mods);
             Assert.Contains("[PellavioHud:Core] Pellavio UI style: plate 13,15,18,184, text 235,237,242, accent 0,128,255, font game default, scale 1.00", log);
