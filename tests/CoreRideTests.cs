@@ -9,6 +9,12 @@ namespace BriteNor.Tests
     // style (J05), camera views (J07), markers (J08), lean-out (J09), seat HUD and swap (J10).
     public class CoreRideTests
     {
+        static int Classes(string mod)
+        {
+            string xml = File.ReadAllText(Path.Combine(Host.Root, "stubs", "Mods", mod, "Config", "entityclasses.xml"));
+            return System.Text.RegularExpressions.Regex.Matches(xml, "<entity_class\\s+name=\"").Count;
+        }
+
         // J03: each vehicle mod's PellavioVehicle.txt and entityclasses.xml fill the registry (the
         // seat names reach the HUD); a mod still carrying its own PellavioCam_*.dll is left to it.
         [Fact]
@@ -23,10 +29,12 @@ namespace BriteNor.Tests
             // Any loadable assembly stands for the older release's own camera DLL.
             File.Copy(Path.Combine(AppContext.BaseDirectory, "xunit.abstractions.dll"), Path.Combine(old, "PellavioCam_Old.dll"));
             string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 1;step 5;screen", mods: mods);
-            Assert.Contains("[PellavioCore] PellavioCars: 3 vehicle classes", log);
-            Assert.Contains("[PellavioCore] PellavioAircraft: 4 vehicle classes", log);
+            // Every entity_class the mod's xml names counts.
+            int cars = Classes("PellavioCars"), air = Classes("PellavioAircraft");
+            Assert.Contains("[PellavioCore] PellavioCars: " + cars + " vehicle classes", log);
+            Assert.Contains("[PellavioCore] PellavioAircraft: " + air + " vehicle classes", log);
             Assert.Contains("[PellavioCore] OldCars has its own camera DLL (older release): left to it", log);
-            Assert.Contains("[PellavioCore] 7 vehicle classes from 2 vehicle mods", log);
+            Assert.Contains("[PellavioCore] " + (cars + air) + " vehicle classes from 2 vehicle mods", log);
             Assert.Contains("| Front passenger  <color=", log);
         }
 
