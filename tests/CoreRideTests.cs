@@ -117,5 +117,25 @@ namespace BriteNor.Tests
             Assert.Equal(at[1], at[2]);
             Assert.Contains("marker home hidden", log);
         }
+
+        // J10: the seat HUD shows the seat's name and its panels (the APC driver's panels. line;
+        // the car's are made from its controls line); R tapped moves to the next free seat, R held
+        // opens the picker; with every other seat taken R gives the HUD's note.
+        [Fact]
+        public void SeatHudShowsPanelsAndRSwapsOrPicksSeats()
+        {
+            string log = Host.Run("spawn pellavioCar 5 40 5;spawn pellavioApc 20 40 5;enter 173 0;step 5;screen;exit;"
+                + "enter 172 1;rider 172 3 Ada;step 5;press R;step 5;screen;hold R;wait 0.4;press D;screen;release R;step 5;"
+                + "rider 172 0 Bo;rider 172 2 Cy;step 40;press R;step 2;screen").Replace("\r", "").Replace("| [texture]\n", "");
+            Assert.Contains("| Driver  <color=#FFB53D>\u2022</color>\n| 1 / 3 taken\n| Drive\n| W/S\n| drive\n", log);
+            Assert.Contains("| Seat\n| L\n| camera\n| R\n| swap seat\n", log);
+            Assert.Contains("PellavioHud:Core seat swap on pellavioCar: seat 2 -> 3", log);
+            Assert.Contains("| Rear left  <color=", log);
+            Assert.Contains("| Front passenger\n| free   2 / 4 taken\n", log);
+            Assert.Contains("| Pick a seat:  A / D or wheel to move, 1-4 to jump, let go of R to sit, Esc to cancel", log);
+            Assert.Contains("PellavioHud:Core seat swap on pellavioCar: seat 3 -> 2", log);
+            Assert.Contains("| 4 / 4 taken\n", log);
+            Assert.Contains("| no free seat\n", log);
+        }
     }
 }

@@ -225,7 +225,7 @@ public static class Program
 
     static void Help()
     {
-        Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
+        Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | rider <id> <seat> <name> | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
             + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> <block> [owned] | explode <x> <y> <z> <item> [yaw] | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | object <name> | marker <name> <x> <y> <z> | markers | materials <id> | recipes | screen | console <command line> | quit");
     }
@@ -256,6 +256,18 @@ public static class Program
                 player.StartAttachToEntity(v, w.Length > 2 ? int.Parse(w[2]) : -1);
                 HostLoop.Frame();
                 Console.WriteLine(player.AttachedToEntity != null ? "seated in " + v.entityId + " seat " + ((EntityVehicle)v).FindAttachSlot(player) : "not seated");
+                break;
+            }
+            case "rider":
+            {
+                // Another player, as this client sees one, gets into a vehicle's seat.
+                EntityVehicle v = (EntityVehicle)world.GetEntity(int.Parse(w[1]));
+                EntityPlayer other = (EntityPlayer)EntityFactory.CreateEntity(EntityClass.Add("player", typeof(EntityPlayer)), v.position, Vector3.zero);
+                other.PlayerDisplayName = w[3];
+                world.SpawnEntityInWorld(other);
+                other.StartAttachToEntity(v, int.Parse(w[2]));
+                HostLoop.Frame();
+                Console.WriteLine("rider " + w[3] + " " + other.entityId + (other.AttachedToEntity != null ? " in " + v.entityId + " seat " + v.FindAttachSlot(other) : " not seated"));
                 break;
             }
             case "exit":
