@@ -1,6 +1,7 @@
 // Stand-in for the game's GameManager and World: the entities and players, a world of blocks
 // (a dictionary of positions to block values over flat ground: terrain blocks fill every column
-// below World.GroundHeight), chunks that are always loaded inside the world's extent, world time,
+// below World.GroundHeight; each placed solid cell but an open door is a box collider), chunks
+// that are always loaded inside the world's extent, world time,
 // explosions (ExplosionServer -> explode on the server -> ExplosionClient for the effects),
 // tooltips (printed as "TOOLTIP " + text), chunk observers, saving and unloading vehicles.
 //
@@ -103,6 +104,9 @@ public class World
 
     readonly Dictionary<Vector3i, BlockValue> blocks = new Dictionary<Vector3i, BlockValue>();
     readonly Dictionary<Vector3i, TileEntity> tileEntities = new Dictionary<Vector3i, TileEntity>();
+    // The collision of each solid block cell placed in the world (not an open door): a box on
+    // layer 16, as the chunk's collision mesh is, so that bodies run into it.
+    readonly Dictionary<Vector3i, GameObject> cells = new Dictionary<Vector3i, GameObject>();
     readonly Dictionary<long, Chunk> chunks = new Dictionary<long, Chunk>();
     EntityPlayerLocal primaryPlayer;
 
@@ -235,7 +239,7 @@ public class World
         BlockValue old = GetBlock(_pos);
         if (!old.ischild && old.Block != null && old.Block.isMultiBlock && old.type != _bv.type)
         {
-            ForEachChild(_pos, old.Block.multiBlockPos.dim, c => blocks.Remove(c));
+            ForEachChild(_pos, old.Block.multiBlockPos.dim, c => { blocks.Remove(c); Cell(c, false); });
         }
         if (old.type != _bv.type)
         {
@@ -243,6 +247,7 @@ public class World
         }
         blocks[_pos] = _bv;
         Block b = _bv.Block;
+        Cell(_pos, Solid(_pos, _bv));
         if (b == null || _bv.ischild)
         {
             return;
@@ -257,12 +262,61 @@ public class World
                 child.parenty = _pos.y - c.y;
                 child.parentz = _pos.z - c.z;
                 blocks[c] = child;
+                Cell(c, true);
             });
         }
         if (b.HasTileEntity && !tileEntities.ContainsKey(_pos))
         {
             tileEntities[_pos] = b.CreateTileEntity(_pos);
         }
+    }
+
+    bool Solid(Vector3i _pos, BlockValue _bv)
+    {
+        Block b = _bv.Block;
+        if (b == null || _bv.isair || b.IsTerrain)
+        {
+            return false;
+        }
+        TileEntity te = GetTileEntity(_bv.ischild ? b.multiBlockPos.GetParentPos(_pos, _bv) : _pos);
+        TEFeatureDoor door;
+        return te == null || !te.TryGetSelfOrFeature(out door) || !door.IsOpen();
+    }
+
+    // A door opened or shut: its cells let bodies through or stop them again.
+    internal void DoorMoved(Vector3i _pos)
+    {
+        BlockValue bv = GetBlock(_pos);
+        Block b = bv.Block;
+        if (b == null)
+        {
+            return;
+        }
+        Cell(_pos, Solid(_pos, bv));
+        if (b.isMultiBlock)
+        {
+            ForEachChild(_pos, b.multiBlockPos.dim, c => Cell(c, Solid(c, GetBlock(c))));
+        }
+    }
+
+    void Cell(Vector3i _pos, bool _solid)
+    {
+        GameObject go;
+        if (cells.TryGetValue(_pos, out go) == _solid)
+        {
+            return;
+        }
+        if (!_solid)
+        {
+            UnityEngine.Object.Destroy(go);
+            cells.Remove(_pos);
+            return;
+        }
+        go = new GameObject("Block " + _pos);
+        go.layer = 16;
+        go.transform.position = _pos.ToVector3() + new Vector3(0.5f, 0.5f, 0.5f);
+        go.AddComponent<BoxCollider>().size = Vector3.one;
+        cells[_pos] = go;
     }
 
     static void ForEachChild(Vector3i _parent, Vector3i _dim, Action<Vector3i> _act)
