@@ -111,7 +111,7 @@ namespace BriteNor.Tests
         {
             string data = Host.NewData();
             string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;hold W;wait 1;release W;exit;step 60", data: data, debug: true);
-            Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 9 vehicle meshes near them written", log);
+            Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 10 vehicle meshes near them written", log);
             string poses = System.IO.Path.Combine(data, "PellavioPoses", "pellavioCar_seat0");
             Assert.StartsWith("pellavioCar_seat0 time ", System.IO.File.ReadAllText(poses + ".txt"));
             Assert.Contains("\n  bone Hips -0.37000 0.", System.IO.File.ReadAllText(poses + ".txt"));

@@ -109,7 +109,7 @@ namespace BriteNor.Tests
         [Fact]
         public void MarkersArePlacedFromTheFinalCamera()
         {
-            string log = Host.Run("marker home 5 41 40;spawn pellavioCar 5 40 5;enter 172 0;step 60;markers;hold L;step 1;markers;release L;step 1;markers;press L;press L;step 2;markers");
+            string log = Host.Run("marker home 5 41 40;spawn pellavioCar 5 40 5;enter 172 0;step 60;sleep 0.5;step 30;markers;hold L;step 1;markers;release L;step 1;markers;press L;press L;step 2;markers");
             Assert.Contains("[PellavioCam:Core] on-screen markers placed from the final camera (1 markers, pellavioCar)", log);
             string[] at = System.Text.RegularExpressions.Regex.Matches(log, "marker home shown at \\(.*\\)").Select(m => m.Value).ToArray();
             Assert.Equal(3, at.Length);
@@ -136,6 +136,32 @@ namespace BriteNor.Tests
             Assert.Contains("PellavioHud:Core seat swap on pellavioCar: seat 3 -> 2", log);
             Assert.Contains("| 4 / 4 taken\n", log);
             Assert.Contains("| no free seat\n", log);
+        }
+
+        // J09: V in the front passenger seat before the window is measured gives the note; once
+        // measured, V winds the door glass down (a pane split off GlassFR), moves the eye out past
+        // it and turns the view out of the window, the aim held 15..165 deg to that side; V again
+        // brings the eye back and the glass up. In the driver's seat V does nothing.
+        [Fact]
+        public void LeanOutWindsTheGlassDownMovesTheEyeOutAndBack()
+        {
+            string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 1;step 5;press V;step 2;screen;sleep 0.5;step 90;sleep 0.5;step 2;"
+                + "show 172;press V;wait 0.3;materials 172;wait 1;camera;screen;mouse -100 0;step 2;camera;press V;wait 1.5;camera;materials 172;"
+                + "exit;enter 172 0;step 90;sleep 0.5;step 2;press V;wait 1.5;camera").Replace("\r", "");
+            Assert.Contains("| measuring the window...\n", log);
+            Assert.Contains("[PellavioLean:Core] pellavioCar seat 2: lean out on the right, opening 123 x 84 cm (sill -0.46 m from the eye), "
+                + "eye moves 67 cm to 1.04 m out, window winds down 60 cm (36 glass triangles)", log);
+            Assert.Contains("[PellavioLean:Core] window glass on GlassFR: 36 triangles wind down 60 cm", log);
+            Assert.Contains("GlassFR: carGlass #99B2CC\nMzLeanGlass: carGlass", log);
+            System.Numerics.Vector3 car = Vec(log, "EntityVJeep 172 pos ");
+            Assert.InRange(Vec(log, "\ncamera (").X - car.X, 1.02f, 1.06f);
+            Assert.Contains("rot (-0.00, 90.00, 0.00)", log);
+            Assert.Contains("rot (-0.00, 15.00, 0.00)", log);
+            Assert.Contains("| V: back in\n", log);
+            Assert.Equal(car.X, Vec(log, "\ncamera (", 2).X, 2);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "MzLeanGlass"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "window glass on "));
+            Assert.Equal(car.X, Vec(log, "\ncamera (", 3).X, 2);
         }
     }
 }

@@ -140,15 +140,18 @@ public class vp_FPCamera : MonoBehaviour
         float my = Input.GetAxis("Mouse Y") * MouseSensitivity;
         if (p.AttachedToEntity != null)
         {
-            yaw3P += mx;
-            pitch3P = Mathf.Clamp(pitch3P - my, -60f, 80f);
             if (p.bFirstPersonView)
             {
+                // First person in a seat: the first-person look (Yaw, Pitch), as on foot.
+                Yaw += mx;
+                Pitch = Mathf.Clamp(Pitch - my, -89f, 89f);
                 transform.position = p.getHeadPosition();
-                transform.rotation = Quaternion.Euler(pitch3P, yaw3P, 0f);
+                transform.rotation = Quaternion.Euler(Pitch, Yaw, 0f);
             }
             else
             {
+                yaw3P += mx;
+                pitch3P = Mathf.Clamp(pitch3P - my, -60f, 80f);
                 Update3rdPerson();
             }
             return;

@@ -302,7 +302,7 @@ public static class Program
     static void Help()
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | rider <id> <seat> <name> | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
-            + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | give <item> <count> | store <id> <item> <count>"
+            + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | sleep <seconds> | give <item> <count> | store <id> <item> <count>"
             + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | object <name> | marker <name> <x> <y> <z> | markers | materials <id> | recipes | screen | console <command line> | quit");
     }
 
@@ -374,6 +374,10 @@ public static class Program
                 {
                     HostLoop.Frame();
                 }
+                break;
+            case "sleep":
+                // Real time passes with no frame, for the add-on's work on worker threads.
+                System.Threading.Thread.Sleep((int)(F(w[1]) * 1000f));
                 break;
             case "wait":
                 HostLoop.Run(F(w[1]));
