@@ -375,10 +375,6 @@ public static class Program
                     HostLoop.Frame();
                 }
                 break;
-            case "sleep":
-                // Real time passes with no frame, for the add-on's work on worker threads.
-                System.Threading.Thread.Sleep((int)(F(w[1]) * 1000f));
-                break;
             case "wait":
                 HostLoop.Run(F(w[1]));
                 break;
