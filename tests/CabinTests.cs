@@ -7,16 +7,19 @@ namespace BriteNor.Tests
     public class CabinTests
     {
         // J11: the driver's hands go to the griphome clocks of the fitted rim and follow the
-        // wheel as it turns; a car without a steering-wheel mesh keeps the game's hand pose.
+        // wheel as it turns, clear of the cabin sampled on a worker thread; a car without a
+        // steering-wheel mesh keeps the game's hand pose.
         [Fact]
         public void DriverGripsTheWheelAndFollowsItsTurn()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 240;hold A;step 120;release A;enter 173 0;step 40");
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 10;sleep 0.5;step 30;sleep 2;step 200;hold A;step 120;release A;enter 173 0;step 40");
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel round, column axis from the steering joint (0 deg from the mesh's own), spokes 0, hands 215 / -35 deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel SteeringWheel rim r 19.0 cm, tube 2.5 cm, finger chains 5/5, rest pose read", log);
-            Assert.Contains("pellavioCar: wheel turned 0 deg, interior field", log);
-            Assert.Contains("| L wrapped at -145 deg (roll 15, diagonal 0)", log);
-            Assert.Contains("pellavioCar: wheel turned 90 deg, interior field", log);
+            // The left hand holds near its home (215 = -145 deg; a few degrees lower while the
+            // seat fit, worked out on a worker thread, has not yet set the hips) and goes round
+            // with the wheel.
+            Assert.Matches(@"pellavioCar: wheel turned 0 deg, interior field [^|]*\| L wrapped at -1(4[5-9]|5\d|60) deg \(roll 15, diagonal 0\)", log);
+            Assert.Matches(@"pellavioCar: wheel turned 90 deg, interior field 132 triangles \| L wrapped low at -11\d deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioKart: no readable steering-wheel mesh, the game's hand pose is kept", log);
         }
 
@@ -37,7 +40,7 @@ namespace BriteNor.Tests
         [Fact]
         public void SeatFitPutsTheHipsOnTheCushion()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;step 120;enter 172 2;step 120");
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;step 10;sleep 0.5;wait 3;enter 172 2;step 10;sleep 0.5;wait 3");
             Assert.Contains("[PellavioSeatFit] seat fit for 1 vehicle classes", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 1: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -0.28 m, back -0.18 m); feet at (-0.47, 0.64, 0.70) / (-0.27, 0.64, 0.70) (L floor 0.55", log);
             Assert.Contains("[PellavioSeatFit] pellavioCar seat 3: hips up 4 cm, forward 0 cm (cushion 0.69 m, seat bottom 0.65 m, backrest -1.23 m, back -1.13 m); feet at (-0.47, 0.64, -0.25)", log);
@@ -110,7 +113,7 @@ namespace BriteNor.Tests
         public void DebugWritesTheSitPoseProbeAndTheDriveTrace()
         {
             string data = Host.NewData();
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;hold W;wait 1;release W;exit;step 60", data: data, debug: true);
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;sleep 1;hold W;wait 1;release W;exit;step 10", data: data, debug: true);
             Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 10 vehicle meshes near them written", log);
             string poses = System.IO.Path.Combine(data, "PellavioPoses", "pellavioCar_seat0");
             Assert.StartsWith("pellavioCar_seat0 time ", System.IO.File.ReadAllText(poses + ".txt"));
@@ -121,6 +124,19 @@ namespace BriteNor.Tests
             Assert.EndsWith("time,class,seat,speed,fwd,wheelDir,steerMax,frontWheelAngle,roll,pitch,yawRate,throttle,brake,grounded,hipsX,hipsY,hipsZ,headX,headY,headZ", rows[0]);
             Assert.True(rows.Length > 15, rows.Length + " rows");
             Assert.Matches(@"^\d+\.\d\d,pellavioCar,0,\d+\.\d\d,", rows[15]);
+        }
+
+
+        // J20: the kart's exit beside its body (0.95 m out) is clear for the game but too close
+        // for the rider's capsule with the add-on's margin, so it is pushed out; the car's exit
+        // 2 m out is left as it is.
+        [Fact]
+        public void ExitPointIsPushedOutOfTheBody()
+        {
+            string log = Host.Run("spawn pellavioKart 10 40.5 10;spawn pellavioCar 0 40.5 10;step 30;enter 172 0;step 5;exit;enter 173 0;step 5;exit").Replace("\r", "");
+            Assert.Contains("[PellavioExit] pellavioKart: exit point moved 0.05 m out of the body (player radius 0.30 m)\nout at (11.00, ", log);
+            Assert.Contains("seated in 173 seat 0\nout at (-2.00, ", log);
+            Assert.DoesNotContain("[PellavioExit] pellavioCar", log);
         }
     }
 }

@@ -172,8 +172,15 @@ public class EntityVehicle : EntityAlive
         info.enterRotation = seat.localRotation.eulerAngles;
         Vector3 local = transform.InverseTransformPoint(seat.position);
         float side = local.x >= 0f ? 1f : -1f;
-        // Exits at ground level beside the seat, then the other side, then behind the vehicle.
+        // Exits at ground level beside the seat, then the other side, then behind the vehicle; or
+        // those that the seat part's "exit" property names (points in the vehicle's space, ';'
+        // between them).
         Vector3[] offs = new Vector3[] { new Vector3(side * 2f, 0f, local.z), new Vector3(-side * 2f, 0f, local.z), new Vector3(local.x, 0f, -4f) };
+        VehiclePart part = vehicle.FindPart("seat" + slots.Count);
+        if (part != null && part.properties.Contains("exit"))
+        {
+            offs = Array.ConvertAll(part.properties.GetString("exit").Split(';'), x => StringParsers.ParseVector3(x.Trim()));
+        }
         foreach (Vector3 o in offs)
         {
             AttachedToEntitySlotExit ex = new AttachedToEntitySlotExit();
@@ -428,21 +435,23 @@ public class EntityVehicle : EntityAlive
             return;
         }
         CheckForOutOfWorld();
+        // Runs with or without a driver (an aircraft's autopilot flies it with nobody aboard).
+        PhysicsInputMove();
         if (hasDriver)
         {
-            PhysicsInputMove();
             RBNoDriverSleepTime = 0f;
         }
         else
         {
-            motorTorque = 0f;
-            brakeTorque = vehicle.BrakeTorque;
-            wheelDir = Mathf.MoveTowards(wheelDir, 0f, vehicle.SteerRate * Time.fixedDeltaTime);
             RBNoDriverSleepTime += Time.fixedDeltaTime;
             if (GetWheelsOnGround() > 0)
             {
                 RBNoDriverGndTime += Time.fixedDeltaTime;
             }
+            // A vehicle nobody drives is slowed: a base drag on the horizontal velocity and the
+            // vehicle's air drag on the vertical.
+            Vector3 nv = vehicleRB.velocity;
+            vehicleRB.velocity = new Vector3(nv.x * 0.98f, nv.y * vehicle.AirDragVelScale, nv.z * 0.98f);
         }
         UpdateWheelsSteering();
         float torque = IsEngineRunning ? motorTorque : 0f;
@@ -490,6 +499,14 @@ public class EntityVehicle : EntityAlive
     // Turns the driver's input into steering, motor and brake for this step.
     public virtual void PhysicsInputMove()
     {
+        if (!hasDriver)
+        {
+            // Nobody aboard: no motor, the brake on, the wheels coming straight.
+            motorTorque = 0f;
+            brakeTorque = vehicle.BrakeTorque;
+            wheelDir = Mathf.MoveTowards(wheelDir, 0f, vehicle.SteerRate * Time.fixedDeltaTime);
+            return;
+        }
         float fwd = movementInput.moveForward;
         float speedAlong = Vector3.Dot(vehicleRB.velocity, PhysicsTransform.forward);
         float steerTarget = movementInput.moveStrafe * vehicle.SteerAngleMax;

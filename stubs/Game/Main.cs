@@ -2,8 +2,8 @@
 // that order: reads the mods folders (a sub-folder a mod, with ModInfo.xml), loads each mod's DLLs,
 // calls every IModApi.InitMod, registers the console commands, reads every mod's config (items,
 // blocks, recipes, entity classes, vehicles, XUi styles), creates the world with flat ground and,
-// unless --dedicated, the local player with a humanoid skeleton. Then it runs typed commands from
-// standard input, one a line (see Help), and prints what each did.
+// unless --dedicated, the local player with a humanoid skeleton and a skinned body. Then it runs
+// typed commands from standard input, one a line (see Help), and prints what each did.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -303,7 +303,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | rider <id> <seat> <name> | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | sleep <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | object <name> | marker <name> <x> <y> <z> | markers | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | fog | object <name> | marker <name> <x> <y> <z> | markers | pose <name> | lines <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -377,6 +377,11 @@ public static class Program
                 break;
             case "wait":
                 HostLoop.Run(F(w[1]));
+                break;
+            case "sleep":
+                // Real time passes with no frame run, as on a slow machine: work on other threads
+                // goes on.
+                System.Threading.Thread.Sleep((int)(F(w[1]) * 1000f));
                 break;
             case "give":
                 Console.WriteLine(player.bag.AddItem(new ItemStack(ItemClass.GetItem(w[1]), int.Parse(w[2]))) ? "given" : "bag full");
@@ -509,6 +514,25 @@ public static class Program
             case "receive":
                 Receive(w);
                 break;
+            case "reach":
+            {
+                // The check an open window of the vehicle (its storage) makes each frame.
+                EntityVehicle v = (EntityVehicle)world.GetEntity(int.Parse(w[1]));
+                Console.WriteLine(v.CheckUIInteraction() ? "windows of " + v.entityId + " stay open" : "windows of " + v.entityId + " close: out of reach");
+                break;
+            }
+            case "collider":
+            {
+                // A box collider of an object that stands at the world origin, on a layer, as the
+                // game leaves the collider of a pooled tree: collider <name> <layer> <centre> <size>.
+                GameObject stray = new GameObject(w[1]);
+                stray.layer = int.Parse(w[2]);
+                BoxCollider box = stray.AddComponent<BoxCollider>();
+                box.center = V(w, 3);
+                box.size = V(w, 6);
+                Console.WriteLine("collider " + w[1] + " on layer " + stray.layer + " at " + box.center);
+                break;
+            }
             case "repair":
             {
                 // The player's repair action on a vehicle: what it needs, then a repair by the amount.
@@ -551,6 +575,9 @@ public static class Program
             case "camera":
                 Console.WriteLine("camera " + player.playerCamera.transform.position + " rot " + player.playerCamera.transform.eulerAngles);
                 break;
+            case "fog":
+                Console.WriteLine("fog " + RenderSettings.fogDensity.ToString("0.0000", CultureInfo.InvariantCulture) + ", drawn " + (Camera.main != null ? Camera.main.HostFogDrawn.ToString("0.0000", CultureInfo.InvariantCulture) : "-"));
+                break;
             case "object":
             {
                 GameObject go = GameObject.Find(w[1]);
@@ -567,6 +594,28 @@ public static class Program
                     Console.WriteLine("marker " + icon.Name + (icon.Transform.gameObject.activeSelf ? " shown at " + new Vector2(icon.Transform.localPosition.x, icon.Transform.localPosition.y) : " hidden"));
                 }
                 break;
+            case "pose":
+            {
+                GameObject go = GameObject.Find(w[1]);
+                Console.WriteLine(go == null ? "no object " + w[1] : w[1] + " local pos " + go.transform.localPosition + " rot " + go.transform.localRotation.eulerAngles);
+                break;
+            }
+            case "lines":
+            {
+                // The lines drawn by the first active object of that name: each LineRenderer in
+                // it and below, with its first and last points.
+                GameObject go = GameObject.Find(w[1]);
+                if (go == null)
+                {
+                    Console.WriteLine("no object " + w[1]);
+                    break;
+                }
+                foreach (LineRenderer lr in go.GetComponentsInChildren<LineRenderer>())
+                {
+                    Console.WriteLine(w[1] + "/" + lr.name + ": " + lr.positionCount + " points " + lr.GetPosition(0) + " .. " + lr.GetPosition(lr.positionCount - 1));
+                }
+                break;
+            }
             case "materials":
                 // Each renderer of an entity's model with its materials and their colours.
                 foreach (Renderer r in world.GetEntity(int.Parse(w[1])).gameObject.GetComponentsInChildren<Renderer>(true))
@@ -716,7 +765,7 @@ public static class Program
                 s += " buffs " + string.Join(",", alive.Buffs.ActiveBuffs.Keys);
             }
             Renderer[] body = _e.GetComponentsInChildren<Renderer>(true);
-            if (body.Length > 0 && !(_e is EntityVehicle))
+            if (body.Length > 0 && _e is EntityPlayer)
             {
                 s += " body " + (body.Any(r => r.enabled) ? "shown" : "hidden");
             }
