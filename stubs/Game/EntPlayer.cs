@@ -2,7 +2,7 @@
 // first-person camera (vp_FPCamera, on the child "Camera" with the Camera), the body controller
 // (vp_FPController), the move controller that turns keys into movement, and the hand holding
 // mode. The camera follows the mouse; in a vehicle it orbits the vehicle (third person) or sits
-// at the head (first person).
+// at the head and looks by Yaw and Pitch as on foot (first person).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
