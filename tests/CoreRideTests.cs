@@ -16,8 +16,8 @@ namespace BriteNor.Tests
         }
 
         // J03: each vehicle mod's PellavioVehicle.txt and entityclasses.xml fill the registry (the
-        // seat names and the controls line reach the HUD); a mod still carrying its own
-        // PellavioCam_*.dll is left to it.
+        // seat names and the controls line reach the HUD; hud = false keeps a mod's classes out of
+        // it); a mod still carrying its own PellavioCam_*.dll is left to it.
         [Fact]
         public void RegistryReadsVehicleModsAndLeavesOlderCameraModsAlone()
         {
@@ -27,6 +27,11 @@ namespace BriteNor.Tests
             File.WriteAllText(Path.Combine(old, "ModInfo.xml"), "<xml><Name value=\"OldCars\"/></xml>");
             File.WriteAllText(Path.Combine(old, "PellavioVehicle.txt"), "seatnames.oldCar = Pilot\n");
             File.WriteAllText(Path.Combine(old, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"oldCar\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
+            string own = Path.Combine(mods, "OwnHud");
+            Directory.CreateDirectory(Path.Combine(own, "Config"));
+            File.WriteAllText(Path.Combine(own, "ModInfo.xml"), "<xml><Name value=\"OwnHud\"/></xml>");
+            File.WriteAllText(Path.Combine(own, "PellavioVehicle.txt"), "hud = false\n");
+            File.WriteAllText(Path.Combine(own, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"ownHudCar\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
             // Any loadable assembly stands for the older release's own camera DLL.
             File.Copy(Path.Combine(AppContext.BaseDirectory, "xunit.abstractions.dll"), Path.Combine(old, "PellavioCam_Old.dll"));
             string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 5;screen", mods: mods).Replace("\r", "").Replace("| [texture]\n", "");
@@ -35,7 +40,8 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioCore] PellavioCars: " + cars + " vehicle classes", log);
             Assert.Contains("[PellavioCore] PellavioAircraft: " + air + " vehicle classes", log);
             Assert.Contains("[PellavioCore] OldCars has its own camera DLL (older release): left to it", log);
-            Assert.Contains("[PellavioCore] " + (cars + air) + " vehicle classes from 2 vehicle mods", log);
+            Assert.Contains("[PellavioCore] OwnHud: 1 vehicle classes (camera and lean-out only, the mod has its own seat HUD)", log);
+            Assert.Contains("[PellavioCore] " + (cars + air + 1) + " vehicle classes from 3 vehicle mods", log);
             // The driver's seat name and the mod's controls line (its horn marked as opening gates).
             Assert.Contains("| Driver  <color=", log);
             Assert.Contains("| X\n| horn (gates)\n| Seat and view\n| L\n| camera\n| R\n| swap seat (hold: pick)\n| E\n| get out\n", log);
