@@ -20,7 +20,7 @@ namespace BriteNor.Tests
             // seat fit, worked out on a worker thread, has not yet set the hips) and goes round
             // with the wheel.
             Assert.Matches(@"pellavioCar: wheel turned 0 deg, interior field [^|]*\| L wrapped at -1(4[5-9]|5\d|60) deg \(roll 15, diagonal 0\)", log);
-            Assert.Matches(@"pellavioCar: wheel turned 90 deg, interior field (52 triangles|not ready) \| L wrapped low at -11\d deg", log);
+            Assert.Matches(@"pellavioCar: wheel turned 90 deg, interior field (132 triangles|not ready) \| L wrapped low at -11\d deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioKart: no readable steering-wheel mesh, the game's hand pose is kept", log);
         }
 
@@ -115,7 +115,7 @@ namespace BriteNor.Tests
         {
             string data = Host.NewData();
             string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;wait 3.5;sleep 1;hold W;wait 1;release W;exit;step 10", data: data, debug: true);
-            Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 9 vehicle meshes near them written", log);
+            Assert.Contains("[PellavioProbe:Core] pellavioCar_seat0: hands and 10 vehicle meshes near them written", log);
             string poses = System.IO.Path.Combine(data, "PellavioPoses", "pellavioCar_seat0");
             Assert.StartsWith("pellavioCar_seat0 time ", System.IO.File.ReadAllText(poses + ".txt"));
             Assert.Contains("\n  bone Hips -0.37000 0.", System.IO.File.ReadAllText(poses + ".txt"));

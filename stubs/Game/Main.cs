@@ -301,9 +301,9 @@ public static class Program
 
     static void Help()
     {
-        Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
+        Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | rider <id> <seat> <name> | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | sleep <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | show [id] | camera | fog | object <name> | pose <name> | lines <name> | cvar <name> [value] | sounds <id> | destroy <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | fog | object <name> | marker <name> <x> <y> <z> | markers | pose <name> | lines <name> | cvar <name> [value] | sounds <id> | destroy <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -332,6 +332,18 @@ public static class Program
                 player.StartAttachToEntity(v, w.Length > 2 ? int.Parse(w[2]) : -1);
                 HostLoop.Frame();
                 Console.WriteLine(player.AttachedToEntity != null ? "seated in " + v.entityId + " seat " + ((EntityVehicle)v).FindAttachSlot(player) : "not seated");
+                break;
+            }
+            case "rider":
+            {
+                // Another player, as this client sees one, gets into a vehicle's seat.
+                EntityVehicle v = (EntityVehicle)world.GetEntity(int.Parse(w[1]));
+                EntityPlayer other = (EntityPlayer)EntityFactory.CreateEntity(EntityClass.Add("player", typeof(EntityPlayer)), v.position, Vector3.zero);
+                other.PlayerDisplayName = w[3];
+                world.SpawnEntityInWorld(other);
+                other.StartAttachToEntity(v, int.Parse(w[2]));
+                HostLoop.Frame();
+                Console.WriteLine("rider " + w[3] + " " + other.entityId + (other.AttachedToEntity != null ? " in " + v.entityId + " seat " + v.FindAttachSlot(other) : " not seated"));
                 break;
             }
             case "exit":
@@ -608,6 +620,16 @@ public static class Program
                 }
                 break;
             }
+            case "marker":
+                LocalPlayerUI.primaryUI.xui.OnScreenIconsWindow.AddIcon(w[1], V(w, 2));
+                Console.WriteLine("marker " + w[1] + " at " + V(w, 2));
+                break;
+            case "markers":
+                foreach (XUiC_OnScreenIcons.OnScreenIcon icon in LocalPlayerUI.primaryUI.xui.OnScreenIconsWindow.screenIconList)
+                {
+                    Console.WriteLine("marker " + icon.Name + (icon.Transform.gameObject.activeSelf ? " shown at " + new Vector2(icon.Transform.localPosition.x, icon.Transform.localPosition.y) : " hidden"));
+                }
+                break;
             case "pose":
             {
                 GameObject go = GameObject.Find(w[1]);
@@ -650,6 +672,36 @@ public static class Program
                     Console.WriteLine("| " + s);
                 }
                 break;
+            case "options":
+            {
+                // The Options > Controls page: open (prints its tabs), bind <action> <key> (that key
+                // pressed on the action's row), save (the page's save button), close.
+                LocalPlayerUI ui = LocalPlayerUI.primaryUI;
+                XUiC_OptionsControls page = ui.xui.GetChildByType<XUiC_OptionsControls>();
+                string what = w.Length > 1 ? w[1] : "open";
+                if (what == "open")
+                {
+                    ui.windowManager.Open(XUi.OptionsControlsGroup, true);
+                    foreach (XUiC_TabSelectorTab tab in page.TabSelector.Tabs)
+                    {
+                        Console.WriteLine("tab " + tab.Caption + ": " + string.Join("; ", tab.GetChildControllers<XUiC_OptionsControlsBase.XUiC_BindingEntry>("").Where(r => r.Action != null).Select(r => r.ActionText + " = " + r.BindingText)));
+                    }
+                }
+                else if (what == "bind")
+                {
+                    XUiC_OptionsControlsBase.XUiC_BindingEntry row = page.GetChildControllers<XUiC_OptionsControlsBase.XUiC_BindingEntry>("").FirstOrDefault(r => r.Action != null && r.Action.Name == w[2]);
+                    Console.WriteLine(row != null && row.Rebind((InControl.Key)Enum.Parse(typeof(InControl.Key), w[3], true)) ? w[2] + " bound to " + row.BindingText : "no row for " + w[2]);
+                }
+                else if (what == "save")
+                {
+                    page.SaveChanges();
+                }
+                else
+                {
+                    ui.windowManager.Close(XUi.OptionsControlsGroup);
+                }
+                break;
+            }
             case "console":
                 SdtdConsole.Instance.ExecuteSync(_line.Substring(_line.IndexOf(' ') + 1));
                 break;
