@@ -53,12 +53,13 @@ namespace BriteNor.Tests
         // J34: Comma swings the canopy (airDoors) by its -50 degrees, the prop spins (airSpin),
         // elevator, rudder and ailerons follow the stick and the yaw keys (airSurfaces), the gear
         // comes up by itself past 25 m and G lowers it again (airGear: GearL turns 85 degrees
-        // about z); the glass HUD (airHud) is made in the first-person view, and the engine
+        // about z); the glass HUD (airHud) is made in the first-person view and draws its lines
+        // on the glass in flight too (the seated camera follows the seat), and the engine
         // sound's loops follow the throttle; a helicopter's doors slide (airSlide).
         [Fact]
         public void GearMovingPartsGlassHudAndEngineSound()
         {
-            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold UpArrow;hold D;hold RightArrow;wait 1;pose Prop;pose Elevator;pose Rudder;pose AileronL;pose AileronR;release UpArrow;release D;release RightArrow;wait 7;sounds 172;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
+            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold UpArrow;hold D;hold RightArrow;wait 1;pose Prop;pose Elevator;pose Rudder;pose AileronL;pose AileronR;release UpArrow;release D;release RightArrow;wait 7;sounds 172;lines PellavioF117Hud;camera;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;lines PellavioF117Hud;camera;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
             Assert.Contains("[PellavioAir] landing gear on 172: 4 moving parts", log);
             Assert.Contains("[PellavioAir] moving parts on 172: 1 spinning, 1 doors, 4 control surfaces, 0 not found", log);
             Assert.Contains("CanopyHinge local pos (0.00, 2.25, 2.90) rot (310.00, 0.00, 0.00)", log);
@@ -76,6 +77,17 @@ namespace BriteNor.Tests
             Assert.Contains("GearL local pos (-1.30, 1.00, -0.40) rot (0.00, 0.00, 0.00)", log.Replace("-0.00", "0.00"));
             Assert.Contains("[PellavioAir] HUD shader: Hidden/Internal-Colored", log);
             Assert.Contains("PellavioF117Hud: Transform MeshFilter MeshRenderer", log);
+            // the HUD's lines stay on the glass at speed: down the ground past the stall speed
+            // and climbing with the gear up, drawn on the plate just ahead of the eye
+            MatchCollection hud = Regex.Matches(log, @"PellavioF117Hud/PellavioF117Hud: mesh of (\d+) quads, centre (\(.*?\))\s+camera (\(.*?\))");
+            Assert.Equal(2, hud.Count);
+            foreach (Match h in hud)
+            {
+                Assert.True(int.Parse(h.Groups[1].Value) > 0, h.Value);
+                float[] c = Pos(h.Groups[2].Value, ""), e = Pos(h.Groups[3].Value, "");
+                Assert.InRange(System.Math.Sqrt(new[] { 0, 1, 2 }.Sum(i => (c[i] - e[i]) * (c[i] - e[i]))), 0.5, 1.6);
+            }
+            Assert.True(Num(s[0], @"(\d+) km/h") > 94f, s[0]);
             Assert.Contains("mzAirSound: Transform AudioSource", log);
             // idle: the idle loop carries the sound; full throttle: the idle loop drops to 45 %
             // at 1.25 pitch and the power loop plays full at 1.2

@@ -27,7 +27,9 @@ public class EntityPlayerLocal : EntityPlayer
         base.Init(_entityClass, _assets, _eModelAssets);
         Transform camT = transform.Find("Camera");
         GameObject camGo = camT != null ? camT.gameObject : new GameObject("Camera");
-        camGo.transform.SetParent(null, true);
+        // The camera rides under the player, so that it moves with the player (and with the seat
+        // of a vehicle the player rides) in the same frame; vp_FPCamera places it each LateUpdate.
+        camGo.transform.SetParent(transform, true);
         camGo.tag = "MainCamera";
         playerCamera = camGo.GetComponent<Camera>() ?? camGo.AddComponent<Camera>();
         vp_FPController = gameObject.GetComponent<vp_FPController>() ?? gameObject.AddComponent<vp_FPController>();

@@ -650,6 +650,14 @@ public static class Program
                 {
                     Console.WriteLine(w[1] + "/" + lr.name + ": " + lr.positionCount + " points " + lr.GetPosition(0) + " .. " + lr.GetPosition(lr.positionCount - 1));
                 }
+                // and each mesh drawn as lines (thin quads of two triangles each), with its quads
+                foreach (MeshFilter mf in go.GetComponentsInChildren<MeshFilter>())
+                {
+                    if (mf.sharedMesh != null && mf.sharedMesh.triangles.Length > 0)
+                    {
+                        Console.WriteLine(w[1] + "/" + mf.name + ": mesh of " + mf.sharedMesh.triangles.Length / 6 + " quads, centre " + mf.transform.TransformPoint(mf.sharedMesh.bounds.center));
+                    }
+                }
                 break;
             }
             case "materials":
