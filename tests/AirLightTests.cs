@@ -28,5 +28,30 @@ namespace BriteNor.Tests
             Assert.Contains("no object Beacon6", after);
             Assert.True(after.LastIndexOf("no object Land8") > after.IndexOf("Land8: Transform Light"), "the landing light goes out with the gear up");
         }
+
+        // In daylight (the start's 8 in the morning) the lamps made with a glowing dot burn at a
+        // fifth of their full intensity; set to 11 at night, the next check (every 2 s) gives them
+        // full. The cockpit and landing lights are left as they are.
+        [Fact]
+        public void LampsDimInDaylight()
+        {
+            string log = Host.Run("spawn pellavioStriker 0 300 0;step 70;lights MzAirLights;time 23000;wait 2;lights MzAirLights");
+            string[] day = { "NavL1 Point intensity 0.32", "Tail3 Point intensity 0.28", "Strobe4 Point intensity 0.60", "Beacon6 Point intensity 0.30" };
+            string[] night = { "NavL1 Point intensity 1.60", "Tail3 Point intensity 1.40", "Strobe4 Point intensity 3.00", "Beacon6 Point intensity 1.50" };
+            string before = log.Substring(0, log.IndexOf("world time 23000, night")), after = log.Substring(log.IndexOf("world time 23000, night"));
+            foreach (string lamp in day)
+            {
+                Assert.Contains("light " + lamp, before);
+            }
+            foreach (string lamp in night)
+            {
+                Assert.Contains("light " + lamp, after);
+            }
+            foreach (string part in new[] { before, after })
+            {
+                Assert.Contains("light Cockpit7 Point intensity 0.50", part);
+                Assert.Contains("light Land8 Spot intensity 3.00", part);
+            }
+        }
     }
 }

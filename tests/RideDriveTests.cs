@@ -17,7 +17,9 @@ namespace BriteNor.Tests
         }
 
         // J21: at speed, a full right turn is held to atan(g * steer_scale * 9.81 * L / v^2) with
-        // the car's steer_g 2, the mod's steer_scale 1.2 and its 2.8 m wheelbase.
+        // the car's steer_g 2, the mod's steer_scale 1.2 and its 2.8 m wheelbase. The yaw assist
+        // (the mod's assist 0.3) keeps the yaw rate within about its 8 degrees a second of the
+        // rate the steer angle gives, v * tan(steer) / L (the tyres alone leave it some 40 short).
         [Fact]
         public void SteeringIsCappedBySpeed()
         {
@@ -28,6 +30,28 @@ namespace BriteNor.Tests
             double cap = Math.Atan(2 * 1.2 * 9.81 * 2.8 / (v * v)) * 180 / Math.PI;
             Assert.True(v > 15, log);
             Assert.InRange(steer, cap - 0.4, cap + 0.4);
+            double rate = v * Math.Tan(steer * Math.PI / 180) / 2.8 * 180 / Math.PI;
+            Assert.InRange(Shown(log, 172, "yaw"), rate - 9, rate + 9);
+        }
+
+        // J21: with look-to-steer on (the start's option) the chase camera keeps to the car's
+        // heading; switched off in the options, MzSteer closes 0.3 of the gap to the heading a
+        // frame (1 - 0.7^(60 dt)) instead of the game's own 180 degrees a second.
+        [Fact]
+        public void ChaseCameraIsSmoothedWithLookToSteerOff()
+        {
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;hold W;wait 1;hold D;step 20;show 172;options look off;step 1;show 172;step 1;show 172");
+            Assert.Contains("look-to-steer off", log);
+            var shown = Regex.Matches(log, "EntityVJeep 172 .* rot \\([0-9.-]+, ([0-9.-]+),.* chase ([0-9.-]+)")
+                .Select(m => (heading: float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), chase: float.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture))).ToArray();
+            Assert.Equal(3, shown.Length);
+            Assert.Equal(shown[0].heading, shown[0].chase);
+            for (int i = 1; i < 3; i++)
+            {
+                float gap = shown[i].heading - shown[i - 1].chase;
+                Assert.True(gap > 1, log);
+                Assert.InRange(shown[i].chase, shown[i - 1].chase + 0.3f * gap - 0.02f, shown[i - 1].chase + 0.3f * gap + 0.02f);
+            }
         }
 
         // J22: the car (ram 1400 kg, limit 150) pushing at a fence (MaxDamage 120) breaks it; at

@@ -303,7 +303,7 @@ public static class Program
     {
         Console.WriteLine("commands: spawn <class> <x> <y> <z> [yaw] | enter <id> [seat] | rider <id> <seat> <name> | exit | press|hold|release <key> (KeyCode name, Mouse0/Mouse1/Mouse2)"
             + " | mouse <dx> <dy> | scroll <d> | step <frames> | wait <seconds> | sleep <seconds> | give <item> <count> | store <id> <item> <count>"
-            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | options [open|bind <action> <key>|save|close] | show [id] | camera | fog | object <name> | marker <name> <x> <y> <z> | markers | pose <name> | lines <name> | cvar <name> [value] | sounds <id> | destroy <name> | materials <id> | recipes | screen | console <command line> | quit");
+            + " | assemble [<id>] | slot <n> <item>|empty | shift <item> | block <x> <y> <z> [<block> [owned]] | explode <x> <y> <z> <item> [yaw] | join <x> <y> <z> | receive <player> <package> <args> | reach <id> | collider <name> <layer> <centre> <size> | repair <id> <amount> | refuel <id> | tp <x> <y> <z> | options [open|bind <action> <key>|save|close|look on|off] | show [id] | camera | time <t> | fog | object <name> | marker <name> <x> <y> <z> | markers | pose <name> | lines <name> | lights <name> | cvar <name> [value] | sounds <id> | destroy <name> | materials <id> | recipes | screen | console <command line> | quit");
     }
 
     static void Run(string _line)
@@ -575,6 +575,11 @@ public static class Program
             case "camera":
                 Console.WriteLine("camera " + player.playerCamera.transform.position + " rot " + player.playerCamera.transform.eulerAngles);
                 break;
+            case "time":
+                // The console's set-time: the world time (1000 an hour, 24000 a day).
+                world.worldTime = ulong.Parse(w[1]);
+                Console.WriteLine("world time " + world.worldTime + (world.IsDaytime() ? ", day" : ", night"));
+                break;
             case "fog":
                 Console.WriteLine("fog " + RenderSettings.fogDensity.ToString("0.0000", CultureInfo.InvariantCulture) + ", drawn " + (Camera.main != null ? Camera.main.HostFogDrawn.ToString("0.0000", CultureInfo.InvariantCulture) : "-"));
                 break;
@@ -652,6 +657,22 @@ public static class Program
                 }
                 break;
             }
+            case "lights":
+            {
+                // The lights of the first active object of that name: each Light in it and below
+                // (inactive ones too, marked off), with its intensity.
+                GameObject go = GameObject.Find(w[1]);
+                if (go == null)
+                {
+                    Console.WriteLine("no object " + w[1]);
+                    break;
+                }
+                foreach (Light l in go.GetComponentsInChildren<Light>(true))
+                {
+                    Console.WriteLine("light " + l.name + " " + l.type + " intensity " + l.intensity.ToString("0.00", CultureInfo.InvariantCulture) + (l.enabled && l.gameObject.activeInHierarchy ? " on" : " off"));
+                }
+                break;
+            }
             case "materials":
                 // Each renderer of an entity's model with its materials and their colours.
                 foreach (Renderer r in world.GetEntity(int.Parse(w[1])).gameObject.GetComponentsInChildren<Renderer>(true))
@@ -695,6 +716,13 @@ public static class Program
                 else if (what == "save")
                 {
                     page.SaveChanges();
+                }
+                else if (what == "look")
+                {
+                    // The options' look-to-steer switch (EntityVehicle.isTurnTowardsLook): on, the
+                    // chase camera keeps to the vehicle's heading; off, it swings after it.
+                    EntityVehicle.isTurnTowardsLook = w[2] == "on";
+                    Console.WriteLine("look-to-steer " + (EntityVehicle.isTurnTowardsLook ? "on" : "off"));
                 }
                 else
                 {
@@ -812,6 +840,11 @@ public static class Program
             s += " speed " + (v.vehicleRB != null ? v.vehicleRB.velocity.magnitude.ToString("0.0", CultureInfo.InvariantCulture) : "-");
             s += " steer " + v.wheelDir.ToString("0.0", CultureInfo.InvariantCulture);
             s += " torque " + v.wheels.Sum(wh => wh.wheelC != null ? wh.wheelC.motorTorque : 0f).ToString("0", CultureInfo.InvariantCulture);
+            if (v.vehicleRB != null)
+            {
+                s += " yaw " + (Vector3.Dot(v.vehicleRB.angularVelocity, v.vehicleRB.transform.up) * Mathf.Rad2Deg).ToString("0.00", CultureInfo.InvariantCulture);
+            }
+            s += " chase " + v.cameraAngle.ToString("0.00", CultureInfo.InvariantCulture);
             s += v.RBActive ? "" : " at rest";
         }
         if (_e.AttachedToEntity != null)
