@@ -84,8 +84,7 @@ namespace BriteNor.Tests
             foreach (Match h in hud)
             {
                 Assert.True(int.Parse(h.Groups[1].Value) > 0, h.Value);
-                float[] c = Pos(h.Groups[2].Value, ""), e = Pos(h.Groups[3].Value, "");
-                Assert.InRange(System.Math.Sqrt(new[] { 0, 1, 2 }.Sum(i => (c[i] - e[i]) * (c[i] - e[i]))), 0.5, 1.6);
+                Assert.InRange(System.Numerics.Vector3.Distance(Host.Vec(h.Groups[2].Value, ""), Host.Vec(h.Groups[3].Value, "")), 0.5f, 1.6f);
             }
             Assert.True(Num(s[0], @"(\d+) km/h") > 94f, s[0]);
             Assert.Contains("mzAirSound: Transform AudioSource", log);
@@ -113,13 +112,13 @@ namespace BriteNor.Tests
             string log = Host.Run("spawn pellavioTilt 0 40.05 0;enter 172;wait 2;spawn pellavioKart 0 41.2 0;wait 4;hold LeftShift;wait 3;release LeftShift;show 172;show 173;hold LeftControl;wait 10;release LeftControl;press Period;wait 2;show 173");
             Match tied = Regex.Match(log, @"\[PellavioAir\] cargo: pellavioKart 173 tied down in 172 at \(0\.00, ([\d.]+), (-?[\d.]+)\) \(5 of its colliders against 10\)");
             Assert.True(tied.Success, log);
-            float[] hull = Pos(log, "EntityMzTilt 172 pos ");
-            float[] kart = Pos(log, "EntityVJeep 173 pos ");
-            Assert.True(hull[1] > 50f, log);
+            System.Numerics.Vector3 hull = Host.Vec(log, "EntityMzTilt 172 pos ");
+            System.Numerics.Vector3 kart = Host.Vec(log, "EntityVJeep 173 pos ");
+            Assert.True(hull.Y > 50f, log);
             Assert.Contains(" at rest", Regex.Match(log, "EntityVJeep 173 pos .*").Value);
             // in the climbing hull, at its tied spot (the hull is level, so model and world offsets agree)
-            Assert.InRange(kart[1] - hull[1] - Num(tied.Value, @"at \(0\.00, ([\d.]+)"), -0.05f, 0.05f);
-            Assert.InRange(kart[2] - hull[2] - Num(tied.Value, @"at \(0\.00, [\d.]+, (-?[\d.]+)"), -0.1f, 0.1f);
+            Assert.InRange(kart.Y - hull.Y - Num(tied.Value, @"at \(0\.00, ([\d.]+)"), -0.05f, 0.05f);
+            Assert.InRange(kart.Z - hull.Z - Num(tied.Value, @"at \(0\.00, [\d.]+, (-?[\d.]+)"), -0.1f, 0.1f);
             Assert.Contains("[PellavioAir] cargo: pellavioKart 173 let go in 172 (door opened)", log);
             Assert.DoesNotContain(" at rest", Regex.Matches(log, "EntityVJeep 173 pos .*")[1].Value);
         }
@@ -139,13 +138,7 @@ namespace BriteNor.Tests
             Assert.All(s.Take(4), l => Assert.Contains(" speed 0.0 ", l));
             Assert.Contains("[PellavioAir] parked 172: nothing under it any more, it is let go", log);
             Assert.DoesNotContain(" at rest", s[4]);
-            Assert.True(Pos(log.Substring(log.LastIndexOf("EntityMzPlane 172 ")), "EntityMzPlane 172 pos ")[1] < 44f, s[4]);
-        }
-
-        static float[] Pos(string log, string head)
-        {
-            Match m = Regex.Match(log, Regex.Escape(head) + @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
-            return new[] { 1, 2, 3 }.Select(i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.True(Host.Vec(log.Substring(log.LastIndexOf("EntityMzPlane 172 ")), "EntityMzPlane 172 pos ").Y < 44f, s[4]);
         }
 
         // J36: an enemy that has the pilot as its target follows the plane down the runway; once

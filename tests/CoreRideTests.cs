@@ -81,19 +81,6 @@ namespace BriteNor.Tests
         }
 
         // The first "(x, y, z)" after the n-th occurrence of a prefix in the log.
-        static System.Numerics.Vector3 Vec(string log, string prefix, int n = 0)
-        {
-            int at = -1;
-            for (int i = 0; i <= n; i++)
-            {
-                at = log.IndexOf(prefix, at + 1, StringComparison.Ordinal);
-                Assert.True(at >= 0, "no '" + prefix + "' in: " + log);
-            }
-            int open = log.IndexOf('(', at), close = log.IndexOf(')', open);
-            float[] v = Array.ConvertAll(log.Substring(open + 1, close - open - 1).Split(','), x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture));
-            return new System.Numerics.Vector3(v[0], v[1], v[2]);
-        }
-
         // J07: L cycles the four views and MzCam moves the camera to each: the hood point the
         // mod's hood.pellavioCar line sets, bird's eye 1.3 * 4 + 7 m back from 0.6 m above M.
         [Fact]
@@ -106,10 +93,10 @@ namespace BriteNor.Tests
             Assert.Contains("| Camera: Hood   (L)", log);
             Assert.Contains("[PellavioCam:Core] view Bird's eye", log);
             Assert.Contains("[PellavioCam:Core] view Third person", log);
-            System.Numerics.Vector3 car = Vec(log, "EntityVJeep 172 pos ");
-            System.Numerics.Vector3 hood = Vec(log, "\ncamera (") - car;
+            System.Numerics.Vector3 car = Host.Vec(log, "EntityVJeep 172 pos ");
+            System.Numerics.Vector3 hood = Host.Vec(log, "\ncamera (") - car;
             Assert.True(System.Numerics.Vector3.Distance(hood, new System.Numerics.Vector3(0f, 1.32f, 1.25f)) < 0.02f, "hood camera at " + hood);
-            float bird = System.Numerics.Vector3.Distance(Vec(log, "\ncamera (", 1), car + new System.Numerics.Vector3(0f, 0.6f, 0f));
+            float bird = System.Numerics.Vector3.Distance(Host.Vec(log, "\ncamera (", 1), car + new System.Numerics.Vector3(0f, 0.6f, 0f));
             Assert.InRange(bird, 12.15f, 12.25f);
         }
 
@@ -162,15 +149,15 @@ namespace BriteNor.Tests
                 + "eye moves 67 cm to 1.04 m out, window winds down 60 cm (36 glass triangles)", log);
             Assert.Contains("[PellavioLean:Core] window glass on GlassFR: 36 triangles wind down 60 cm", log);
             Assert.Contains("GlassFR: carGlass #99B2CC\nMzLeanGlass: carGlass", log);
-            System.Numerics.Vector3 car = Vec(log, "EntityVJeep 172 pos ");
-            Assert.InRange(Vec(log, "\ncamera (").X - car.X, 1.02f, 1.06f);
+            System.Numerics.Vector3 car = Host.Vec(log, "EntityVJeep 172 pos ");
+            Assert.InRange(Host.Vec(log, "\ncamera (").X - car.X, 1.02f, 1.06f);
             Assert.Contains("rot (-0.00, 90.00, 0.00)", log);
             Assert.Contains("rot (-0.00, 15.00, 0.00)", log);
             Assert.Contains("| V: back in\n", log);
-            Assert.Equal(car.X, Vec(log, "\ncamera (", 2).X, 2);
+            Assert.Equal(car.X, Host.Vec(log, "\ncamera (", 2).X, 2);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "MzLeanGlass"));
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "window glass on "));
-            Assert.Equal(car.X, Vec(log, "\ncamera (", 3).X, 2);
+            Assert.Equal(car.X, Host.Vec(log, "\ncamera (", 3).X, 2);
         }
     }
 }

@@ -22,9 +22,8 @@ namespace BriteNor.Tests
                 + "camera;press L;camera;press L;camera;press L;camera;press H;"
                 + "mouse 0 -1.6;step 3;spawn pellavioZombie 0 40 48;step 2;screen;press Mouse0;step 30;show 173;screen").Replace("\r", "");
             Assert.Contains("[PellavioAir] gunner's seat taken on pellavioStriker 172 (seat 2)", log);
-            Vector[] cams = Regex.Matches(log, @"camera \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)").Cast<Match>()
-                .Select(m => new Vector(F(m.Groups[1].Value), F(m.Groups[2].Value), F(m.Groups[3].Value))).ToArray();
-            Assert.Equal(4, cams.Length);
+            Assert.Equal(4, Regex.Matches(log, @"camera \(").Count);
+            System.Numerics.Vector3[] cams = Enumerable.Range(0, 4).Select(n => Host.Vec(log, "camera (", n)).ToArray();
             Near(cams[0], 0f, 42.4f, 33f);   // helmet sight
             Near(cams[1], 0f, 40.6f, 32.2f);   // seat view: the eye point
             Near(cams[2], 0f, 41.94f, 20.1f);      // outside view
@@ -42,27 +41,10 @@ namespace BriteNor.Tests
             Assert.Contains("| RDS 0009\n", log);
         }
 
-        private struct Vector
+        private static void Near(System.Numerics.Vector3 v, float x, float y, float z)
         {
-            public float x, y, z;
-
-            public Vector(float x, float y, float z)
-            {
-                this.x = x;
-                this.y = y;
-                this.z = z;
-            }
-        }
-
-        private static float F(string s)
-        {
-            return float.Parse(s, CultureInfo.InvariantCulture);
-        }
-
-        private static void Near(Vector v, float x, float y, float z)
-        {
-            Assert.True(System.Math.Abs(v.x - x) < 0.15f && System.Math.Abs(v.y - y) < 0.15f && System.Math.Abs(v.z - z) < 0.15f,
-                "camera at " + v.x + ", " + v.y + ", " + v.z + ", expected " + x + ", " + y + ", " + z);
+            Assert.True(System.Math.Abs(v.X - x) < 0.15f && System.Math.Abs(v.Y - y) < 0.15f && System.Math.Abs(v.Z - z) < 0.15f,
+                "camera at " + v + ", expected " + x + ", " + y + ", " + z);
         }
     }
 }

@@ -21,6 +21,20 @@ namespace BriteNor.Tests
             return d;
         }
 
+        // The n-th "(x, y, z)" that follows prefix in the log.
+        public static System.Numerics.Vector3 Vec(string log, string prefix, int n = 0)
+        {
+            int at = -1;
+            for (int i = 0; i <= n; i++)
+            {
+                at = log.IndexOf(prefix, at + 1, StringComparison.Ordinal);
+                Xunit.Assert.True(at >= 0, "no '" + prefix + "' in: " + log);
+            }
+            int open = log.IndexOf('(', at), close = log.IndexOf(')', open);
+            float[] v = Array.ConvertAll(log.Substring(open + 1, close - open - 1).Split(','), x => float.Parse(x, System.Globalization.CultureInfo.InvariantCulture));
+            return new System.Numerics.Vector3(v[0], v[1], v[2]);
+        }
+
         // A fresh user data folder for one test (keys, options and saves live there).
         public static string NewData()
         {
