@@ -138,6 +138,11 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioExit] pellavioKart: exit point moved 0.05 m out of the body (player radius 0.30 m)\nout at (11.00, ", log);
             Assert.Contains("seated in 173 seat 0\nout at (-2.00, ", log);
             Assert.DoesNotContain("[PellavioExit] pellavioCar", log);
+
+            // a fence just past the kart's exit point: the point is left where the game chose it
+            log = Host.Run("spawn pellavioKart 10.73 40.5 10;step 30;block 12 40 10 pellavioFence;block 12 41 10 pellavioFence;enter 172 0;step 5;exit").Replace("\r", "");
+            Assert.Contains("[PellavioExit] pellavioKart: exit point inside the body but a wall ", log);
+            Assert.Contains(" m out; left as the game chose\nout at (11.68, ", log);
         }
     }
 }
