@@ -1650,7 +1650,7 @@ namespace BriteNor
             if (pilot)
             {
                 // The arrow keys pitch and roll; the strafe axis of the movement input yaws.
-                pitch = Mathf.Clamp(Axis(KeyCode.UpArrow, MzKeys.PitchDown, KeyCode.DownArrow, MzKeys.PitchUp), -1f, 1f);
+                pitch = Mathf.Clamp(Axis(KeyCode.DownArrow, MzKeys.PitchUp, KeyCode.UpArrow, MzKeys.PitchDown), -1f, 1f);
                 roll = Axis(KeyCode.RightArrow, MzKeys.RollRight, KeyCode.LeftArrow, MzKeys.RollLeft);
                 yaw = Mathf.Clamp(MzIn.StrafeOf(this.movementInput), -1f, 1f);
             }

@@ -28,12 +28,13 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioAir] weapon library: 12 GBU-12, 27 GBU-27, 40 Rocket pod, 41 20 mm gun, 42 AGM, 214 25 mm cannon", log);
         }
 
-        // J33: full throttle runs the plane down the ground below its stall speed; past it the
-        // nose comes up, it lifts off, climbs and the gear comes up on its own above 25 m.
+        // J33: full throttle runs the plane down the ground below its stall speed; past it Pitch
+        // up (DownArrow) brings the nose up, it lifts off, climbs and the gear comes up on its
+        // own above 25 m; Pitch down (UpArrow) then lowers the nose.
         [Fact]
         public void PlaneRunsDownTheGroundLiftsOffAndClimbs()
         {
-            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;hold W;wait 2;screen;wait 6;screen;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen");
+            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;hold W;wait 2;screen;wait 6;screen;hold DownArrow;wait 1.5;release DownArrow;wait 6;screen;show 172;hold UpArrow;wait 1;show 172");
             Assert.Contains("[PellavioAir] flight model on 172: top 80 m/s, stall 26 m/s, thrust 9 m/s2", log);
             string[] s = Strips(log);
             Assert.Equal(3, s.Length);
@@ -48,6 +49,8 @@ namespace BriteNor.Tests
             Assert.True(Num(s[2], @"RALT (\d+) m") > 25f, s[2]);
             Assert.True(Num(s[2], @"VS \+([\d.]+) m/s") > 0f, s[2]);
             Assert.Contains("GEAR UP", s[2]);
+            float before = Host.Vec(log, ") rot ").X, after = Host.Vec(log, ") rot ", 1).X;
+            Assert.True((after - before + 540f) % 360f - 180f > 10f, before + " -> " + after);
         }
 
         // J34: Comma swings the canopy (airDoors) by its -50 degrees, the prop spins (airSpin),
@@ -59,7 +62,7 @@ namespace BriteNor.Tests
         [Fact]
         public void GearMovingPartsGlassHudAndEngineSound()
         {
-            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold UpArrow;hold D;hold RightArrow;wait 1;pose Prop;pose Elevator;pose Rudder;pose AileronL;pose AileronR;release UpArrow;release D;release RightArrow;wait 7;sounds 172;lines PellavioF117Hud;camera;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen;lines PellavioF117Hud;camera;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
+            string log = Host.Run("spawn pellavioStriker 0 41 0;enter 172;press L;press Comma;wait 2.5;pose CanopyHinge;object PellavioF117Hud;sounds 172;pose Prop;hold W;hold DownArrow;hold D;hold RightArrow;wait 1;pose Prop;pose Elevator;pose Rudder;pose AileronL;pose AileronR;release DownArrow;release D;release RightArrow;wait 7;sounds 172;lines PellavioF117Hud;camera;hold DownArrow;wait 1.5;release DownArrow;wait 6;screen;lines PellavioF117Hud;camera;pose GearL;press G;wait 4.5;screen;pose GearL;object mzAirSound");
             Assert.Contains("[PellavioAir] landing gear on 172: 4 moving parts", log);
             Assert.Contains("[PellavioAir] moving parts on 172: 1 spinning, 1 doors, 4 control surfaces, 0 not found", log);
             Assert.Contains("CanopyHinge local pos (0.00, 2.25, 2.90) rot (310.00, 0.00, 0.00)", log);
@@ -147,7 +150,7 @@ namespace BriteNor.Tests
         [Fact]
         public void StealthyPlaneIsIgnoredByEnemiesAbove50m()
         {
-            string log = Host.Run("spawn pellavioStriker 0 41 0;spawn pellavioZombie 12 40 -20;enter 172;hold W;wait 8;show 173;hold UpArrow;wait 1.5;release UpArrow;wait 2;screen;show 173;wait 1;show 173", debug: true);
+            string log = Host.Run("spawn pellavioStriker 0 41 0;spawn pellavioZombie 12 40 -20;enter 172;hold W;wait 8;show 173;hold DownArrow;wait 1.5;release DownArrow;wait 2;screen;show 173;wait 1;show 173", debug: true);
             string[] z = Regex.Matches(log, "EntityZombie 173 .*").Select(m => m.Value.TrimEnd('\r')).ToArray();
             Assert.Contains(" target 171 health ", z[0]);
             Match on = Regex.Match(log, @"\[PellavioAir\] 172 stealth on at (\d+) m");
@@ -165,7 +168,7 @@ namespace BriteNor.Tests
         public void EjectParachutePilotHitAndHazardHold()
         {
             string log = Host.Run("cvar $DesertHazardTimerMax 100;cvar $DesertHazardTimer 40;spawn pellavioStriker 0 41 0;enter 172;wait 1;explode 1 42 2 mzAmmo25mmHEI;cvar $DesertHazardTimer;"
-                + "hold W;wait 8;hold UpArrow;wait 1.5;release UpArrow;wait 2;hold Z;wait 1.2;release Z;wait 3;show;wait 1;show;hold LeftShift;wait 1;show;wait 1;show;wait 10;show;cvar $DesertHazardTimer");
+                + "hold W;wait 8;hold DownArrow;wait 1.5;release DownArrow;wait 2;hold Z;wait 1.2;release Z;wait 3;show;wait 1;show;hold LeftShift;wait 1;show;wait 1;show;wait 10;show;cvar $DesertHazardTimer");
             Assert.Contains("[PellavioAir] biome hazards held off the pilot (timers 0 / 40 / 0 / 0)", log);
             Assert.Matches(@"\[PellavioAir\] pilot hit: \d+ Heat / External, from entity 171, in the jet", log);
             Assert.Contains("cvar $DesertHazardTimer = 105", log);
@@ -212,7 +215,7 @@ namespace BriteNor.Tests
             v.Elements("property").First(e => (string)e.Attribute("name") == "airHud").SetAttributeValue("value", "-0.25 0.8 2.6, 0.25 0.8 2.6");
             new XDocument(new XElement("vehicles", v)).Save(Path.Combine(worn, "Config", "vehicles.xml"));
 
-            string log = Host.Run("spawn pellavioWorn 0 41 0;enter 172;press L;hold W;wait 8;hold UpArrow;wait 1.5;release UpArrow;wait 6;screen", mods: mods);
+            string log = Host.Run("spawn pellavioWorn 0 41 0;enter 172;press L;hold W;wait 8;hold DownArrow;wait 1.5;release DownArrow;wait 6;screen", mods: mods);
             Assert.Contains("WRN [PellavioAir] airHud needs four points on pellavioWorn", log);
             Assert.DoesNotContain("HUD shader", log);
             Assert.Contains("[PellavioAir] flight model on 172: top 80 m/s, stall 26 m/s", log);

@@ -70,7 +70,7 @@ namespace BriteNor.Tests
             string text = File.ReadAllText(xml);
             Assert.Contains("\"12,27,40,41,42\"", text);
             File.WriteAllText(xml, text.Replace("\"12,27,40,41,42\"", "\"12,27,40,41,42,99\"").Replace("\"-2.6 1.1 0.2 : 12,40,42;", "\"-2.6 1.1 wing : 12,40,42;"));
-            string log = Host.Run("spawn pellavioStriker 0 40 0;enter 172;hold W;wait 7;hold UpArrow;wait 1.5;release UpArrow;wait 3;show 172", mods: mods);
+            string log = Host.Run("spawn pellavioStriker 0 40 0;enter 172;hold W;wait 7;hold DownArrow;wait 1.5;release DownArrow;wait 3;show 172", mods: mods);
             Assert.Contains("WRN [PellavioAir] airWeapons: unknown weapon '99'", log);
             Assert.Contains("WRN [PellavioAir] airStations: cannot read '-2.6 1.1 wing : 12,40,42'", log);
             Assert.Contains("attached to pellavioStriker 172: 4 stations, bay doors True, weapons 12,27,40,41,42, loaded - / - / - / 20 mm gun", log);
