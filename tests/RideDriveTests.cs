@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -132,7 +133,8 @@ namespace BriteNor.Tests
         }
 
         // J25: the kart (fuelItem mzEVBatteryCell) is charged with battery cells, the car keeps
-        // the game's gas can, and the APC's fuelItem names no item: reported, gas kept.
+        // the game's gas can, and the APC's fuelItem names no item: reported, gas kept. The cell
+        // comes with the add-on: a mod's own electric vehicle, alone beside it, takes it too.
         [Fact]
         public void ElectricKartTakesBatteryCells()
         {
@@ -143,6 +145,14 @@ namespace BriteNor.Tests
             Assert.Contains("refuel with ammoGasCan: 0 used, fuel 60.00 of 60.00", log);
             Assert.Contains("WRN [PellavioCore] fuel item 'mzDieselCan' (vehicle pellavioApc) does not exist: the vehicle keeps ammoGasCan", log);
             Assert.Contains("refuel with ammoGasCan: 0 used, fuel 200.00 of 200.00", log);
+
+            string mods = Host.NewMods();
+            Directory.CreateDirectory(Path.Combine(mods, "Ev", "Config"));
+            File.WriteAllText(Path.Combine(mods, "Ev", "ModInfo.xml"), "<xml><Name value=\"Ev\"/></xml>");
+            File.WriteAllText(Path.Combine(mods, "Ev", "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"mzutvgem\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
+            File.WriteAllText(Path.Combine(mods, "Ev", "Config", "vehicles.xml"), "<vehicles><vehicle name=\"mzutvgem\"><property name=\"FuelMax\" value=\"20\"/></vehicle></vehicles>");
+            log = Host.Run("spawn mzutvgem 0 40.5 10;give mzEVBatteryCell 3;enter 172 0;hold W;wait 2;release W;refuel 172", mods: mods);
+            Assert.Contains("refuel with mzEVBatteryCell: 1 used, fuel 20.00 of 20.00", log);
         }
     }
 }

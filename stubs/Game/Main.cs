@@ -1,15 +1,17 @@
 // Stand-in for the game's start. It does what the game does when it loads mods and a world, in
 // that order: reads the mods folders (a sub-folder a mod, with ModInfo.xml), loads each mod's DLLs,
 // calls every IModApi.InitMod, registers the console commands, reads every mod's config (items,
-// blocks, recipes, entity classes, vehicles, XUi styles), creates the world with flat ground and,
-// unless --dedicated, the local player with a humanoid skeleton and a skinned body. Then it runs
-// typed commands from standard input, one a line (see Help), and prints what each did.
+// blocks, recipes, entity classes, vehicles, XUi styles and windows, Localization.txt), creates
+// the world with flat ground and, unless --dedicated, the local player with a humanoid skeleton
+// and a skinned body. Then it runs typed commands from standard input, one a line (see Help), and
+// prints what each did.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Xml;
 using UnityEngine;
 
@@ -145,6 +147,8 @@ public static class Program
             Load(Path.Combine(config, "entityclasses.xml"), p => EntityClass.LoadXml(p));
             Load(Path.Combine(config, "vehicles.xml"), p => Vehicle.LoadXml(p));
             Load(Path.Combine(config, "XUi", "styles.xml"), p => XUiFromXml.LoadStyles(p));
+            Load(Path.Combine(config, "XUi", "windows.xml"), p => XUiFromXml.LoadWindows(p));
+            Load(Path.Combine(config, "Localization.txt"), p => Localization.LoadCsv(p));
         }
         world = gm.CreateWorld(Ground);
         GameObject ground = new GameObject("Terrain");
@@ -573,7 +577,8 @@ public static class Program
                 break;
             }
             case "camera":
-                Console.WriteLine("camera " + player.playerCamera.transform.position + " rot " + player.playerCamera.transform.eulerAngles);
+                Console.WriteLine("camera " + player.playerCamera.transform.position + " rot " + player.playerCamera.transform.eulerAngles
+                    + (player.playerCamera.HostReplacement != null ? " replacement shader " + player.playerCamera.HostReplacement.name : ""));
                 break;
             case "time":
                 // The console's set-time: the world time (1000 an hour, 24000 a day).
@@ -754,7 +759,8 @@ public static class Program
         return _xui.AssembleItem.AssembleWindow.GetChildControllers<XUiC_ItemCosmeticStackGrid>("").FirstOrDefault(g => g.ViewComponent.IsVisible);
     }
 
-    // The shown grid's cells as its window binds them: slot, role (the add-on's mzslotrole) and part.
+    // The shown grid's cells as its window binds them: slot, the texts of the cell's labels (each
+    // {name} the cell's binding of that name) and part.
     static string Cells(XUi _xui)
     {
         XUiC_ItemCosmeticStackGrid grid = ShownGrid(_xui);
@@ -769,10 +775,15 @@ public static class Program
             {
                 continue;
             }
-            string role = "", item = "";
-            c.GetBindingValueInternal(ref role, "mzslotrole");
+            string item = "";
             c.GetBindingValueInternal(ref item, "itemname");
-            s += " " + c.SlotNumber + (role.Length > 0 ? " " + role : "") + ": " + (item.Length > 0 ? item : "empty") + ";";
+            string labels = string.Join(" ", grid.CellLabels.Select(t => Regex.Replace(t, @"\{(\w+)\}", m =>
+            {
+                string v = "";
+                c.GetBindingValueInternal(ref v, m.Groups[1].Value);
+                return v;
+            })));
+            s += " " + c.SlotNumber + (labels.Length > 0 ? " " + labels : "") + ": " + (item.Length > 0 ? item : "empty") + ";";
         }
         return s;
     }

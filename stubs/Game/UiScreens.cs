@@ -365,6 +365,10 @@ public class XUiC_ItemCosmeticStackGrid : XUiController
     ItemStack currentItem;
     readonly List<XUiC_ItemCosmeticStack> cells = new List<XUiC_ItemCosmeticStack>();
 
+    // The texts of the labels each cell shows, as the window's XML lays them out ("{name}" is the
+    // cell's binding of that name).
+    public readonly List<string> CellLabels = new List<string>();
+
     public XUiC_AssembleWindow AssembleWindow;
 
     public XUiC_ItemCosmeticStackGrid(string _id) : base(_id)

@@ -1,10 +1,11 @@
 // Stand-in for the game's UI frame: LocalPlayerUI (one per local player), XUi (the player's
 // window groups, ticked every frame), XUiController/XUiView (the controller tree and its views),
 // XUiWindowGroup, GUIWindowManager (opening and closing window groups), NGUIFont, XUiFromXml (the
-// global style entries) and Localization.
+// global style entries and what mods append to the windows) and Localization.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Xml;
 using UnityEngine;
 
@@ -314,11 +315,13 @@ public class XUi : MonoBehaviour
         XUiC_AssembleWindowGroup assemble = new XUiC_AssembleWindowGroup("assemble");
         assemble.xui = this;
         XUiC_AssembleWindow window = assemble.AddChild(new XUiC_AssembleWindow("windowAssemble"));
-        // The game's own cosmetic grid, and the add-on's grid beside it (its window XML).
+        // The game's own cosmetic grid.
         window.AddChild(new XUiC_ItemCosmeticStackGrid("cosmeticparts"));
-        window.AddChild(new XUiC_ItemCosmeticStackGrid("mzcosmeticparts"));
         AssembleItem.AssembleWindow = window;
         groups.Add(new XUiWindowGroup(AssembleGroup, assemble, false));
+
+        // What the mods' windows.xml files append to these windows.
+        XUiFromXml.AddWindows(this);
 
         _ui.windowManager.Open(HudGroup, false);
     }
@@ -471,6 +474,9 @@ public static class XUiFromXml
 
     public static Dictionary<string, StyleData> styles = new Dictionary<string, StyleData>();
 
+    // What the mods' windows files append, in load order: the window's name and the element.
+    static readonly List<KeyValuePair<string, XmlElement>> appends = new List<KeyValuePair<string, XmlElement>>();
+
     // Reads a styles file: <styles><global><style_entry name="N" value="V"/></global></styles>;
     // each child of the root is a style by its element name, later files add to or replace entries.
     public static void LoadStyles(string _path)
@@ -501,6 +507,78 @@ public static class XUiFromXml
                 data.StyleEntries[name] = new StyleEntryData(name, entry.GetAttribute("value"));
             }
         }
+    }
+
+    // Reads a mod's XUi/windows.xml: <configs><append xpath="/windows/window[@name='W']">...
+    // </append></configs>; each child element of an append is laid out at the end of window W.
+    public static void LoadWindows(string _path)
+    {
+        XmlDocument doc = new XmlDocument();
+        doc.Load(_path);
+        foreach (XmlNode n in doc.DocumentElement.ChildNodes)
+        {
+            XmlElement a = n as XmlElement;
+            Match m = a != null && a.Name == "append" ? Regex.Match(a.GetAttribute("xpath"), @"^/windows/window\[@name='([^']+)'\]$") : Match.Empty;
+            if (!m.Success)
+            {
+                continue;
+            }
+            foreach (XmlNode c in a.ChildNodes)
+            {
+                if (c is XmlElement)
+                {
+                    appends.Add(new KeyValuePair<string, XmlElement>(m.Groups[1].Value, (XmlElement)c));
+                }
+            }
+        }
+    }
+
+    // Lays the appended elements into the player's windows (a window not found is reported).
+    internal static void AddWindows(XUi _xui)
+    {
+        foreach (KeyValuePair<string, XmlElement> a in appends)
+        {
+            XUiController window = null;
+            foreach (XUiWindowGroup g in _xui.WindowGroups)
+            {
+                window = g.Controller.ViewComponent != null && g.Controller.ViewComponent.ID == a.Key ? g.Controller : g.Controller.GetChildById(a.Key);
+                if (window != null)
+                {
+                    break;
+                }
+            }
+            if (window == null)
+            {
+                Log.Warning("XUi: no window " + a.Key + " to append " + a.Value.GetAttribute("name") + " to");
+                continue;
+            }
+            window.AddChild(Make(a.Value));
+        }
+    }
+
+    // A controller for an element, named by its name: controller="ItemCosmeticStackGrid" makes a
+    // grid of cosmetic cells, whose cells show the texts of the labels below it; any other element
+    // is a plain node with its child elements below it.
+    static XUiController Make(XmlElement _e)
+    {
+        if (_e.GetAttribute("controller") == "ItemCosmeticStackGrid")
+        {
+            XUiC_ItemCosmeticStackGrid grid = new XUiC_ItemCosmeticStackGrid(_e.GetAttribute("name"));
+            foreach (XmlElement l in _e.GetElementsByTagName("label"))
+            {
+                grid.CellLabels.Add(l.GetAttribute("text"));
+            }
+            return grid;
+        }
+        XUiController c = new XUiController(_e.GetAttribute("name"));
+        foreach (XmlNode n in _e.ChildNodes)
+        {
+            if (n is XmlElement)
+            {
+                c.AddChild(Make((XmlElement)n));
+            }
+        }
+        return c;
     }
 }
 

@@ -5,10 +5,11 @@
 //
 // DataLoader.LoadAsset resolves "#@modfolder(Mod):Resources/bundle.unity3d?path/name" to the
 // folder Resources/bundle (the bundle's name without its extension) inside that mod's folder, and
-// looks there for "name.model" (a GameObject), "name.wav" (an AudioClip). Anything else, or a
-// missing file, is a blank placeholder: an empty GameObject, a blank 1x1 Texture2D, an empty
-// AudioClip, a Shader of the asked name, a Material with such a shader. A second load of the same
-// uri gives the same asset; GameObjects are kept as prefabs (under an inactive holder).
+// looks there for "name.model" (a GameObject), "name.wav" (an AudioClip), "name.shader" (a
+// placeholder file: a blank Shader of that name). Anything else, or a missing file, is a blank
+// placeholder: an empty GameObject, a blank 1x1 Texture2D, an empty AudioClip, a Shader of the
+// asked name, a Material with such a shader. A second load of the same uri gives the same asset;
+// GameObjects are kept as prefabs (under an inactive holder).
 //
 // A .model file is plain text, one item a line ('#' starts a comment); paths name transforms
 // below the root by their names joined with '/', and a node must come before what refers to it:
@@ -94,6 +95,13 @@ public static class DataLoader
             if (typeof(T) == typeof(AudioClip) && File.Exists(wav))
             {
                 return ReadWav(wav) as T;
+            }
+            if (typeof(T) == typeof(Shader) && File.Exists(Path.Combine(dir, baseName + ".shader")))
+            {
+                // A placeholder shader: a blank Shader of that name.
+                Shader sh = new Shader();
+                sh.name = baseName;
+                return sh as T;
             }
         }
         return Placeholder(typeof(T), baseName) as T;

@@ -26,18 +26,18 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; } = true;
 
         // The shader the camera draws everything with instead (null: each material's own).
-        internal Shader hostReplacement;
+        public Shader HostReplacement { get; private set; }
         internal string hostReplacementTag;
 
         public void SetReplacementShader(Shader shader, string replacementTag)
         {
-            hostReplacement = shader;
+            HostReplacement = shader;
             hostReplacementTag = replacementTag;
         }
 
         public void ResetReplacementShader()
         {
-            hostReplacement = null;
+            HostReplacement = null;
             hostReplacementTag = null;
         }
 
