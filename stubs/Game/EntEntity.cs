@@ -460,7 +460,6 @@ public class MovementInput
     public bool jump;
     public bool down;
     public bool running;
-    public bool lastInputController;
 
     public void Clear()
     {

@@ -24,11 +24,6 @@ public class InventoryBase
         }
     }
 
-    public ItemStack[] GetSlots()
-    {
-        return slots;
-    }
-
     // Puts the stack on a stack of the same item first, then in an empty slot; true when it fit.
     public virtual bool AddItem(ItemStack _itemStack)
     {

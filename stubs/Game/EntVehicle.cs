@@ -45,7 +45,6 @@ public class EntityVehicle : EntityAlive
     protected readonly List<AttachedToEntitySlotInfo> slots = new List<AttachedToEntitySlotInfo>();
     protected float motorTorque;
     protected float brakeTorque;
-    private Vector3 collisionVel;
     private float lastCameraAngle;
 
     public Entity AttachedMainEntity
@@ -302,11 +301,6 @@ public class EntityVehicle : EntityAlive
     public Transform GetSeatTransform(int _slot)
     {
         return slots[_slot].enterParentTransform;
-    }
-
-    public AttachedToEntitySlotInfo GetAttachedToInfo(int _slot)
-    {
-        return _slot >= 0 && _slot < slots.Count ? slots[_slot] : null;
     }
 
     // The candidate exit points of a seat, in world space.

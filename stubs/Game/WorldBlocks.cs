@@ -389,11 +389,6 @@ public class TEFeatureLockable : TEFeatureAbs
         return locked;
     }
 
-    public void SetLocked(bool _isLocked)
-    {
-        locked = _isLocked;
-    }
-
     public bool IsUserAllowed(PlatformUserIdentifierAbs _userIdentifier)
     {
         return _userIdentifier != null && (_userIdentifier.Equals(owner) || allowedUsers.Contains(_userIdentifier));

@@ -561,18 +561,6 @@ public static class CraftingManager
         }
     }
 
-    public static Recipe GetRecipe(string _itemName)
-    {
-        foreach (Recipe r in recipes)
-        {
-            if (r.GetName() == _itemName)
-            {
-                return r;
-            }
-        }
-        return null;
-    }
-
     // Loads <recipe> entries whose item exists; returns how many.
     public static int LoadXml(string _path)
     {

@@ -114,11 +114,6 @@ public class ConnectionManager : SingletonMonoBehaviour<ConnectionManager>
         get { return false; }
     }
 
-    public bool IsSinglePlayer
-    {
-        get { return Clients.Count == 0; }
-    }
-
     // The host's own client: the local player.
     public ClientInfo LocalClient()
     {

@@ -65,22 +65,6 @@ namespace UnityEngine
             System.Array.Copy(data, 0, this.data, start, n);
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null)
-            {
-                return false;
-            }
-            int start = offsetSamples * channels;
-            int n = System.Math.Min(data.Length, this.data.Length - start);
-            if (n <= 0)
-            {
-                return false;
-            }
-            System.Array.Copy(this.data, start, data, 0, n);
-            return true;
-        }
     }
 
     public sealed class AudioLowPassFilter : Behaviour

@@ -254,17 +254,6 @@ namespace UnityEngine
             pixels[y * m_width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_width == 0 || m_height == 0)
-            {
-                return new Color(0f, 0f, 0f, 0f);
-            }
-            x = Mathf.Clamp(x, 0, m_width - 1);
-            y = Mathf.Clamp(y, 0, m_height - 1);
-            return pixels[y * m_width + x];
-        }
-
         // Uploads to the graphics card in the engine; nothing to do here (pixels are kept as set).
         public void Apply()
         {
