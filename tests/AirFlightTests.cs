@@ -136,6 +136,7 @@ namespace BriteNor.Tests
             Assert.DoesNotContain(" at rest", s[2]);
             Assert.EndsWith(" at rest", s[3]);
             Assert.All(s.Take(4), l => Assert.Contains(" speed 0.0 ", l));
+            Assert.Contains("destroyed Deck", log);
             Assert.Contains("[PellavioAir] parked 172: nothing under it any more, it is let go", log);
             Assert.DoesNotContain(" at rest", s[4]);
             Assert.True(Host.Vec(log.Substring(log.LastIndexOf("EntityMzPlane 172 ")), "EntityMzPlane 172 pos ").Y < 44f, s[4]);

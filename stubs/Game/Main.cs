@@ -601,12 +601,13 @@ public static class Program
             {
                 // Destroys the first active object of that name (a collider made with collider).
                 GameObject go = GameObject.Find(w[1]);
-                if (go != null)
+                bool none = go == null;
+                if (!none)
                 {
                     UnityEngine.Object.Destroy(go);
                 }
                 HostLoop.Frame();
-                Console.WriteLine(go == null ? "no object " + w[1] : "destroyed " + w[1]);
+                Console.WriteLine(none ? "no object " + w[1] : "destroyed " + w[1]);
                 break;
             }
             case "sounds":
