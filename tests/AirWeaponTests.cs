@@ -9,16 +9,17 @@ namespace BriteNor.Tests
     // The plane's weapons (J41), from the pilot's seat of the stand-in striker.
     public class AirWeaponTests
     {
-        // J41: Space with nothing loaded gives the add-on's note; Left Alt steps the pick; R loads
-        // the picked store on a free station (3 s each on the ground, the next one by itself);
-        // Space on the ground is safe; the loads are saved in the save folder and come back in
-        // the next start, where, in the air, Space opens the bay and the bomb leaves once the
-        // doors are open, falls and hits the ground; the doors shut after it.
+        // J41: on a deck 300 m up, Space with nothing loaded gives the add-on's note; Left Alt
+        // steps the pick; R loads the picked store on a free station (3 s each on the ground, the
+        // next one by itself); Space on the ground is safe; the loads are saved in the save folder
+        // and come back with the plane in the next start, where, with no deck under it, Space
+        // opens the bay and the bomb leaves once the doors are open, falls and hits the ground;
+        // the doors shut after it.
         [Fact]
         public void PilotLoadsSavesAndDropsABomb()
         {
             string data = Host.NewData();
-            string log = Host.Run("spawn pellavioStriker 0 40 0;enter 172;step 70;press Space;press LeftAlt;press Space;"
+            string log = Host.Run("collider Deck 0 0 299.5 0 20 1 30;spawn pellavioStriker 0 300 0;enter 172;step 70;press Space;press LeftAlt;press Space;"
                 + "press LeftAlt;press LeftAlt;press LeftAlt;press LeftAlt;give mzF117GBU12 2;press R;wait 6.5;press Space", data: data);
             Assert.Contains("TOOLTIP pellavioStriker: no GBU-12 loaded. R loads it (3 s each on the ground, 8 s in flight); Left Alt picks the weapon", log);
             Assert.Contains("TOOLTIP pellavioStriker: no GBU-27 loaded. R loads it", log);
@@ -27,7 +28,7 @@ namespace BriteNor.Tests
             Assert.Contains("TOOLTIP pellavioStriker: weapons are safe on the ground", log);
             Assert.Contains("172=0,1012,1012,1041", File.ReadAllText(Path.Combine(data, "Saves", "World", "Game", "PellavioF117_bombs.txt")));
 
-            log = Host.Run("spawn pellavioStriker 0 300 0;enter 172;hold W;step 70;press Space;step 30;pose BayL_Hinge;show 172;wait 1;pose BayL_Hinge;wait 6;pose BayL_Hinge", data: data);
+            log = Host.Run("enter 172;hold W;step 70;press Space;step 30;pose BayL_Hinge;show 172;wait 1;pose BayL_Hinge;wait 6;pose BayL_Hinge", data: data);
             Assert.Contains("attached to pellavioStriker 172: 4 stations, bay doors True, weapons 12,27,40,41,42, loaded - / GBU-12 / GBU-12 / 20 mm gun", log);
             int doorsOpening = log.IndexOf("EntityMzPlane 172 pos", StringComparison.Ordinal);
             int released = log.IndexOf("plane 172: GBU-12 released at (2.6, 2", StringComparison.Ordinal);

@@ -98,13 +98,21 @@ namespace BriteNor.Tests
 
 
         // J18: a drive of the car is summed up when the driver gets out; a drive under 5 s is
-        // not logged.
+        // not logged. The car, parked at the quit, is back in its place at the next start, and a
+        // drive still going at the quit is summed up before the game stops.
         [Fact]
         public void DriveSummaryIsLoggedWhenTheDriverGetsOut()
         {
-            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;hold W;wait 4;hold D;wait 2;release D;release W;wait 1;exit;step 10;enter 172 0;wait 2;exit;step 10");
+            string data = Host.NewData();
+            string log = Host.Run("spawn pellavioCar 0 40.5 10;enter 172 0;hold W;wait 4;hold D;wait 2;release D;release W;wait 1;exit;step 10;enter 172 0;wait 2;exit;wait 3;show 172", data: data);
             Assert.Matches(@"\[PellavioDrive\] pellavioCar: 7 s, \d{3} m, top \d+ km/h, hardest corner \d+\.\d\d g, corners over 0\.5 g \d+, sliding \d+\.\d s \(worst \d+ deg\), max roll \d+ deg, wheel off the ground \d+\.\d s", log);
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, @"\[PellavioDrive\]"));
+            string next = Host.Run("show 172;enter 172 0;hold W;wait 6", data: data);
+            string shown = log.Substring(log.IndexOf("EntityVJeep 172 pos ")), again = next.Substring(next.IndexOf("EntityVJeep 172 pos "));
+            Assert.True(System.Numerics.Vector3.Distance(Host.Vec(shown, "pos "), Host.Vec(again, "pos ")) < 0.05f, shown + again);
+            Assert.True(System.Numerics.Vector3.Distance(Host.Vec(shown, " rot "), Host.Vec(again, " rot ")) < 0.1f, shown + again);
+            int drive = next.IndexOf("[PellavioDrive] pellavioCar: 6 s, ");
+            Assert.True(drive >= 0 && drive < next.LastIndexOf("bye"), next);
         }
 
 

@@ -190,6 +190,12 @@ public static class EntityFactory
     // The caller hands it to World.SpawnEntityInWorld.
     public static Entity CreateEntity(int _et, Vector3 _transformPos, Vector3 _rotation)
     {
+        return Create(_et, _transformPos, _rotation, nextEntityId);
+    }
+
+    // The entity gets that id; the ids given later come after it.
+    private static Entity Create(int _et, Vector3 _transformPos, Vector3 _rotation, int _id)
+    {
         EntityClass ec;
         if (!EntityClass.list.TryGetValue(_et, out ec) || ec.classname == null)
         {
@@ -217,7 +223,8 @@ public static class EntityFactory
             }
         }
         Entity e = (Entity)go.AddComponent(ec.classname);
-        e.entityId = nextEntityId++;
+        e.entityId = _id;
+        nextEntityId = Math.Max(nextEntityId, _id + 1);
         e.position = _transformPos;
         e.rotation = _rotation;
         go.name = ec.entityClassName + "_" + e.entityId;
@@ -226,9 +233,10 @@ public static class EntityFactory
         return e;
     }
 
+    // A saved entity keeps its saved id.
     public static Entity CreateEntity(EntityCreationData _ecd)
     {
-        Entity e = CreateEntity(_ecd.entityClass, _ecd.pos, _ecd.rot);
+        Entity e = Create(_ecd.entityClass, _ecd.pos, _ecd.rot, _ecd.id != -1 ? _ecd.id : nextEntityId);
         return e;
     }
 }

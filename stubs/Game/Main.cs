@@ -2,8 +2,9 @@
 // that order: reads the mods folders (a sub-folder a mod, with ModInfo.xml), loads each mod's DLLs,
 // calls every IModApi.InitMod, registers the console commands, reads every mod's config (items,
 // blocks, recipes, entity classes, vehicles, XUi styles), creates the world with flat ground and,
-// unless --dedicated, the local player with a humanoid skeleton and a skinned body. Then it runs
-// typed commands from standard input, one a line (see Help), and prints what each did.
+// unless --dedicated, the local player with a humanoid skeleton and a skinned body, then the
+// vehicles saved at the last quit. Then it runs typed commands from standard input, one a line
+// (see Help), and prints what each did.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -160,6 +161,7 @@ public static class Program
             LocalPlayerUI.Create(player, Platform.PlatformManager.NativePlatform.Input.PrimaryPlayer);
             Console.WriteLine("player " + player.entityId + " at " + player.position);
         }
+        gm.LoadVehicles();
         HostLoop.Frame();
         Console.WriteLine("ready");
     }

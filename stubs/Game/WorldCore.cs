@@ -3,7 +3,7 @@
 // below World.GroundHeight; each placed solid cell but an open door is a box collider), chunks
 // that are always loaded inside the world's extent, world time,
 // explosions (ExplosionServer -> explode on the server -> ExplosionClient for the effects),
-// tooltips (printed as "TOOLTIP " + text), chunk observers, saving and unloading vehicles.
+// tooltips (printed as "TOOLTIP " + text), chunk observers, saving, loading and unloading vehicles.
 //
 // The host makes it: new GameObject("GameManager").AddComponent<GameManager>().CreateWorld(),
 // then World.SpawnEntityInWorld for each entity it creates.
@@ -672,17 +672,48 @@ public class GameManager : MonoBehaviour
         return go;
     }
 
-    // Writes the vehicles' save records (id, position, rotation) to vehicles.txt in the save
-    // folder.
+    // Writes the vehicles' save records (id, entity class, position, rotation) to vehicles.txt in
+    // the save folder.
     public void SaveWorld()
     {
         List<EntityCreationData> list = VehicleManager.Instance.GetVehiclesECDList();
         List<string> lines = new List<string>();
         foreach (EntityCreationData e in list)
         {
-            lines.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} {5} {6}", e.id, e.pos.x, e.pos.y, e.pos.z, e.rot.x, e.rot.y, e.rot.z));
+            lines.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3} {4} {5} {6} {7}", e.id, e.entityClass, e.pos.x, e.pos.y, e.pos.z, e.rot.x, e.rot.y, e.rot.z));
         }
         File.WriteAllLines(Path.Combine(GameIO.GetSaveGameDir(), "vehicles.txt"), lines.ToArray());
+    }
+
+    // Creates the vehicles saved in vehicles.txt, each with its saved id, place and rotation,
+    // through the entity factory into the world, and prints each.
+    public void LoadVehicles()
+    {
+        string path = Path.Combine(GameIO.GetSaveGameDir(), "vehicles.txt");
+        if (World == null || !File.Exists(path))
+        {
+            return;
+        }
+        foreach (string line in File.ReadAllLines(path))
+        {
+            string[] w = line.Split(' ');
+            if (w.Length < 8)
+            {
+                continue;
+            }
+            float[] f = Array.ConvertAll(w, s => float.Parse(s, CultureInfo.InvariantCulture));
+            EntityCreationData ecd = new EntityCreationData();
+            ecd.id = int.Parse(w[0], CultureInfo.InvariantCulture);
+            ecd.entityClass = int.Parse(w[1], CultureInfo.InvariantCulture);
+            ecd.pos = new Vector3(f[2], f[3], f[4]);
+            ecd.rot = new Vector3(f[5], f[6], f[7]);
+            Entity e = EntityFactory.CreateEntity(ecd);
+            if (e != null)
+            {
+                World.SpawnEntityInWorld(e);
+                Console.WriteLine("vehicle " + e.EntityClass.entityClassName + " " + e.entityId + " at " + e.position);
+            }
+        }
     }
 
     // Unloads every vehicle from the world, then saves their records.

@@ -1,7 +1,8 @@
 // Stand-in for Unity's player loop and Time: HostLoop is the frame driver that the host's Main
 // calls (one rendered frame of 1/60 s, fixed steps of Time.fixedDeltaTime with physics, then
 // Start, Update, coroutines, LateUpdate and OnGUI on each live script in [DefaultExecutionOrder]
-// order, then the queued destroys). Time reads back what the loop advanced.
+// order, then the queued destroys) and, when the game closes, the quit. Time reads back what the
+// loop advanced.
 using System;
 
 namespace UnityEngine
@@ -58,7 +59,8 @@ namespace UnityEngine
             }
         }
 
-        // The game is closing: OnApplicationQuit on every live script.
+        // The game is closing: OnApplicationQuit on every live script, then every live object is
+        // destroyed (each script's OnDestroy runs), the roots in the order they were made.
         public static void Quit()
         {
             foreach (MonoBehaviour mb in MonoBehaviour.hostAll.ToArray())
@@ -66,6 +68,13 @@ namespace UnityEngine
                 if (!mb.hostDestroyed && mb.hostAwoken)
                 {
                     mb.HostCall("OnApplicationQuit");
+                }
+            }
+            foreach (GameObject go in GameObject.hostAll.ToArray())
+            {
+                if (!go.hostDestroyed && go.transform.parent == null)
+                {
+                    go.HostDestroyTree();
                 }
             }
         }
