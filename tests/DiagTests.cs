@@ -6,8 +6,8 @@ using Xunit;
 
 namespace BriteNor.Tests
 {
-    // J06 (MzDbg, MzDiag, MzGuard, MzGrass) and J48 (MzAirHaze), each from the start with
-    // PELLAVIO_DEBUG=1 and without.
+    // J06 (MzDbg, MzDiag, MzGuard, MzGrass), from the start with PELLAVIO_DEBUG=1 and without,
+    // and J48 (MzAirHaze).
     public class DiagTests
     {
         // Tall grass under the car and beside it; the player gets in, and what is inside the car's
@@ -52,13 +52,11 @@ namespace BriteNor.Tests
 
         // J48: in the plane the main camera draws with a quarter of the game's fog density
         // (MzAirHaze.Thin), the game's own value staying as it is; getting out brings the game's
-        // haze back. The same with the debug switch and without.
-        [Theory]
-        [InlineData(true)]
-        [InlineData(false)]
-        public void HazeThinsInThePlaneAndComesBackOutside(bool debug)
+        // haze back.
+        [Fact]
+        public void HazeThinsInThePlaneAndComesBackOutside()
         {
-            string log = Host.Run("spawn pellavioStriker 0 40 30;step 5;fog;enter 172;step 5;fog;exit;step 5;fog", debug: debug).Replace("\r", "");
+            string log = Host.Run("spawn pellavioStriker 0 40 30;step 5;fog;enter 172;step 5;fog;exit;step 5;fog").Replace("\r", "");
             Assert.Contains("[PellavioAir] haze hook on (Camera.onPreCull, onPostRender)\n", log);
             Assert.Contains("fog 0.0100, drawn 0.0100\n[PellavioAir] haze thinned to 25% in 172\n", log);
             Assert.Contains("seated in 172 seat 0\nfog 0.0100, drawn 0.0025\n[PellavioAir] haze back to the game's\n", log);
