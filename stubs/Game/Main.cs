@@ -3,8 +3,8 @@
 // calls every IModApi.InitMod, registers the console commands, reads every mod's config (items,
 // blocks, recipes, entity classes, vehicles, XUi styles and windows, Localization.txt), creates
 // the world with flat ground and, unless --dedicated, the local player with a humanoid skeleton
-// and a skinned body. Then it runs typed commands from standard input, one a line (see Help), and
-// prints what each did.
+// and a skinned body, then the vehicles saved at the last quit. Then it runs typed commands from
+// standard input, one a line (see Help), and prints what each did.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -164,6 +164,7 @@ public static class Program
             LocalPlayerUI.Create(player, Platform.PlatformManager.NativePlatform.Input.PrimaryPlayer);
             Console.WriteLine("player " + player.entityId + " at " + player.position);
         }
+        gm.LoadVehicles();
         HostLoop.Frame();
         Console.WriteLine("ready");
     }
@@ -606,12 +607,13 @@ public static class Program
             {
                 // Destroys the first active object of that name (a collider made with collider).
                 GameObject go = GameObject.Find(w[1]);
-                if (go != null)
+                bool none = go == null;
+                if (!none)
                 {
                     UnityEngine.Object.Destroy(go);
                 }
                 HostLoop.Frame();
-                Console.WriteLine(go == null ? "no object " + w[1] : "destroyed " + w[1]);
+                Console.WriteLine(none ? "no object " + w[1] : "destroyed " + w[1]);
                 break;
             }
             case "sounds":
