@@ -690,7 +690,7 @@ public class GameManager : MonoBehaviour
     public void LoadVehicles()
     {
         string path = Path.Combine(GameIO.GetSaveGameDir(), "vehicles.txt");
-        if (World == null || !File.Exists(path))
+        if (!File.Exists(path))
         {
             return;
         }
