@@ -49,11 +49,13 @@ namespace BriteNor
                 if (target == null || post == null)
                 {
                     Log.Warning("[PellavioAir] blast effects for other players off: GameManager.ExplosionClient not found");
-                    return;
                 }
-                new Harmony("pellavio.f117.blast").Patch(target, null, new HarmonyMethod(post));
-                On = true;
-                Log.Out("[PellavioAir] blast patch on (GameManager.ExplosionClient)");
+                else
+                {
+                    new Harmony("pellavio.f117.blast").Patch(target, null, new HarmonyMethod(post));
+                    On = true;
+                    Log.Out("[PellavioAir] blast patch on (GameManager.ExplosionClient)");
+                }
             }
             catch (Exception ex)
             {
