@@ -50,7 +50,7 @@ namespace BriteNor
 					{
 						name = p[0].Trim(),
 						axis = (neg ? (-axis) : axis),
-						deg = float.Parse(p[2].Trim())
+						deg = float.Parse(p[2].Trim(), System.Globalization.CultureInfo.InvariantCulture)
 					});
 				}
 			}
