@@ -78,8 +78,8 @@ namespace BriteNor
                 return true;
             }
 
-            // The casts truncate toward zero, so x = -3.7 becomes -3.
-            Chunk chunk = plane.world.GetChunkFromWorldPos((int)pos.x, (int)pos.y, (int)pos.z) as Chunk;
+            // Flooring rounds toward negative infinity, so x = -3.7 becomes -4.
+            Chunk chunk = plane.world.GetChunkFromWorldPos(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y), Mathf.FloorToInt(pos.z)) as Chunk;
             if (chunk != null && chunk.IsCollisionMeshGenerated && chunk.IsDisplayed)
             {
                 return true;

@@ -490,7 +490,7 @@ public class EntityVehicle : EntityAlive
         Vector3 pos = position;
         Vector3 adjusted = pos;
         bool outside = world.AdjustBoundsForPlayers(ref adjusted, 0.2f);
-        Chunk chunk = world.GetChunkFromWorldPos((int)pos.x, (int)pos.y, (int)pos.z) as Chunk;
+        Chunk chunk = world.GetChunkFromWorldPos(Mathf.FloorToInt(pos.x), Mathf.FloorToInt(pos.y), Mathf.FloorToInt(pos.z)) as Chunk;
         if (outside)
         {
             SetPosition(adjusted);
