@@ -231,16 +231,20 @@ namespace BriteNor {
             Log.Out("[PellavioAir] weapon library: " + string.Join(", ", Order.ConvertAll(i => i + " " + NameOf(i)).ToArray()));
         }
         /// <summary>
-        /// Returns the first entry, in dictionary enumeration order, whose markYaw is within 0.03
-        /// of yaw, or 0 when there is none.
+        /// Returns the entry whose markYaw is nearest to yaw and within 0.03 of it, or 0 when
+        /// there is none.
         /// </summary>
         public static int FromYaw(float yaw) {
+            int best = 0;
+            float bestD = 0.030f;
             foreach (var w in all.Values) {
-                if (Mathf.Abs(yaw - w.markYaw) < 0.030f) {
-                    return w.id;
+                float d = Mathf.Abs(yaw - w.markYaw);
+                if (d < bestD) {
+                    bestD = d;
+                    best = w.id;
                 }
             }
-            return 0;
+            return best;
         }
     }
 }
