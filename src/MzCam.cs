@@ -600,6 +600,8 @@ namespace BriteNor
 		{
 			this.hoodReady = true;
 			this.hoodLocal = new Vector3(0f, 1.3f, 1.2f);
+			this.vehLen = 4f;
+			this.hoodLook = false;
 			Vector3 vector;
 			if (this.veh != null && this.veh.EntityClass != null && MzCam.HoodSet(this.veh.EntityClass.entityClassName, out vector))
 			{
