@@ -359,21 +359,22 @@ namespace BriteNor
             // the worker never throws.
             ThreadPool.QueueUserWorkItem(delegate
             {
+                string line;
                 try
                 {
                     Stopwatch sw = Stopwatch.StartNew();
                     cc.Plan(eyeM);
-                    planLine = cc.Line() + " (" + total + " triangles read, " + sw.ElapsedMilliseconds + " ms)";
+                    line = cc.Line() + " (" + total + " triangles read, " + sw.ElapsedMilliseconds + " ms)";
                 }
                 catch (Exception ex)
                 {
                     cc.ok = false; cc.why = "plan failed: " + ex.Message;
-                    planLine = cc.cls + ": " + cc.why;
+                    line = cc.cls + ": " + cc.why;
                 }
 
                 // Set after planLine is written, so when Update sees planReady the line is already
-                // there to log.
-                planReady = true;
+                // there to log. A plan for an earlier seating leaves both alone.
+                if (core == cc) { planLine = line; planReady = true; }
                 planBusy = false;
             });
         }
