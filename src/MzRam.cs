@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -112,7 +113,7 @@ namespace BriteNor
                             float dkw;
                             // Only the first token after '=' counts, and it must be a positive kW
                             // value. It is stored in watts, so "drive.x = 150" gives 150000.
-                            if (float.TryParse(lines[i].Substring(eq + 1).Trim().Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)[0],
+                            if (float.TryParse(lines[i].Substring(eq + 1).Trim().Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault(),
                                     NumberStyles.Float, CultureInfo.InvariantCulture, out dkw) && dkw > 0f)
                             {
                                 drive[k.Substring(6)] = dkw * 1000f;
