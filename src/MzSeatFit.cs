@@ -198,6 +198,7 @@ namespace BriteNor
                 Measure(r, g);
                 r.measured = true;
                 if (r.line != null) Log.Out("[PellavioSeatFit] " + r.line);
+                if (r.failed) return;
             }
             // shiftM is in the seat frame; MultiplyVector turns it into a world offset. It is
             // added every frame, so it stays a fixed offset only while animation rewrites the hips
@@ -799,6 +800,7 @@ namespace BriteNor
             // Under 100 body points, shiftM and the ankle targets stay at their zero defaults.
             if (ps.Count < 100)
             {
+                r.failed = true;
                 r.line = line + ": rider body not readable, the game's pose is kept";
                 return;
             }
@@ -820,6 +822,7 @@ namespace BriteNor
             }
             if (bot == float.MaxValue || back == float.MaxValue)
             {
+                r.failed = true;
                 r.line = line + ": rider body not readable, the game's pose is kept";
                 return;
             }
