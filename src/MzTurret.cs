@@ -1300,10 +1300,10 @@ namespace BriteNor
         // coax MG on the main gun: own cadence, own loadout, rays from its own muzzle
         bool TryCoax(World w, EntityPlayerLocal p, Rig r, bool manual)
         {
-            // Returns true while waiting for cadence, so auto treats a coax burst as in progress
-            // and does not fall back to the main gun. False only when no coax round could be
-            // taken.
-            if (Time.time < r.nextCoax) return true;
+            // Returns true while waiting for cadence with coax ammo in stock, so auto treats a coax
+            // burst as in progress and does not fall back to the main gun. False only when no coax
+            // round could be taken.
+            if (Time.time < r.nextCoax) return CoaxAmmo(p, r) != null;
             string ammo = CoaxAmmo(p, r);
             ItemValue iv;
             if (ammo == null || !TakeAmmo(p, r.v, ammo, out iv))
