@@ -25,5 +25,14 @@ namespace BriteNor.Tests
             Assert.DoesNotContain("at (100, 40, 300)", log);
             Assert.DoesNotContain("bomb sounds off", log);
         }
+
+        // The AGM's mark (117.42) lies 0.02 from the rocket pod's (117.40): its blast is read as
+        // the AGM's, whose crater is 5 m wide, not the pod's 3 m.
+        [Fact]
+        public void NeighbouringMarksAreReadAsTheNearestWeapon()
+        {
+            string log = Host.Run("explode 10 40.5 10 mzMissileAGM 117.42;wait 2");
+            Assert.Contains("[PellavioAir] crater: 5.0 m wide, 1.5 m deep at (10, 40, 10)", log);
+        }
     }
 }

@@ -82,6 +82,21 @@ namespace BriteNor.Tests
             Assert.InRange(watts, 104000f, 116000f);
         }
 
+        // J22's error path: a drive line with nothing after '=' is logged as a bad line and the
+        // lines after it still load (the kart's ram line here makes three ramming classes).
+        [Fact]
+        public void EmptyDriveLineIsLoggedAndTheLinesAfterItLoad()
+        {
+            string mods = Host.NewMods("PellavioCars");
+            string kart = Path.Combine(mods, "PellavioKartRam");
+            Directory.CreateDirectory(kart);
+            File.WriteAllText(Path.Combine(kart, "ModInfo.xml"), "<xml><Name value=\"PellavioKartRam\"/></xml>");
+            File.WriteAllText(Path.Combine(kart, "PellavioVehicle.txt"), "drive.pellavioKart =\nram.pellavioKart = 300, 50\n");
+            string log = Host.Run("spawn pellavioKart 0 40.5 0;enter 172 0;step 5", mods: mods);
+            Assert.Contains("WRN [PellavioRam] PellavioKartRam: bad line drive.pellavioKart =", log);
+            Assert.Contains("[PellavioRam] real mass ramming and traction control for 3 vehicle classes, power limit for 3", log);
+        }
+
         // J23: the APC's shield (armor.pellavioApc: shield 3000) soaks eight blasts of about 390
         // before the hull takes the rest; the bars and the note show it; a repair of 1000 mends
         // the hull first and gives the shield what is left over.

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace BriteNor.Tests
@@ -36,6 +38,24 @@ namespace BriteNor.Tests
             Assert.Contains("[PellavioTurret] pellavioApc gun 1 auto on", log);
             Assert.Matches(@"AUTO   mzAmmo120HEAT: [0-8]   COAX no coax ammo   EL -?\d+   AZ 27", log);
             Assert.Matches(@"EntityZombie 173 .* health (\d{1,3}|1[0-4]\d\d)\n", log.Replace("\r", ""));
+        }
+
+        // With the coax picked for a near enemy (coaxauto 30, the 1500 zombie not tough under
+        // autotough 2000) and no coax ammunition aboard, auto fires the main gun at its own
+        // cadence: three HEAT rounds kill the zombie within 5 s.
+        [Fact]
+        public void AutoWithoutCoaxAmmunitionKeepsFiringTheMainGun()
+        {
+            string mods = Host.NewMods("PellavioCars", "StandInEnemies");
+            string coax = Path.Combine(mods, "PellavioCoax");
+            Directory.CreateDirectory(coax);
+            File.WriteAllText(Path.Combine(coax, "ModInfo.xml"), "<xml><Name value=\"PellavioCoax\"/></xml>");
+            string line = File.ReadAllLines(Path.Combine(Host.Root, "stubs", "Mods", "PellavioCars", "PellavioVehicle.txt")).First(l => l.StartsWith("turret.pellavioApc"));
+            File.WriteAllText(Path.Combine(coax, "PellavioVehicle.txt"), line + ",coaxauto:30,autotough:2000\n");
+            string log = Host.Run("spawn pellavioApc 0 41 0;spawn pellavioZombie 0 40 28;enter 172 1;"
+                + "store 172 mzAmmo120HEAT 10;step 10;press Z;wait 5;show 173;screen", mods: mods);
+            Assert.Contains("AUTO   mzAmmo120HEAT: 7   COAX no coax ammo", log);
+            Assert.Matches(@"EntityZombie 173 .* health 0\n", log.Replace("\r", ""));
         }
 
         // Error path: fire with no round of the gun's ammunition aboard gives the add-on's note.
