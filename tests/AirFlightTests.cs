@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BriteNor.Tests
 {
-    // Flying jobs of issue 12 (J32-J37), each run from the start on the stand-in aircraft.
+    // Flying jobs (J32-J37), each run from the start on the stand-in aircraft.
     public class AirFlightTests
     {
         // The data strips a run drew, in order ("THR ..% RALT .. VS .. km/h GEAR ..").

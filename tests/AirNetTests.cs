@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BriteNor.Tests
 {
-    // The air packets (issue 8, J47): a package a remote client sends reaches the host (`receive`,
+    // The air packets (J47): a package a remote client sends reaches the host (`receive`,
     // written out and read back), which relays it to the other clients, not back to the sender.
     public class AirNetTests
     {

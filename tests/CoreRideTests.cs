@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BriteNor.Tests
 {
-    // Issue 11, the shared services and the first riding jobs: registry (J03), keys (J04), UI
+    // The shared services and the first riding jobs: registry (J03), keys (J04), UI
     // style (J05), camera views (J07), markers (J08), lean-out (J09), seat HUD and swap (J10).
     public class CoreRideTests
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BriteNor.Tests
 {
-    // Issue 5 (J38): the easy helicopter controls, MzAirOpt.
+    // The easy helicopter controls (J38), MzAirOpt.
     public class EasyHeliTests
     {
         static float[] Heights(string log)

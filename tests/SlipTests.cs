@@ -7,7 +7,7 @@ using Xunit;
 
 namespace BriteNor.Tests
 {
-    // The slips of issue 3, each shown by its result.
+    // Slips mended in the given code, each shown by its result.
     public class SlipTests
     {
         // GripNear weighs the distance of the candidate clock from the preferred one, so on an
