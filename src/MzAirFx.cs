@@ -181,7 +181,7 @@ public class MzAirFx : MonoBehaviour {
             float strength = 1.2f * mult * Mathf.Clamp01(1f - dist / reach);
             // Cameras beyond reach, or so far that strength is 0.01 or less, get no shake at all.
             if (strength > 0.01f)
-                inst.StartCoroutine(inst.ShakeLater(strength, 0.6f + 0.6f * mult, dist / 343f));
+                inst.StartCoroutine(inst.ShakeLater(strength, 0.6f + 0.6f * mult, dist / MzAirSnd.SoundSpeed));
         }
     }
 
@@ -704,7 +704,7 @@ public class MzAirFx : MonoBehaviour {
         // The volume blaze lives 22 × (0.9 + 0.3 × mult) seconds: 26.4 s at mult 1. seed offsets
         // the Perlin flicker so separate blazes do not pulse together.
         Blaze bz = new Blaze { root = new GameObject("PellavioF117Fire"),
-            life = 22f * (0.9f + 0.3f * mult), seed = UnityEngine.Random.value * 100f };
+            life = FireSeconds * (0.9f + 0.3f * mult), seed = UnityEngine.Random.value * 100f };
         bz.root.transform.position = at;
         Track(bz.root.transform);
         // Ordinary flames fall within a disc of 0.2 × radius.
@@ -940,7 +940,7 @@ public class MzAirFx : MonoBehaviour {
     }
 
     /// <summary>
-    /// Base blaze length for the sprite fires, which is then scaled by mult.
+    /// Base blaze length of the fires (sprite and volume), which is then scaled by mult.
     /// </summary>
     public const float FireSeconds = 22f;
 
