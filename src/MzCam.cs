@@ -59,8 +59,8 @@ namespace BriteNor
 				return;
 			}
 			World world = GameManager.Instance == null ? null : GameManager.Instance.World;
-			EntityPlayerLocal entityPlayerLocal = (world == null) ? null : world.GetPrimaryPlayer();
-			EntityVehicle entityVehicle = (entityPlayerLocal == null) ? null : (entityPlayerLocal.AttachedToEntity as EntityVehicle);
+			EntityPlayerLocal player = (world == null) ? null : world.GetPrimaryPlayer();
+			EntityVehicle entityVehicle = (player == null) ? null : (player.AttachedToEntity as EntityVehicle);
 			// A vehicle with no class, or a class not in classes, counts as no vehicle, so an
 			// empty set turns every view off.
 			if (entityVehicle != null && (entityVehicle.EntityClass == null || !this.classes.Contains(entityVehicle.EntityClass.entityClassName)))
@@ -103,11 +103,11 @@ namespace BriteNor
 			// A new vehicle or player first undoes the old view, then clears head, hood and bird
 			// state so they are worked out again; mode is static and carries over to the next
 			// ride.
-			if (entityVehicle != this.veh || entityPlayerLocal != this.ply)
+			if (entityVehicle != this.veh || player != this.ply)
 			{
 				this.Restore();
 				this.veh = entityVehicle;
-				this.ply = entityPlayerLocal;
+				this.ply = player;
 				this.head = null;
 				this.hoodReady = false;
 				this.birdInit = false;
@@ -131,23 +131,23 @@ namespace BriteNor
 				}
 				return;
 			}
-			int num = this.veh.FindAttachSlot(this.ply);
+			int seat = this.veh.FindAttachSlot(this.ply);
 			// In a gunner seat, gunnerSeat makes LateUpdate and OnGUI stand down; seatNow still
 			// follows the seat, so moving on to another seat counts as a change.
-			if (MzTurret.IsGunner(this.veh, num))
+			if (MzTurret.IsGunner(this.veh, seat))
 			{
 				if (this.headHidden || this.nearSaved >= 0f)
 				{
 					this.Restore();
 				}
-				this.seatNow = num;
+				this.seatNow = seat;
 				this.gunnerSeat = true;
 				return;
 			}
 			this.gunnerSeat = false;
 			// A seat change in the same vehicle undoes the view and drops the cached head so it is
 			// found again; -2 marks the first reading of a ride, which is only stored.
-			if (num != this.seatNow)
+			if (seat != this.seatNow)
 			{
 				if (this.seatNow != -2)
 				{
@@ -158,13 +158,13 @@ namespace BriteNor
 						"[PellavioCam:Core] seat ",
 						(this.seatNow + 1).ToString(),
 						" -> ",
-						(num + 1).ToString(),
+						(seat + 1).ToString(),
 						", view ",
 						MzCam.Names[MzCam.mode],
 						" applied again"
 					}));
 				}
-				this.seatNow = num;
+				this.seatNow = seat;
 			}
 			LocalPlayerUI uiforPlayer = LocalPlayerUI.GetUIForPlayer(this.ply);
 			// The key is ignored while a modal window is open. Mode steps 0, 1, 2, 3, then back to
@@ -174,7 +174,7 @@ namespace BriteNor
 			if ((uiforPlayer == null || uiforPlayer.windowManager == null || !uiforPlayer.windowManager.IsModalWindowOpen()) && MzIn.KeyDown(KeyCode.L, MzKeys.View))
 			{
 				MzCam.mode = (MzCam.mode + 1) % 4;
-				if (MzCam.mode == 1 && MzHideCrew.Hidden(this.veh, num))
+				if (MzCam.mode == 1 && MzHideCrew.Hidden(this.veh, seat))
 				{
 					MzCam.mode = 2;
 				}
@@ -202,18 +202,18 @@ namespace BriteNor
 			{
 				return;
 			}
-			Transform transform = camera.transform;
-			Transform transform2 = this.veh.transform;
-			Transform transform3 = transform2;
+			Transform camTf = camera.transform;
+			Transform vehTf = this.veh.transform;
+			Transform frame = vehTf;
 			// A child named M, when present, is the reference frame instead of the root; all hood
 			// and bird offsets are local to it.
-			Transform transform4 = transform2.Find("M");
-			if (transform4 != null)
+			Transform childM = vehTf.Find("M");
+			if (childM != null)
 			{
-				transform3 = transform4;
+				frame = childM;
 			}
-			Vector3 up = transform3.up;
-			Vector3 forward = transform3.forward;
+			Vector3 up = frame.up;
+			Vector3 forward = frame.forward;
 			// This check runs again here because a later seat change can land on a hidden-crew
 			// seat without a key press.
 			if (MzCam.mode == 1 && MzHideCrew.Hidden(this.veh, this.seatNow))
@@ -288,16 +288,16 @@ namespace BriteNor
 				// The eye faces the vehicle's forward unless the body model's forward, flattened
 				// onto the vehicle's up plane, keeps a squared length above 0.25. That means the
 				// body is tilted less than 60 degrees toward up or down.
-				Vector3 vector = forward;
+				Vector3 facing = forward;
 				try
 				{
-					Transform transform5 = (this.ply.emodel != null) ? this.ply.emodel.GetModelTransform() : null;
-					if (transform5 != null)
+					Transform model = (this.ply.emodel != null) ? this.ply.emodel.GetModelTransform() : null;
+					if (model != null)
 					{
-						Vector3 vector2 = Vector3.ProjectOnPlane(transform5.forward, up);
-						if (vector2.sqrMagnitude > 0.25f)
+						Vector3 flatFwd = Vector3.ProjectOnPlane(model.forward, up);
+						if (flatFwd.sqrMagnitude > 0.25f)
 						{
-							vector = vector2.normalized;
+							facing = flatFwd.normalized;
 						}
 					}
 				}
@@ -307,16 +307,16 @@ namespace BriteNor
 				if (this.seatNow != this.eyeLogged)
 				{
 					this.eyeLogged = this.seatNow;
-					Log.Out("[PellavioCam:Core] first person eye: seat " + (this.seatNow + 1).ToString() + " faces " + Vector3.SignedAngle(forward, vector, up).ToString("F0") + " deg from the vehicle's front");
+					Log.Out("[PellavioCam:Core] first person eye: seat " + (this.seatNow + 1).ToString() + " faces " + Vector3.SignedAngle(forward, facing, up).ToString("F0") + " deg from the vehicle's front");
 				}
-				bool flag = this.veh is EntityMzPlane;
+				bool isPlane = this.veh is EntityMzPlane;
 				// The eye sits 0.07 m above the head bone and ahead along the facing, 0.21 m in an
 				// EntityMzPlane and 0.09 m otherwise. Only aircraft get a forced rotation;
 				// elsewhere the game's look rotation is kept.
-				transform.position = this.head.position + up * 0.07f + vector * (flag ? 0.21f : 0.09f);
-				if (flag)
+				camTf.position = this.head.position + up * 0.07f + facing * (isPlane ? 0.21f : 0.09f);
+				if (isPlane)
 				{
-					transform.rotation = this.AirLook(vector, up);
+					camTf.rotation = this.AirLook(facing, up);
 				}
 				MzCam.FirstPersonActive = true;
 				return;
@@ -327,21 +327,21 @@ namespace BriteNor
 				// hoodLook.
 				if (!this.hoodReady)
 				{
-					this.Hood(transform3);
+					this.Hood(frame);
 				}
-				transform.position = transform3.TransformPoint(this.hoodLocal);
+				camTf.position = frame.TransformPoint(this.hoodLocal);
 				// Aircraft get the airframe rotation every frame, and birdInit is set so the
 				// one-time hood look below is skipped.
 				if (this.veh is EntityMzPlane)
 				{
-					transform.rotation = this.AirLook(forward, up);
+					camTf.rotation = this.AirLook(forward, up);
 					this.birdInit = true;
 				}
 				// Otherwise the rotation is forced only on the first frame after birdInit was
 				// cleared; later frames leave rotation to the game.
 				if (this.hoodLook && !this.birdInit)
 				{
-					transform.rotation = Quaternion.LookRotation(transform3.TransformDirection(this.hoodLookDir), transform3.up);
+					camTf.rotation = Quaternion.LookRotation(frame.TransformDirection(this.hoodLookDir), frame.up);
 					this.birdInit = true;
 					return;
 				}
@@ -351,7 +351,7 @@ namespace BriteNor
 				// Bird's eye also needs Hood, because Hood sets vehLen.
 				if (!this.hoodReady)
 				{
-					this.Hood(transform3);
+					this.Hood(frame);
 				}
 				if (!this.birdInit)
 				{
@@ -359,31 +359,31 @@ namespace BriteNor
 					this.birdDist = 1.3f * this.vehLen + 7f;
 					this.birdInit = true;
 				}
-				float y = Input.mouseScrollDelta.y;
-				if (y != 0f)
+				float scroll = Input.mouseScrollDelta.y;
+				if (scroll != 0f)
 				{
 					// Each scroll notch scales the distance by 12 percent, kept within 4 to 60 m;
 					// one notch forward turns 12.2 m into about 10.7 m.
-					this.birdDist = Mathf.Clamp(this.birdDist * (1f - 0.12f * y), 4f, 60f);
+					this.birdDist = Mathf.Clamp(this.birdDist * (1f - 0.12f * scroll), 4f, 60f);
 				}
-				vp_FPCamera vp_FPCamera = this.ply.vp_FPCamera;
+				vp_FPCamera fpCam = this.ply.vp_FPCamera;
 				// Yaw follows the third-person yaw, or the vehicle heading when there is no
 				// vp_FPCamera. The down angle is 45 minus 0.8 times pitch, kept within 10 to 88,
 				// so pitch 0 gives 45 and pitch 50 gives 5, raised to 10.
-				float num = (vp_FPCamera != null) ? vp_FPCamera.yaw3P : transform2.eulerAngles.y;
-				float num2 = (vp_FPCamera != null) ? vp_FPCamera.pitch3P : 0f;
-				float num3 = Mathf.Clamp(45f - 0.8f * num2, 10f, 88f);
-				Vector3 vector3 = transform3.TransformPoint(new Vector3(0f, 0.6f, 0f));
-				Vector3 vector4 = Quaternion.Euler(num3, num, 0f) * Vector3.forward;
+				float yaw = (fpCam != null) ? fpCam.yaw3P : vehTf.eulerAngles.y;
+				float pitch = (fpCam != null) ? fpCam.pitch3P : 0f;
+				float down = Mathf.Clamp(45f - 0.8f * pitch, 10f, 88f);
+				Vector3 pivot = frame.TransformPoint(new Vector3(0f, 0.6f, 0f));
+				Vector3 look = Quaternion.Euler(down, yaw, 0f) * Vector3.forward;
 				// The camera goes birdDist back from a point 0.6 m above the reference origin. It
 				// looks at a spot half a vehicle length further along the horizontal view
 				// direction.
-				transform.position = vector3 - vector4 * this.birdDist;
-				Vector3 vector5 = new Vector3(vector4.x, 0f, vector4.z);
+				camTf.position = pivot - look * this.birdDist;
+				Vector3 ahead = new Vector3(look.x, 0f, look.z);
 				// Looking straight down leaves almost no horizontal part, so it is dropped instead
 				// of normalised.
-				vector5 = ((vector5.sqrMagnitude > 0.0001f) ? vector5.normalized : Vector3.zero);
-				transform.rotation = Quaternion.LookRotation(vector3 + vector5 * (0.5f * this.vehLen) - transform.position, Vector3.up);
+				ahead = ((ahead.sqrMagnitude > 0.0001f) ? ahead.normalized : Vector3.zero);
+				camTf.rotation = Quaternion.LookRotation(pivot + ahead * (0.5f * this.vehLen) - camTf.position, Vector3.up);
 			}
 			// Only bird's eye hides the on-screen icons; Restore puts the flag back.
 			if (MzCam.mode == 3)
