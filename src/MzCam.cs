@@ -403,16 +403,16 @@ namespace BriteNor
 					XUiC_OnScreenIcons onScreenIconsWindow = (xui != null) ? xui.OnScreenIconsWindow : null;
 					if (onScreenIconsWindow != null && onScreenIconsWindow.screenIconList != null && onScreenIconsWindow.screenIconList.Count != 0 && onScreenIconsWindow.ViewComponent != null)
 					{
-						Vector3 vector = new Vector3(-onScreenIconsWindow.ViewComponent.Size.x * 0.5f, -onScreenIconsWindow.ViewComponent.Size.y * 0.5f, 0f);
+						Vector3 screenOffset = new Vector3(-onScreenIconsWindow.ViewComponent.Size.x * 0.5f, -onScreenIconsWindow.ViewComponent.Size.y * 0.5f, 0f);
 						Vector3 forward = cam.transform.forward;
 						Vector3 position = this.ply.GetPosition();
-						int num = 300;
+						int depth = 300;
 						for (int i = onScreenIconsWindow.screenIconList.Count - 1; i >= 0; i--)
 						{
 							XUiC_OnScreenIcons.OnScreenIcon onScreenIcon = onScreenIconsWindow.screenIconList[i];
 							if (onScreenIcon != null && !onScreenIcon.ReadyForUnload)
 							{
-								onScreenIcon.Update(vector, position, forward, xui, ref num);
+								onScreenIcon.Update(screenOffset, position, forward, xui, ref depth);
 							}
 						}
 					}
@@ -477,8 +477,8 @@ namespace BriteNor
 		{
 			foreach (SkinnedMeshRenderer skinnedMeshRenderer in this.ply.GetComponentsInChildren<SkinnedMeshRenderer>(false))
 			{
-				string text = skinnedMeshRenderer.name.ToLowerInvariant();
-				if (text.Contains("head") || text.Contains("hood") || text.Contains("hair") || text.Contains("mask") || text.Contains("helmet") || text.Contains("hat") || text.Contains("beard") || text.Contains("eye"))
+				string meshName = skinnedMeshRenderer.name.ToLowerInvariant();
+				if (meshName.Contains("head") || meshName.Contains("hood") || meshName.Contains("hair") || meshName.Contains("mask") || meshName.Contains("helmet") || meshName.Contains("hat") || meshName.Contains("beard") || meshName.Contains("eye"))
 				{
 					if (this.hidR.IndexOf(skinnedMeshRenderer) < 0)
 					{
@@ -499,8 +499,8 @@ namespace BriteNor
 		{
 			foreach (SkinnedMeshRenderer skinnedMeshRenderer in this.ply.GetComponentsInChildren<SkinnedMeshRenderer>(false))
 			{
-				string text = skinnedMeshRenderer.name.ToLowerInvariant();
-				if (text.Contains("head") || text.Contains("hood") || text.Contains("hair") || text.Contains("mask") || text.Contains("helmet") || text.Contains("hat") || text.Contains("beard") || text.Contains("eye"))
+				string meshName = skinnedMeshRenderer.name.ToLowerInvariant();
+				if (meshName.Contains("head") || meshName.Contains("hood") || meshName.Contains("hair") || meshName.Contains("mask") || meshName.Contains("helmet") || meshName.Contains("hat") || meshName.Contains("beard") || meshName.Contains("eye"))
 				{
 					if (skinnedMeshRenderer.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly)
 					{
@@ -838,10 +838,10 @@ namespace BriteNor
 		/// ignored for 0.6 s. Yaw stays within ±150 degrees and pitch within -60 to 80; without
 		/// vp_FPCamera the last offsets are used.
 		/// </summary>
-		private Quaternion AirLook(Vector3 ef, Vector3 up)
+		private Quaternion AirLook(Vector3 forward, Vector3 up)
 		{
-			vp_FPCamera vp_FPCamera = this.ply.vp_FPCamera;
-			if (vp_FPCamera != null)
+			vp_FPCamera fpCam = this.ply.vp_FPCamera;
+			if (fpCam != null)
 			{
 				if (this.airLookVeh != this.veh || this.airLookSeat != this.seatNow || float.IsNaN(this.airLastYaw))
 				{
@@ -849,23 +849,23 @@ namespace BriteNor
 					this.airLookSeat = this.seatNow;
 					MzCam.airYaw = 0f;
 					MzCam.airPitch = 0f;
-					this.airLastYaw = vp_FPCamera.yaw3P;
+					this.airLastYaw = fpCam.yaw3P;
 					this.airLookT0 = Time.time;
 					Log.Out("[PellavioCam:Core] first person in an aircraft: view fixed to the airframe, looking down the nose");
 				}
-				float num = Mathf.DeltaAngle(this.airLastYaw, vp_FPCamera.yaw3P);
-				float pitch3P = vp_FPCamera.pitch3P;
-				this.airLastYaw = vp_FPCamera.yaw3P;
-				vp_FPCamera.pitch3P = 0f;
+				float dYaw = Mathf.DeltaAngle(this.airLastYaw, fpCam.yaw3P);
+				float dPitch = fpCam.pitch3P;
+				this.airLastYaw = fpCam.yaw3P;
+				fpCam.pitch3P = 0f;
 				if (Time.time - this.airLookT0 < 0.6f)
 				{
-					num = 0f;
-					pitch3P = 0f;
+					dYaw = 0f;
+					dPitch = 0f;
 				}
-				MzCam.airYaw = Mathf.Clamp(MzCam.airYaw + num, -150f, 150f);
-				MzCam.airPitch = Mathf.Clamp(MzCam.airPitch - pitch3P, -60f, 80f);
+				MzCam.airYaw = Mathf.Clamp(MzCam.airYaw + dYaw, -150f, 150f);
+				MzCam.airPitch = Mathf.Clamp(MzCam.airPitch - dPitch, -60f, 80f);
 			}
-			return Quaternion.LookRotation(ef, up) * Quaternion.Euler(-MzCam.airPitch, MzCam.airYaw, 0f);
+			return Quaternion.LookRotation(forward, up) * Quaternion.Euler(-MzCam.airPitch, MzCam.airYaw, 0f);
 		}
 
 		/// <summary>
@@ -910,10 +910,10 @@ namespace BriteNor
 			}
 			for (int i = 0; i < t.childCount; i++)
 			{
-				Transform transform = MzCam.FindDeep(t.GetChild(i), n);
-				if (transform != null)
+				Transform found = MzCam.FindDeep(t.GetChild(i), n);
+				if (found != null)
 				{
-					return transform;
+					return found;
 				}
 			}
 			return null;
@@ -943,32 +943,32 @@ namespace BriteNor
 			if (this.note == null)
 			{
 				bool present = MzUiStyle.Present;
-				float f = present ? MzUiStyle.K : 1f;
+				float scale = present ? MzUiStyle.K : 1f;
 				this.noteSig = MzUiStyle.Sig;
 				this.bg = new Texture2D(1, 1);
 				this.bg.SetPixel(0, 0, present ? MzUiStyle.Panel : new Color(0.05f, 0.06f, 0.07f, 0.62f));
 				this.bg.Apply();
 				this.note = new GUIStyle(GUI.skin.label)
 				{
-					fontSize = Mathf.RoundToInt((float)(present ? 18 : 13) * f),
+					fontSize = Mathf.RoundToInt((float)(present ? 18 : 13) * scale),
 					alignment = TextAnchor.MiddleCenter,
 					normal = 
 					{
 						background = this.bg,
 						textColor = (present ? MzUiStyle.Text : new Color(0.92f, 0.93f, 0.95f, 1f))
 					},
-					padding = new RectOffset(Mathf.RoundToInt(12f * f), Mathf.RoundToInt(12f * f), Mathf.RoundToInt(5f * f), Mathf.RoundToInt(5f * f))
+					padding = new RectOffset(Mathf.RoundToInt(12f * scale), Mathf.RoundToInt(12f * scale), Mathf.RoundToInt(5f * scale), Mathf.RoundToInt(5f * scale))
 				};
 				if (present && MzUiStyle.Font != null)
 				{
 					this.note.font = MzUiStyle.Font;
 				}
 			}
-			string text = "Camera: " + MzCam.Names[MzCam.mode] + "   (L)";
-			Vector2 vector = this.note.CalcSize(new GUIContent(text));
+			string label = "Camera: " + MzCam.Names[MzCam.mode] + "   (L)";
+			Vector2 size = this.note.CalcSize(new GUIContent(label));
 			// The label is centred horizontally, 96 px above the bottom edge times the same scale
 			// factor.
-			GUI.Label(new Rect(((float)Screen.width - vector.x) * 0.5f, (float)Screen.height - vector.y - 96f * (MzUiStyle.Present ? MzUiStyle.K : 1f), vector.x, vector.y), text, this.note);
+			GUI.Label(new Rect(((float)Screen.width - size.x) * 0.5f, (float)Screen.height - size.y - 96f * (MzUiStyle.Present ? MzUiStyle.K : 1f), size.x, size.y), label, this.note);
 		}
 
 		private void OnDestroy()
