@@ -553,29 +553,29 @@ namespace BriteNor
 						{
 							continue;
 						}
-						string[] array = global::System.IO.File.ReadAllLines(path);
-						for (int i = 0; i < array.Length; i++)
+						string[] lines = global::System.IO.File.ReadAllLines(path);
+						for (int i = 0; i < lines.Length; i++)
 						{
-							int num = array[i].IndexOf('=');
-							// num > 0 requires a key before '='; keys compare case-sensitively.
-							if (num > 0)
+							int eq = lines[i].IndexOf('=');
+							// eq > 0 requires a key before '='; keys compare case-sensitively.
+							if (eq > 0)
 							{
-								string text = array[i].Substring(0, num).Trim();
-								if (text.StartsWith("hood."))
+								string key = lines[i].Substring(0, eq).Trim();
+								if (key.StartsWith("hood."))
 								{
-									string[] array2 = array[i].Substring(num + 1).Trim().Split(new char[]
+									string[] parts = lines[i].Substring(eq + 1).Trim().Split(new char[]
 									{
 										' ',
 										','
 									}, StringSplitOptions.RemoveEmptyEntries);
-									float num2;
-									float num3;
-									float num4;
-									if (array2.Length == 3 && float.TryParse(array2[0], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out num2) && float.TryParse(array2[1], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out num3))
+									float x;
+									float y;
+									float z;
+									if (parts.Length == 3 && float.TryParse(parts[0], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out x) && float.TryParse(parts[1], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out y))
 									{
-										if (float.TryParse(array2[2], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out num4))
+										if (float.TryParse(parts[2], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out z))
 										{
-											MzCam.hoodSet[text.Substring(5)] = new Vector3(num2, num3, num4);
+											MzCam.hoodSet[key.Substring(5)] = new Vector3(x, y, z);
 										}
 									}
 								}
@@ -602,10 +602,10 @@ namespace BriteNor
 			this.hoodLocal = new Vector3(0f, 1.3f, 1.2f);
 			this.vehLen = 4f;
 			this.hoodLook = false;
-			Vector3 vector;
-			if (this.veh != null && this.veh.EntityClass != null && MzCam.HoodSet(this.veh.EntityClass.entityClassName, out vector))
+			Vector3 modPoint;
+			if (this.veh != null && this.veh.EntityClass != null && MzCam.HoodSet(this.veh.EntityClass.entityClassName, out modPoint))
 			{
-				this.hoodLocal = vector;
+				this.hoodLocal = modPoint;
 				this.hoodLook = true;
 				this.hoodLookDir = new Vector3(0f, -0.12f, 1f).normalized;
 				Log.Out("[PellavioCam:Core] hood view at " + this.hoodLocal.ToString("F2") + " (set by the vehicle mod)");
@@ -613,31 +613,31 @@ namespace BriteNor
 			}
 			// Solid non-wheel colliders merge into one box in M's space; each collider's two
 			// extreme world corners are mapped through M and boxed again.
-			Collider[] componentsInChildren = this.veh.GetComponentsInChildren<Collider>(true);
-			bool flag = false;
+			Collider[] colliders = this.veh.GetComponentsInChildren<Collider>(true);
+			bool boxed = false;
 			Bounds bounds = default(Bounds);
-			foreach (Collider collider in componentsInChildren)
+			foreach (Collider collider in colliders)
 			{
 				if (!(collider == null) && !collider.isTrigger && !(collider is WheelCollider))
 				{
-					Bounds bounds2 = collider.bounds;
-					Vector3 point = M.InverseTransformPoint(bounds2.min);
-					Vector3 point2 = M.InverseTransformPoint(bounds2.max);
-					Bounds bounds3 = new Bounds((point + point2) * 0.5f, Vector3.zero);
-					bounds3.Encapsulate(point);
-					bounds3.Encapsulate(point2);
-					if (!flag)
+					Bounds worldBox = collider.bounds;
+					Vector3 min = M.InverseTransformPoint(worldBox.min);
+					Vector3 max = M.InverseTransformPoint(worldBox.max);
+					Bounds box = new Bounds((min + max) * 0.5f, Vector3.zero);
+					box.Encapsulate(min);
+					box.Encapsulate(max);
+					if (!boxed)
 					{
-						bounds = bounds3;
-						flag = true;
+						bounds = box;
+						boxed = true;
 					}
 					else
 					{
-						bounds.Encapsulate(bounds3);
+						bounds.Encapsulate(box);
 					}
 				}
 			}
-			if (!flag)
+			if (!boxed)
 			{
 				return;
 			}
@@ -653,20 +653,20 @@ namespace BriteNor
 				// from 1 m above the box finds the nearest surface, and the camera goes 0.3 m
 				// above it. With no hit, the height is 70 percent up the box; a box from z -2 to 2
 				// gives z = 1.12.
-				float num = bounds.max.z - 0.22f * bounds.size.z;
-				float num2 = bounds.min.y + 0.7f * bounds.size.y;
-				Vector3 origin = M.TransformPoint(new Vector3(0f, bounds.max.y + 1f, num));
-				float num3 = float.MaxValue;
-				foreach (Collider collider2 in componentsInChildren)
+				float probeZ = bounds.max.z - 0.22f * bounds.size.z;
+				float hoodY = bounds.min.y + 0.7f * bounds.size.y;
+				Vector3 origin = M.TransformPoint(new Vector3(0f, bounds.max.y + 1f, probeZ));
+				float nearest = float.MaxValue;
+				foreach (Collider collider in colliders)
 				{
-					RaycastHit raycastHit;
-					if (!(collider2 == null) && !collider2.isTrigger && !(collider2 is WheelCollider) && collider2.Raycast(new Ray(origin, -M.up), out raycastHit, bounds.size.y + 2f) && raycastHit.distance < num3)
+					RaycastHit hit;
+					if (!(collider == null) && !collider.isTrigger && !(collider is WheelCollider) && collider.Raycast(new Ray(origin, -M.up), out hit, bounds.size.y + 2f) && hit.distance < nearest)
 					{
-						num3 = raycastHit.distance;
-						num2 = M.InverseTransformPoint(raycastHit.point).y;
+						nearest = hit.distance;
+						hoodY = M.InverseTransformPoint(hit.point).y;
 					}
 				}
-				this.hoodLocal = new Vector3(0f, num2 + 0.3f, num);
+				this.hoodLocal = new Vector3(0f, hoodY + 0.3f, probeZ);
 				Log.Out("[PellavioCam:Core] hood view at " + this.hoodLocal.ToString("F2") + " (vehicle " + bounds.size.ToString("F2") + ")");
 			}
 		}
