@@ -680,50 +680,50 @@ namespace BriteNor
 		/// </summary>
 		private bool CarHood(Transform M, Bounds cb)
 		{
-			List<Vector3> list = new List<Vector3>();
-			float num = float.MaxValue;
-			float num2 = float.MinValue;
-			float num3 = float.MaxValue;
-			float num4 = float.MinValue;
-			int num5 = 0;
+			List<Vector3> strip = new List<Vector3>();
+			float minZ = float.MaxValue;
+			float maxZ = float.MinValue;
+			float minY = float.MaxValue;
+			float maxY = float.MinValue;
+			int meshCount = 0;
 			foreach (MeshFilter meshFilter in this.veh.GetComponentsInChildren<MeshFilter>(false))
 			{
 				if (!meshFilter.name.StartsWith("MzLod") || (meshFilter.name == "MzLod1" && MzMesh.NotReadable(meshFilter.transform.parent)))
 				{
-					Mesh sharedMesh = meshFilter.sharedMesh;
-					if (!(sharedMesh == null) && sharedMesh.isReadable)
+					Mesh mesh = meshFilter.sharedMesh;
+					if (!(mesh == null) && mesh.isReadable)
 					{
-						Renderer component = meshFilter.GetComponent<Renderer>();
-						if (!(component == null) && component.enabled)
+						Renderer rend = meshFilter.GetComponent<Renderer>();
+						if (!(rend == null) && rend.enabled)
 						{
-							string text = meshFilter.name.ToLowerInvariant();
-							if (!text.Contains("wheel") && !text.Contains("tire") && !text.Contains("tyre") && !text.Contains("glow") && !text.Contains("light") && !text.Contains("mirror"))
+							string meshName = meshFilter.name.ToLowerInvariant();
+							if (!meshName.Contains("wheel") && !meshName.Contains("tire") && !meshName.Contains("tyre") && !meshName.Contains("glow") && !meshName.Contains("light") && !meshName.Contains("mirror"))
 							{
-								Matrix4x4 matrix4x = M.worldToLocalMatrix * meshFilter.transform.localToWorldMatrix;
-								Vector3[] vertices = sharedMesh.vertices;
-								num5++;
-								foreach (Vector3 vector in vertices)
+								Matrix4x4 toM = M.worldToLocalMatrix * meshFilter.transform.localToWorldMatrix;
+								Vector3[] vertices = mesh.vertices;
+								meshCount++;
+								foreach (Vector3 vert in vertices)
 								{
-									Vector3 vector2 = matrix4x.MultiplyPoint3x4(vector);
-									if (vector2.z < num)
+									Vector3 p = toM.MultiplyPoint3x4(vert);
+									if (p.z < minZ)
 									{
-										num = vector2.z;
+										minZ = p.z;
 									}
-									if (vector2.z > num2)
+									if (p.z > maxZ)
 									{
-										num2 = vector2.z;
+										maxZ = p.z;
 									}
-									if (vector2.y < num3)
+									if (p.y < minY)
 									{
-										num3 = vector2.y;
+										minY = p.y;
 									}
-									if (vector2.y > num4)
+									if (p.y > maxY)
 									{
-										num4 = vector2.y;
+										maxY = p.y;
 									}
-									if (vector2.x <= 0.25f && vector2.x >= -0.25f)
+									if (p.x <= 0.25f && p.x >= -0.25f)
 									{
-										list.Add(vector2);
+										strip.Add(p);
 									}
 								}
 							}
@@ -733,40 +733,40 @@ namespace BriteNor
 			}
 			// Mesh extents set the length when a mesh was read and has depth; otherwise the
 			// collider box cb is used.
-			Bounds bounds = (num5 > 0 && num2 > num) ? new Bounds(new Vector3(0f, (num3 + num4) * 0.5f, (num + num2) * 0.5f), new Vector3(1f, num4 - num3, num2 - num)) : cb;
+			Bounds bounds = (meshCount > 0 && maxZ > minZ) ? new Bounds(new Vector3(0f, (minY + maxY) * 0.5f, (minZ + maxZ) * 0.5f), new Vector3(1f, maxY - minY, maxZ - minZ)) : cb;
 			this.vehLen = Mathf.Clamp(bounds.size.z, 1.5f, 20f);
 			// One bin per 0.05 m from the front: a 4 m body gives 81 bins, each holding its
 			// highest strip vertex or negative infinity.
-			int num6 = Mathf.CeilToInt(bounds.size.z / 0.05f) + 1;
-			float[] array = new float[num6];
-			for (int j = 0; j < num6; j++)
+			int bins = Mathf.CeilToInt(bounds.size.z / 0.05f) + 1;
+			float[] tops = new float[bins];
+			for (int j = 0; j < bins; j++)
 			{
-				array[j] = float.NegativeInfinity;
+				tops[j] = float.NegativeInfinity;
 			}
-			foreach (Vector3 vector3 in list)
+			foreach (Vector3 p in strip)
 			{
-				int num7 = Mathf.RoundToInt((bounds.max.z - vector3.z) / 0.05f);
-				if (num7 >= 0 && num7 < num6 && vector3.y > array[num7])
+				int bin = Mathf.RoundToInt((bounds.max.z - p.z) / 0.05f);
+				if (bin >= 0 && bin < bins && p.y > tops[bin])
 				{
-					array[num7] = vector3.y;
+					tops[bin] = p.y;
 				}
 			}
 			// Each bin takes the highest value within two bins either side, which fills small
 			// gaps.
-			float[] array2 = new float[num6];
-			for (int k = 0; k < num6; k++)
+			float[] filled = new float[bins];
+			for (int k = 0; k < bins; k++)
 			{
-				float num8 = float.NegativeInfinity;
-				for (int l = Mathf.Max(0, k - 2); l <= Mathf.Min(num6 - 1, k + 2); l++)
+				float top = float.NegativeInfinity;
+				for (int l = Mathf.Max(0, k - 2); l <= Mathf.Min(bins - 1, k + 2); l++)
 				{
-					num8 = Mathf.Max(num8, array[l]);
+					top = Mathf.Max(top, tops[l]);
 				}
-				array2[k] = num8;
+				filled[k] = top;
 			}
-			array = array2;
+			tops = filled;
 			// With no readable mesh, the point sits 82 percent up the collider box and 36 percent
 			// back from its front.
-			if (num5 == 0)
+			if (meshCount == 0)
 			{
 				this.hoodLocal = new Vector3(0f, bounds.min.y + 0.82f * bounds.size.y, bounds.max.z - 0.36f * bounds.size.z);
 				this.hoodLook = true;
@@ -784,36 +784,36 @@ namespace BriteNor
 			// The search skips the front 10 percent plus six bins and stops before 75 percent of
 			// the bins. It takes the first bin where the top rises over 0.1 m within 0.3 m and
 			// over 0.22 m within 0.6 m; for 81 bins it checks bins 14 to 59.
-			int num9 = Mathf.Max(1, Mathf.RoundToInt(0.1f * bounds.size.z / 0.05f));
-			int num10 = -1;
-			for (int m = num9 + 6; m < num6 - 12; m++)
+			int frontSkip = Mathf.Max(1, Mathf.RoundToInt(0.1f * bounds.size.z / 0.05f));
+			int baseBin = -1;
+			for (int m = frontSkip + 6; m < bins - 12; m++)
 			{
-				if (m < (int)(0.75f * (float)num6) && !float.IsInfinity(array[m]) && !float.IsInfinity(array[m + 6]) && !float.IsInfinity(array[m + 12]) && array[m + 6] - array[m] > 0.1f && array[m + 12] - array[m] > 0.22f)
+				if (m < (int)(0.75f * (float)bins) && !float.IsInfinity(tops[m]) && !float.IsInfinity(tops[m + 6]) && !float.IsInfinity(tops[m + 12]) && tops[m + 6] - tops[m] > 0.1f && tops[m + 12] - tops[m] > 0.22f)
 				{
-					num10 = m;
+					baseBin = m;
 					break;
 				}
 			}
-			if (num10 < 0)
+			if (baseBin < 0)
 			{
 				return false;
 			}
 			// The camera goes 0.25 m ahead of the windscreen base, never into the skipped front
 			// part, and 0.22 m above the highest bonnet point within two bins.
-			int num11 = Mathf.Max(num9, num10 - 5);
-			float num12 = array[num11];
-			for (int n = num11 - 2; n <= num11 + 2; n++)
+			int camBin = Mathf.Max(frontSkip, baseBin - 5);
+			float bonnetY = tops[camBin];
+			for (int n = camBin - 2; n <= camBin + 2; n++)
 			{
-				if (n >= 0 && n < num6 && !float.IsInfinity(array[n]))
+				if (n >= 0 && n < bins && !float.IsInfinity(tops[n]))
 				{
-					num12 = Mathf.Max(num12, array[n]);
+					bonnetY = Mathf.Max(bonnetY, tops[n]);
 				}
 			}
-			if (float.IsInfinity(num12))
+			if (float.IsInfinity(bonnetY))
 			{
 				return false;
 			}
-			this.hoodLocal = new Vector3(0f, num12 + 0.22f, bounds.max.z - (float)num11 * 0.05f);
+			this.hoodLocal = new Vector3(0f, bonnetY + 0.22f, bounds.max.z - (float)camBin * 0.05f);
 			this.hoodLook = true;
 			this.hoodLookDir = new Vector3(0f, -0.12f, 1f).normalized;
 			Log.Out(string.Concat(new string[]
@@ -821,11 +821,11 @@ namespace BriteNor
 				"[PellavioCam:Core] car hood view at ",
 				this.hoodLocal.ToString("F2"),
 				" (windscreen base ",
-				(bounds.max.z - (float)num10 * 0.05f).ToString("F2"),
+				(bounds.max.z - (float)baseBin * 0.05f).ToString("F2"),
 				" m, bonnet top ",
-				num12.ToString("F2"),
+				bonnetY.ToString("F2"),
 				" m, ",
-				num5.ToString(),
+				meshCount.ToString(),
 				" meshes)"
 			}));
 			return true;
