@@ -59,8 +59,8 @@ namespace BriteNor
 				return;
 			}
 			World world = GameManager.Instance == null ? null : GameManager.Instance.World;
-			EntityPlayerLocal entityPlayerLocal = (world == null) ? null : world.GetPrimaryPlayer();
-			EntityVehicle entityVehicle = (entityPlayerLocal == null) ? null : (entityPlayerLocal.AttachedToEntity as EntityVehicle);
+			EntityPlayerLocal player = (world == null) ? null : world.GetPrimaryPlayer();
+			EntityVehicle entityVehicle = (player == null) ? null : (player.AttachedToEntity as EntityVehicle);
 			// A vehicle with no class, or a class not in classes, counts as no vehicle, so an
 			// empty set turns every view off.
 			if (entityVehicle != null && (entityVehicle.EntityClass == null || !this.classes.Contains(entityVehicle.EntityClass.entityClassName)))
@@ -103,11 +103,11 @@ namespace BriteNor
 			// A new vehicle or player first undoes the old view, then clears head, hood and bird
 			// state so they are worked out again; mode is static and carries over to the next
 			// ride.
-			if (entityVehicle != this.veh || entityPlayerLocal != this.ply)
+			if (entityVehicle != this.veh || player != this.ply)
 			{
 				this.Restore();
 				this.veh = entityVehicle;
-				this.ply = entityPlayerLocal;
+				this.ply = player;
 				this.head = null;
 				this.hoodReady = false;
 				this.birdInit = false;
@@ -131,23 +131,23 @@ namespace BriteNor
 				}
 				return;
 			}
-			int num = this.veh.FindAttachSlot(this.ply);
+			int seat = this.veh.FindAttachSlot(this.ply);
 			// In a gunner seat, gunnerSeat makes LateUpdate and OnGUI stand down; seatNow still
 			// follows the seat, so moving on to another seat counts as a change.
-			if (MzTurret.IsGunner(this.veh, num))
+			if (MzTurret.IsGunner(this.veh, seat))
 			{
 				if (this.headHidden || this.nearSaved >= 0f)
 				{
 					this.Restore();
 				}
-				this.seatNow = num;
+				this.seatNow = seat;
 				this.gunnerSeat = true;
 				return;
 			}
 			this.gunnerSeat = false;
 			// A seat change in the same vehicle undoes the view and drops the cached head so it is
 			// found again; -2 marks the first reading of a ride, which is only stored.
-			if (num != this.seatNow)
+			if (seat != this.seatNow)
 			{
 				if (this.seatNow != -2)
 				{
@@ -158,13 +158,13 @@ namespace BriteNor
 						"[PellavioCam:Core] seat ",
 						(this.seatNow + 1).ToString(),
 						" -> ",
-						(num + 1).ToString(),
+						(seat + 1).ToString(),
 						", view ",
 						MzCam.Names[MzCam.mode],
 						" applied again"
 					}));
 				}
-				this.seatNow = num;
+				this.seatNow = seat;
 			}
 			LocalPlayerUI uiforPlayer = LocalPlayerUI.GetUIForPlayer(this.ply);
 			// The key is ignored while a modal window is open. Mode steps 0, 1, 2, 3, then back to
@@ -174,7 +174,7 @@ namespace BriteNor
 			if ((uiforPlayer == null || uiforPlayer.windowManager == null || !uiforPlayer.windowManager.IsModalWindowOpen()) && MzIn.KeyDown(KeyCode.L, MzKeys.View))
 			{
 				MzCam.mode = (MzCam.mode + 1) % 4;
-				if (MzCam.mode == 1 && MzHideCrew.Hidden(this.veh, num))
+				if (MzCam.mode == 1 && MzHideCrew.Hidden(this.veh, seat))
 				{
 					MzCam.mode = 2;
 				}
@@ -202,18 +202,18 @@ namespace BriteNor
 			{
 				return;
 			}
-			Transform transform = camera.transform;
-			Transform transform2 = this.veh.transform;
-			Transform transform3 = transform2;
+			Transform camTf = camera.transform;
+			Transform vehTf = this.veh.transform;
+			Transform frame = vehTf;
 			// A child named M, when present, is the reference frame instead of the root; all hood
 			// and bird offsets are local to it.
-			Transform transform4 = transform2.Find("M");
-			if (transform4 != null)
+			Transform childM = vehTf.Find("M");
+			if (childM != null)
 			{
-				transform3 = transform4;
+				frame = childM;
 			}
-			Vector3 up = transform3.up;
-			Vector3 forward = transform3.forward;
+			Vector3 up = frame.up;
+			Vector3 forward = frame.forward;
 			// This check runs again here because a later seat change can land on a hidden-crew
 			// seat without a key press.
 			if (MzCam.mode == 1 && MzHideCrew.Hidden(this.veh, this.seatNow))
@@ -288,16 +288,16 @@ namespace BriteNor
 				// The eye faces the vehicle's forward unless the body model's forward, flattened
 				// onto the vehicle's up plane, keeps a squared length above 0.25. That means the
 				// body is tilted less than 60 degrees toward up or down.
-				Vector3 vector = forward;
+				Vector3 facing = forward;
 				try
 				{
-					Transform transform5 = (this.ply.emodel != null) ? this.ply.emodel.GetModelTransform() : null;
-					if (transform5 != null)
+					Transform model = (this.ply.emodel != null) ? this.ply.emodel.GetModelTransform() : null;
+					if (model != null)
 					{
-						Vector3 vector2 = Vector3.ProjectOnPlane(transform5.forward, up);
-						if (vector2.sqrMagnitude > 0.25f)
+						Vector3 flatFwd = Vector3.ProjectOnPlane(model.forward, up);
+						if (flatFwd.sqrMagnitude > 0.25f)
 						{
-							vector = vector2.normalized;
+							facing = flatFwd.normalized;
 						}
 					}
 				}
@@ -307,16 +307,16 @@ namespace BriteNor
 				if (this.seatNow != this.eyeLogged)
 				{
 					this.eyeLogged = this.seatNow;
-					Log.Out("[PellavioCam:Core] first person eye: seat " + (this.seatNow + 1).ToString() + " faces " + Vector3.SignedAngle(forward, vector, up).ToString("F0") + " deg from the vehicle's front");
+					Log.Out("[PellavioCam:Core] first person eye: seat " + (this.seatNow + 1).ToString() + " faces " + Vector3.SignedAngle(forward, facing, up).ToString("F0") + " deg from the vehicle's front");
 				}
-				bool flag = this.veh is EntityMzPlane;
+				bool isPlane = this.veh is EntityMzPlane;
 				// The eye sits 0.07 m above the head bone and ahead along the facing, 0.21 m in an
 				// EntityMzPlane and 0.09 m otherwise. Only aircraft get a forced rotation;
 				// elsewhere the game's look rotation is kept.
-				transform.position = this.head.position + up * 0.07f + vector * (flag ? 0.21f : 0.09f);
-				if (flag)
+				camTf.position = this.head.position + up * 0.07f + facing * (isPlane ? 0.21f : 0.09f);
+				if (isPlane)
 				{
-					transform.rotation = this.AirLook(vector, up);
+					camTf.rotation = this.AirLook(facing, up);
 				}
 				MzCam.FirstPersonActive = true;
 				return;
@@ -327,21 +327,21 @@ namespace BriteNor
 				// hoodLook.
 				if (!this.hoodReady)
 				{
-					this.Hood(transform3);
+					this.Hood(frame);
 				}
-				transform.position = transform3.TransformPoint(this.hoodLocal);
+				camTf.position = frame.TransformPoint(this.hoodLocal);
 				// Aircraft get the airframe rotation every frame, and birdInit is set so the
 				// one-time hood look below is skipped.
 				if (this.veh is EntityMzPlane)
 				{
-					transform.rotation = this.AirLook(forward, up);
+					camTf.rotation = this.AirLook(forward, up);
 					this.birdInit = true;
 				}
 				// Otherwise the rotation is forced only on the first frame after birdInit was
 				// cleared; later frames leave rotation to the game.
 				if (this.hoodLook && !this.birdInit)
 				{
-					transform.rotation = Quaternion.LookRotation(transform3.TransformDirection(this.hoodLookDir), transform3.up);
+					camTf.rotation = Quaternion.LookRotation(frame.TransformDirection(this.hoodLookDir), frame.up);
 					this.birdInit = true;
 					return;
 				}
@@ -351,7 +351,7 @@ namespace BriteNor
 				// Bird's eye also needs Hood, because Hood sets vehLen.
 				if (!this.hoodReady)
 				{
-					this.Hood(transform3);
+					this.Hood(frame);
 				}
 				if (!this.birdInit)
 				{
@@ -359,31 +359,31 @@ namespace BriteNor
 					this.birdDist = 1.3f * this.vehLen + 7f;
 					this.birdInit = true;
 				}
-				float y = Input.mouseScrollDelta.y;
-				if (y != 0f)
+				float scroll = Input.mouseScrollDelta.y;
+				if (scroll != 0f)
 				{
 					// Each scroll notch scales the distance by 12 percent, kept within 4 to 60 m;
 					// one notch forward turns 12.2 m into about 10.7 m.
-					this.birdDist = Mathf.Clamp(this.birdDist * (1f - 0.12f * y), 4f, 60f);
+					this.birdDist = Mathf.Clamp(this.birdDist * (1f - 0.12f * scroll), 4f, 60f);
 				}
-				vp_FPCamera vp_FPCamera = this.ply.vp_FPCamera;
+				vp_FPCamera fpCam = this.ply.vp_FPCamera;
 				// Yaw follows the third-person yaw, or the vehicle heading when there is no
 				// vp_FPCamera. The down angle is 45 minus 0.8 times pitch, kept within 10 to 88,
 				// so pitch 0 gives 45 and pitch 50 gives 5, raised to 10.
-				float num = (vp_FPCamera != null) ? vp_FPCamera.yaw3P : transform2.eulerAngles.y;
-				float num2 = (vp_FPCamera != null) ? vp_FPCamera.pitch3P : 0f;
-				float num3 = Mathf.Clamp(45f - 0.8f * num2, 10f, 88f);
-				Vector3 vector3 = transform3.TransformPoint(new Vector3(0f, 0.6f, 0f));
-				Vector3 vector4 = Quaternion.Euler(num3, num, 0f) * Vector3.forward;
+				float yaw = (fpCam != null) ? fpCam.yaw3P : vehTf.eulerAngles.y;
+				float pitch = (fpCam != null) ? fpCam.pitch3P : 0f;
+				float down = Mathf.Clamp(45f - 0.8f * pitch, 10f, 88f);
+				Vector3 pivot = frame.TransformPoint(new Vector3(0f, 0.6f, 0f));
+				Vector3 look = Quaternion.Euler(down, yaw, 0f) * Vector3.forward;
 				// The camera goes birdDist back from a point 0.6 m above the reference origin. It
 				// looks at a spot half a vehicle length further along the horizontal view
 				// direction.
-				transform.position = vector3 - vector4 * this.birdDist;
-				Vector3 vector5 = new Vector3(vector4.x, 0f, vector4.z);
+				camTf.position = pivot - look * this.birdDist;
+				Vector3 ahead = new Vector3(look.x, 0f, look.z);
 				// Looking straight down leaves almost no horizontal part, so it is dropped instead
 				// of normalised.
-				vector5 = ((vector5.sqrMagnitude > 0.0001f) ? vector5.normalized : Vector3.zero);
-				transform.rotation = Quaternion.LookRotation(vector3 + vector5 * (0.5f * this.vehLen) - transform.position, Vector3.up);
+				ahead = ((ahead.sqrMagnitude > 0.0001f) ? ahead.normalized : Vector3.zero);
+				camTf.rotation = Quaternion.LookRotation(pivot + ahead * (0.5f * this.vehLen) - camTf.position, Vector3.up);
 			}
 			// Only bird's eye hides the on-screen icons; Restore puts the flag back.
 			if (MzCam.mode == 3)
@@ -403,16 +403,16 @@ namespace BriteNor
 					XUiC_OnScreenIcons onScreenIconsWindow = (xui != null) ? xui.OnScreenIconsWindow : null;
 					if (onScreenIconsWindow != null && onScreenIconsWindow.screenIconList != null && onScreenIconsWindow.screenIconList.Count != 0 && onScreenIconsWindow.ViewComponent != null)
 					{
-						Vector3 vector = new Vector3(-onScreenIconsWindow.ViewComponent.Size.x * 0.5f, -onScreenIconsWindow.ViewComponent.Size.y * 0.5f, 0f);
+						Vector3 screenOffset = new Vector3(-onScreenIconsWindow.ViewComponent.Size.x * 0.5f, -onScreenIconsWindow.ViewComponent.Size.y * 0.5f, 0f);
 						Vector3 forward = cam.transform.forward;
 						Vector3 position = this.ply.GetPosition();
-						int num = 300;
+						int depth = 300;
 						for (int i = onScreenIconsWindow.screenIconList.Count - 1; i >= 0; i--)
 						{
 							XUiC_OnScreenIcons.OnScreenIcon onScreenIcon = onScreenIconsWindow.screenIconList[i];
 							if (onScreenIcon != null && !onScreenIcon.ReadyForUnload)
 							{
-								onScreenIcon.Update(vector, position, forward, xui, ref num);
+								onScreenIcon.Update(screenOffset, position, forward, xui, ref depth);
 							}
 						}
 					}
@@ -477,8 +477,8 @@ namespace BriteNor
 		{
 			foreach (SkinnedMeshRenderer skinnedMeshRenderer in this.ply.GetComponentsInChildren<SkinnedMeshRenderer>(false))
 			{
-				string text = skinnedMeshRenderer.name.ToLowerInvariant();
-				if (text.Contains("head") || text.Contains("hood") || text.Contains("hair") || text.Contains("mask") || text.Contains("helmet") || text.Contains("hat") || text.Contains("beard") || text.Contains("eye"))
+				string meshName = skinnedMeshRenderer.name.ToLowerInvariant();
+				if (meshName.Contains("head") || meshName.Contains("hood") || meshName.Contains("hair") || meshName.Contains("mask") || meshName.Contains("helmet") || meshName.Contains("hat") || meshName.Contains("beard") || meshName.Contains("eye"))
 				{
 					if (this.hidR.IndexOf(skinnedMeshRenderer) < 0)
 					{
@@ -499,8 +499,8 @@ namespace BriteNor
 		{
 			foreach (SkinnedMeshRenderer skinnedMeshRenderer in this.ply.GetComponentsInChildren<SkinnedMeshRenderer>(false))
 			{
-				string text = skinnedMeshRenderer.name.ToLowerInvariant();
-				if (text.Contains("head") || text.Contains("hood") || text.Contains("hair") || text.Contains("mask") || text.Contains("helmet") || text.Contains("hat") || text.Contains("beard") || text.Contains("eye"))
+				string meshName = skinnedMeshRenderer.name.ToLowerInvariant();
+				if (meshName.Contains("head") || meshName.Contains("hood") || meshName.Contains("hair") || meshName.Contains("mask") || meshName.Contains("helmet") || meshName.Contains("hat") || meshName.Contains("beard") || meshName.Contains("eye"))
 				{
 					if (skinnedMeshRenderer.shadowCastingMode != UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly)
 					{
@@ -553,29 +553,29 @@ namespace BriteNor
 						{
 							continue;
 						}
-						string[] array = global::System.IO.File.ReadAllLines(path);
-						for (int i = 0; i < array.Length; i++)
+						string[] lines = global::System.IO.File.ReadAllLines(path);
+						for (int i = 0; i < lines.Length; i++)
 						{
-							int num = array[i].IndexOf('=');
-							// num > 0 requires a key before '='; keys compare case-sensitively.
-							if (num > 0)
+							int eq = lines[i].IndexOf('=');
+							// eq > 0 requires a key before '='; keys compare case-sensitively.
+							if (eq > 0)
 							{
-								string text = array[i].Substring(0, num).Trim();
-								if (text.StartsWith("hood."))
+								string key = lines[i].Substring(0, eq).Trim();
+								if (key.StartsWith("hood."))
 								{
-									string[] array2 = array[i].Substring(num + 1).Trim().Split(new char[]
+									string[] parts = lines[i].Substring(eq + 1).Trim().Split(new char[]
 									{
 										' ',
 										','
 									}, StringSplitOptions.RemoveEmptyEntries);
-									float num2;
-									float num3;
-									float num4;
-									if (array2.Length == 3 && float.TryParse(array2[0], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out num2) && float.TryParse(array2[1], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out num3))
+									float x;
+									float y;
+									float z;
+									if (parts.Length == 3 && float.TryParse(parts[0], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out x) && float.TryParse(parts[1], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out y))
 									{
-										if (float.TryParse(array2[2], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out num4))
+										if (float.TryParse(parts[2], global::System.Globalization.NumberStyles.Float, global::System.Globalization.CultureInfo.InvariantCulture, out z))
 										{
-											MzCam.hoodSet[text.Substring(5)] = new Vector3(num2, num3, num4);
+											MzCam.hoodSet[key.Substring(5)] = new Vector3(x, y, z);
 										}
 									}
 								}
@@ -602,10 +602,10 @@ namespace BriteNor
 			this.hoodLocal = new Vector3(0f, 1.3f, 1.2f);
 			this.vehLen = 4f;
 			this.hoodLook = false;
-			Vector3 vector;
-			if (this.veh != null && this.veh.EntityClass != null && MzCam.HoodSet(this.veh.EntityClass.entityClassName, out vector))
+			Vector3 modPoint;
+			if (this.veh != null && this.veh.EntityClass != null && MzCam.HoodSet(this.veh.EntityClass.entityClassName, out modPoint))
 			{
-				this.hoodLocal = vector;
+				this.hoodLocal = modPoint;
 				this.hoodLook = true;
 				this.hoodLookDir = new Vector3(0f, -0.12f, 1f).normalized;
 				Log.Out("[PellavioCam:Core] hood view at " + this.hoodLocal.ToString("F2") + " (set by the vehicle mod)");
@@ -613,31 +613,31 @@ namespace BriteNor
 			}
 			// Solid non-wheel colliders merge into one box in M's space; each collider's two
 			// extreme world corners are mapped through M and boxed again.
-			Collider[] componentsInChildren = this.veh.GetComponentsInChildren<Collider>(true);
-			bool flag = false;
+			Collider[] colliders = this.veh.GetComponentsInChildren<Collider>(true);
+			bool boxed = false;
 			Bounds bounds = default(Bounds);
-			foreach (Collider collider in componentsInChildren)
+			foreach (Collider collider in colliders)
 			{
 				if (!(collider == null) && !collider.isTrigger && !(collider is WheelCollider))
 				{
-					Bounds bounds2 = collider.bounds;
-					Vector3 point = M.InverseTransformPoint(bounds2.min);
-					Vector3 point2 = M.InverseTransformPoint(bounds2.max);
-					Bounds bounds3 = new Bounds((point + point2) * 0.5f, Vector3.zero);
-					bounds3.Encapsulate(point);
-					bounds3.Encapsulate(point2);
-					if (!flag)
+					Bounds worldBox = collider.bounds;
+					Vector3 min = M.InverseTransformPoint(worldBox.min);
+					Vector3 max = M.InverseTransformPoint(worldBox.max);
+					Bounds box = new Bounds((min + max) * 0.5f, Vector3.zero);
+					box.Encapsulate(min);
+					box.Encapsulate(max);
+					if (!boxed)
 					{
-						bounds = bounds3;
-						flag = true;
+						bounds = box;
+						boxed = true;
 					}
 					else
 					{
-						bounds.Encapsulate(bounds3);
+						bounds.Encapsulate(box);
 					}
 				}
 			}
-			if (!flag)
+			if (!boxed)
 			{
 				return;
 			}
@@ -653,20 +653,20 @@ namespace BriteNor
 				// from 1 m above the box finds the nearest surface, and the camera goes 0.3 m
 				// above it. With no hit, the height is 70 percent up the box; a box from z -2 to 2
 				// gives z = 1.12.
-				float num = bounds.max.z - 0.22f * bounds.size.z;
-				float num2 = bounds.min.y + 0.7f * bounds.size.y;
-				Vector3 origin = M.TransformPoint(new Vector3(0f, bounds.max.y + 1f, num));
-				float num3 = float.MaxValue;
-				foreach (Collider collider2 in componentsInChildren)
+				float probeZ = bounds.max.z - 0.22f * bounds.size.z;
+				float hoodY = bounds.min.y + 0.7f * bounds.size.y;
+				Vector3 origin = M.TransformPoint(new Vector3(0f, bounds.max.y + 1f, probeZ));
+				float nearest = float.MaxValue;
+				foreach (Collider collider in colliders)
 				{
-					RaycastHit raycastHit;
-					if (!(collider2 == null) && !collider2.isTrigger && !(collider2 is WheelCollider) && collider2.Raycast(new Ray(origin, -M.up), out raycastHit, bounds.size.y + 2f) && raycastHit.distance < num3)
+					RaycastHit hit;
+					if (!(collider == null) && !collider.isTrigger && !(collider is WheelCollider) && collider.Raycast(new Ray(origin, -M.up), out hit, bounds.size.y + 2f) && hit.distance < nearest)
 					{
-						num3 = raycastHit.distance;
-						num2 = M.InverseTransformPoint(raycastHit.point).y;
+						nearest = hit.distance;
+						hoodY = M.InverseTransformPoint(hit.point).y;
 					}
 				}
-				this.hoodLocal = new Vector3(0f, num2 + 0.3f, num);
+				this.hoodLocal = new Vector3(0f, hoodY + 0.3f, probeZ);
 				Log.Out("[PellavioCam:Core] hood view at " + this.hoodLocal.ToString("F2") + " (vehicle " + bounds.size.ToString("F2") + ")");
 			}
 		}
@@ -680,50 +680,50 @@ namespace BriteNor
 		/// </summary>
 		private bool CarHood(Transform M, Bounds cb)
 		{
-			List<Vector3> list = new List<Vector3>();
-			float num = float.MaxValue;
-			float num2 = float.MinValue;
-			float num3 = float.MaxValue;
-			float num4 = float.MinValue;
-			int num5 = 0;
+			List<Vector3> strip = new List<Vector3>();
+			float minZ = float.MaxValue;
+			float maxZ = float.MinValue;
+			float minY = float.MaxValue;
+			float maxY = float.MinValue;
+			int meshCount = 0;
 			foreach (MeshFilter meshFilter in this.veh.GetComponentsInChildren<MeshFilter>(false))
 			{
 				if (!meshFilter.name.StartsWith("MzLod") || (meshFilter.name == "MzLod1" && MzMesh.NotReadable(meshFilter.transform.parent)))
 				{
-					Mesh sharedMesh = meshFilter.sharedMesh;
-					if (!(sharedMesh == null) && sharedMesh.isReadable)
+					Mesh mesh = meshFilter.sharedMesh;
+					if (!(mesh == null) && mesh.isReadable)
 					{
-						Renderer component = meshFilter.GetComponent<Renderer>();
-						if (!(component == null) && component.enabled)
+						Renderer rend = meshFilter.GetComponent<Renderer>();
+						if (!(rend == null) && rend.enabled)
 						{
-							string text = meshFilter.name.ToLowerInvariant();
-							if (!text.Contains("wheel") && !text.Contains("tire") && !text.Contains("tyre") && !text.Contains("glow") && !text.Contains("light") && !text.Contains("mirror"))
+							string meshName = meshFilter.name.ToLowerInvariant();
+							if (!meshName.Contains("wheel") && !meshName.Contains("tire") && !meshName.Contains("tyre") && !meshName.Contains("glow") && !meshName.Contains("light") && !meshName.Contains("mirror"))
 							{
-								Matrix4x4 matrix4x = M.worldToLocalMatrix * meshFilter.transform.localToWorldMatrix;
-								Vector3[] vertices = sharedMesh.vertices;
-								num5++;
-								foreach (Vector3 vector in vertices)
+								Matrix4x4 toM = M.worldToLocalMatrix * meshFilter.transform.localToWorldMatrix;
+								Vector3[] vertices = mesh.vertices;
+								meshCount++;
+								foreach (Vector3 vert in vertices)
 								{
-									Vector3 vector2 = matrix4x.MultiplyPoint3x4(vector);
-									if (vector2.z < num)
+									Vector3 p = toM.MultiplyPoint3x4(vert);
+									if (p.z < minZ)
 									{
-										num = vector2.z;
+										minZ = p.z;
 									}
-									if (vector2.z > num2)
+									if (p.z > maxZ)
 									{
-										num2 = vector2.z;
+										maxZ = p.z;
 									}
-									if (vector2.y < num3)
+									if (p.y < minY)
 									{
-										num3 = vector2.y;
+										minY = p.y;
 									}
-									if (vector2.y > num4)
+									if (p.y > maxY)
 									{
-										num4 = vector2.y;
+										maxY = p.y;
 									}
-									if (vector2.x <= 0.25f && vector2.x >= -0.25f)
+									if (p.x <= 0.25f && p.x >= -0.25f)
 									{
-										list.Add(vector2);
+										strip.Add(p);
 									}
 								}
 							}
@@ -733,40 +733,40 @@ namespace BriteNor
 			}
 			// Mesh extents set the length when a mesh was read and has depth; otherwise the
 			// collider box cb is used.
-			Bounds bounds = (num5 > 0 && num2 > num) ? new Bounds(new Vector3(0f, (num3 + num4) * 0.5f, (num + num2) * 0.5f), new Vector3(1f, num4 - num3, num2 - num)) : cb;
+			Bounds bounds = (meshCount > 0 && maxZ > minZ) ? new Bounds(new Vector3(0f, (minY + maxY) * 0.5f, (minZ + maxZ) * 0.5f), new Vector3(1f, maxY - minY, maxZ - minZ)) : cb;
 			this.vehLen = Mathf.Clamp(bounds.size.z, 1.5f, 20f);
 			// One bin per 0.05 m from the front: a 4 m body gives 81 bins, each holding its
 			// highest strip vertex or negative infinity.
-			int num6 = Mathf.CeilToInt(bounds.size.z / 0.05f) + 1;
-			float[] array = new float[num6];
-			for (int j = 0; j < num6; j++)
+			int bins = Mathf.CeilToInt(bounds.size.z / 0.05f) + 1;
+			float[] tops = new float[bins];
+			for (int j = 0; j < bins; j++)
 			{
-				array[j] = float.NegativeInfinity;
+				tops[j] = float.NegativeInfinity;
 			}
-			foreach (Vector3 vector3 in list)
+			foreach (Vector3 p in strip)
 			{
-				int num7 = Mathf.RoundToInt((bounds.max.z - vector3.z) / 0.05f);
-				if (num7 >= 0 && num7 < num6 && vector3.y > array[num7])
+				int bin = Mathf.RoundToInt((bounds.max.z - p.z) / 0.05f);
+				if (bin >= 0 && bin < bins && p.y > tops[bin])
 				{
-					array[num7] = vector3.y;
+					tops[bin] = p.y;
 				}
 			}
 			// Each bin takes the highest value within two bins either side, which fills small
 			// gaps.
-			float[] array2 = new float[num6];
-			for (int k = 0; k < num6; k++)
+			float[] filled = new float[bins];
+			for (int k = 0; k < bins; k++)
 			{
-				float num8 = float.NegativeInfinity;
-				for (int l = Mathf.Max(0, k - 2); l <= Mathf.Min(num6 - 1, k + 2); l++)
+				float top = float.NegativeInfinity;
+				for (int l = Mathf.Max(0, k - 2); l <= Mathf.Min(bins - 1, k + 2); l++)
 				{
-					num8 = Mathf.Max(num8, array[l]);
+					top = Mathf.Max(top, tops[l]);
 				}
-				array2[k] = num8;
+				filled[k] = top;
 			}
-			array = array2;
+			tops = filled;
 			// With no readable mesh, the point sits 82 percent up the collider box and 36 percent
 			// back from its front.
-			if (num5 == 0)
+			if (meshCount == 0)
 			{
 				this.hoodLocal = new Vector3(0f, bounds.min.y + 0.82f * bounds.size.y, bounds.max.z - 0.36f * bounds.size.z);
 				this.hoodLook = true;
@@ -784,36 +784,36 @@ namespace BriteNor
 			// The search skips the front 10 percent plus six bins and stops before 75 percent of
 			// the bins. It takes the first bin where the top rises over 0.1 m within 0.3 m and
 			// over 0.22 m within 0.6 m; for 81 bins it checks bins 14 to 59.
-			int num9 = Mathf.Max(1, Mathf.RoundToInt(0.1f * bounds.size.z / 0.05f));
-			int num10 = -1;
-			for (int m = num9 + 6; m < num6 - 12; m++)
+			int frontSkip = Mathf.Max(1, Mathf.RoundToInt(0.1f * bounds.size.z / 0.05f));
+			int baseBin = -1;
+			for (int m = frontSkip + 6; m < bins - 12; m++)
 			{
-				if (m < (int)(0.75f * (float)num6) && !float.IsInfinity(array[m]) && !float.IsInfinity(array[m + 6]) && !float.IsInfinity(array[m + 12]) && array[m + 6] - array[m] > 0.1f && array[m + 12] - array[m] > 0.22f)
+				if (m < (int)(0.75f * (float)bins) && !float.IsInfinity(tops[m]) && !float.IsInfinity(tops[m + 6]) && !float.IsInfinity(tops[m + 12]) && tops[m + 6] - tops[m] > 0.1f && tops[m + 12] - tops[m] > 0.22f)
 				{
-					num10 = m;
+					baseBin = m;
 					break;
 				}
 			}
-			if (num10 < 0)
+			if (baseBin < 0)
 			{
 				return false;
 			}
 			// The camera goes 0.25 m ahead of the windscreen base, never into the skipped front
 			// part, and 0.22 m above the highest bonnet point within two bins.
-			int num11 = Mathf.Max(num9, num10 - 5);
-			float num12 = array[num11];
-			for (int n = num11 - 2; n <= num11 + 2; n++)
+			int camBin = Mathf.Max(frontSkip, baseBin - 5);
+			float bonnetY = tops[camBin];
+			for (int n = camBin - 2; n <= camBin + 2; n++)
 			{
-				if (n >= 0 && n < num6 && !float.IsInfinity(array[n]))
+				if (n >= 0 && n < bins && !float.IsInfinity(tops[n]))
 				{
-					num12 = Mathf.Max(num12, array[n]);
+					bonnetY = Mathf.Max(bonnetY, tops[n]);
 				}
 			}
-			if (float.IsInfinity(num12))
+			if (float.IsInfinity(bonnetY))
 			{
 				return false;
 			}
-			this.hoodLocal = new Vector3(0f, num12 + 0.22f, bounds.max.z - (float)num11 * 0.05f);
+			this.hoodLocal = new Vector3(0f, bonnetY + 0.22f, bounds.max.z - (float)camBin * 0.05f);
 			this.hoodLook = true;
 			this.hoodLookDir = new Vector3(0f, -0.12f, 1f).normalized;
 			Log.Out(string.Concat(new string[]
@@ -821,11 +821,11 @@ namespace BriteNor
 				"[PellavioCam:Core] car hood view at ",
 				this.hoodLocal.ToString("F2"),
 				" (windscreen base ",
-				(bounds.max.z - (float)num10 * 0.05f).ToString("F2"),
+				(bounds.max.z - (float)baseBin * 0.05f).ToString("F2"),
 				" m, bonnet top ",
-				num12.ToString("F2"),
+				bonnetY.ToString("F2"),
 				" m, ",
-				num5.ToString(),
+				meshCount.ToString(),
 				" meshes)"
 			}));
 			return true;
@@ -838,10 +838,10 @@ namespace BriteNor
 		/// ignored for 0.6 s. Yaw stays within ±150 degrees and pitch within -60 to 80; without
 		/// vp_FPCamera the last offsets are used.
 		/// </summary>
-		private Quaternion AirLook(Vector3 ef, Vector3 up)
+		private Quaternion AirLook(Vector3 forward, Vector3 up)
 		{
-			vp_FPCamera vp_FPCamera = this.ply.vp_FPCamera;
-			if (vp_FPCamera != null)
+			vp_FPCamera fpCam = this.ply.vp_FPCamera;
+			if (fpCam != null)
 			{
 				if (this.airLookVeh != this.veh || this.airLookSeat != this.seatNow || float.IsNaN(this.airLastYaw))
 				{
@@ -849,23 +849,23 @@ namespace BriteNor
 					this.airLookSeat = this.seatNow;
 					MzCam.airYaw = 0f;
 					MzCam.airPitch = 0f;
-					this.airLastYaw = vp_FPCamera.yaw3P;
+					this.airLastYaw = fpCam.yaw3P;
 					this.airLookT0 = Time.time;
 					Log.Out("[PellavioCam:Core] first person in an aircraft: view fixed to the airframe, looking down the nose");
 				}
-				float num = Mathf.DeltaAngle(this.airLastYaw, vp_FPCamera.yaw3P);
-				float pitch3P = vp_FPCamera.pitch3P;
-				this.airLastYaw = vp_FPCamera.yaw3P;
-				vp_FPCamera.pitch3P = 0f;
+				float dYaw = Mathf.DeltaAngle(this.airLastYaw, fpCam.yaw3P);
+				float dPitch = fpCam.pitch3P;
+				this.airLastYaw = fpCam.yaw3P;
+				fpCam.pitch3P = 0f;
 				if (Time.time - this.airLookT0 < 0.6f)
 				{
-					num = 0f;
-					pitch3P = 0f;
+					dYaw = 0f;
+					dPitch = 0f;
 				}
-				MzCam.airYaw = Mathf.Clamp(MzCam.airYaw + num, -150f, 150f);
-				MzCam.airPitch = Mathf.Clamp(MzCam.airPitch - pitch3P, -60f, 80f);
+				MzCam.airYaw = Mathf.Clamp(MzCam.airYaw + dYaw, -150f, 150f);
+				MzCam.airPitch = Mathf.Clamp(MzCam.airPitch - dPitch, -60f, 80f);
 			}
-			return Quaternion.LookRotation(ef, up) * Quaternion.Euler(-MzCam.airPitch, MzCam.airYaw, 0f);
+			return Quaternion.LookRotation(forward, up) * Quaternion.Euler(-MzCam.airPitch, MzCam.airYaw, 0f);
 		}
 
 		/// <summary>
@@ -910,10 +910,10 @@ namespace BriteNor
 			}
 			for (int i = 0; i < t.childCount; i++)
 			{
-				Transform transform = MzCam.FindDeep(t.GetChild(i), n);
-				if (transform != null)
+				Transform found = MzCam.FindDeep(t.GetChild(i), n);
+				if (found != null)
 				{
-					return transform;
+					return found;
 				}
 			}
 			return null;
@@ -943,32 +943,32 @@ namespace BriteNor
 			if (this.note == null)
 			{
 				bool present = MzUiStyle.Present;
-				float f = present ? MzUiStyle.K : 1f;
+				float scale = present ? MzUiStyle.K : 1f;
 				this.noteSig = MzUiStyle.Sig;
 				this.bg = new Texture2D(1, 1);
 				this.bg.SetPixel(0, 0, present ? MzUiStyle.Panel : new Color(0.05f, 0.06f, 0.07f, 0.62f));
 				this.bg.Apply();
 				this.note = new GUIStyle(GUI.skin.label)
 				{
-					fontSize = Mathf.RoundToInt((float)(present ? 18 : 13) * f),
+					fontSize = Mathf.RoundToInt((float)(present ? 18 : 13) * scale),
 					alignment = TextAnchor.MiddleCenter,
 					normal = 
 					{
 						background = this.bg,
 						textColor = (present ? MzUiStyle.Text : new Color(0.92f, 0.93f, 0.95f, 1f))
 					},
-					padding = new RectOffset(Mathf.RoundToInt(12f * f), Mathf.RoundToInt(12f * f), Mathf.RoundToInt(5f * f), Mathf.RoundToInt(5f * f))
+					padding = new RectOffset(Mathf.RoundToInt(12f * scale), Mathf.RoundToInt(12f * scale), Mathf.RoundToInt(5f * scale), Mathf.RoundToInt(5f * scale))
 				};
 				if (present && MzUiStyle.Font != null)
 				{
 					this.note.font = MzUiStyle.Font;
 				}
 			}
-			string text = "Camera: " + MzCam.Names[MzCam.mode] + "   (L)";
-			Vector2 vector = this.note.CalcSize(new GUIContent(text));
+			string label = "Camera: " + MzCam.Names[MzCam.mode] + "   (L)";
+			Vector2 size = this.note.CalcSize(new GUIContent(label));
 			// The label is centred horizontally, 96 px above the bottom edge times the same scale
 			// factor.
-			GUI.Label(new Rect(((float)Screen.width - vector.x) * 0.5f, (float)Screen.height - vector.y - 96f * (MzUiStyle.Present ? MzUiStyle.K : 1f), vector.x, vector.y), text, this.note);
+			GUI.Label(new Rect(((float)Screen.width - size.x) * 0.5f, (float)Screen.height - size.y - 96f * (MzUiStyle.Present ? MzUiStyle.K : 1f), size.x, size.y), label, this.note);
 		}
 
 		private void OnDestroy()
