@@ -32,10 +32,10 @@ namespace BriteNor {
                 float f;
                 // Example: 'shield:2500.7' gives 2500 and 'shield:-5' gives 0. A non-numeric
                 // shield leaves the value at 10000.
-                bool num = float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out f);
+                bool isNum = float.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out f);
                 switch (k) {
                     case "shield":
-                        if (num) {
+                        if (isNum) {
                             a.shield = Mathf.Max(0, (int)f);
                         }
                         break;
