@@ -206,9 +206,7 @@ namespace BriteNor.Tests
         public void HudWithTwoCornersIsWarnedAndThePlaneStillFlies()
         {
             string mods = Host.NewMods("PellavioAircraft");
-            string worn = Path.Combine(mods, "PellavioWorn");
-            Directory.CreateDirectory(Path.Combine(worn, "Config"));
-            File.WriteAllText(Path.Combine(worn, "ModInfo.xml"), "<xml><Name value=\"PellavioWorn\"/></xml>");
+            string worn = Host.NewMod(mods, "PellavioWorn");
             File.WriteAllText(Path.Combine(worn, "PellavioVehicle.txt"), "seatnames.pellavioWorn = Pilot|Gunner\n");
             File.WriteAllText(Path.Combine(worn, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"pellavioWorn\" extends=\"pellavioStriker\"/></entity_classes>");
             XElement v = XDocument.Load(Path.Combine(Host.Root, "stubs", "Mods", "PellavioAircraft", "Config", "vehicles.xml")).Root.Elements("vehicle").First(e => (string)e.Attribute("name") == "pellavioStriker");

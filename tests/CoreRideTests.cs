@@ -22,14 +22,10 @@ namespace BriteNor.Tests
         public void RegistryReadsVehicleModsAndLeavesOlderCameraModsAlone()
         {
             string mods = Host.NewMods("PellavioAircraft", "PellavioCars");
-            string old = Path.Combine(mods, "OldCars");
-            Directory.CreateDirectory(Path.Combine(old, "Config"));
-            File.WriteAllText(Path.Combine(old, "ModInfo.xml"), "<xml><Name value=\"OldCars\"/></xml>");
+            string old = Host.NewMod(mods, "OldCars");
             File.WriteAllText(Path.Combine(old, "PellavioVehicle.txt"), "seatnames.oldCar = Pilot\n");
             File.WriteAllText(Path.Combine(old, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"oldCar\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
-            string own = Path.Combine(mods, "OwnHud");
-            Directory.CreateDirectory(Path.Combine(own, "Config"));
-            File.WriteAllText(Path.Combine(own, "ModInfo.xml"), "<xml><Name value=\"OwnHud\"/></xml>");
+            string own = Host.NewMod(mods, "OwnHud");
             File.WriteAllText(Path.Combine(own, "PellavioVehicle.txt"), "hud = false\n");
             File.WriteAllText(Path.Combine(own, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"ownHudCar\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
             // Any loadable assembly stands for the older release's own camera DLL.
@@ -71,9 +67,8 @@ namespace BriteNor.Tests
         public void UiStyleComesFromTheGlobalStyleEntries()
         {
             string mods = Host.NewMods("PellavioCars");
-            string skin = Path.Combine(mods, "SkinBlue");
+            string skin = Host.NewMod(mods, "SkinBlue");
             Directory.CreateDirectory(Path.Combine(skin, "Config", "XUi"));
-            File.WriteAllText(Path.Combine(skin, "ModInfo.xml"), "<xml><Name value=\"SkinBlue\"/></xml>");
             File.WriteAllText(Path.Combine(skin, "Config", "XUi", "styles.xml"), "<styles><global><style_entry name=\"mzAccent\" value=\"0,128,255\"/></global></styles>");
             string log = Host.Run("spawn pellavioCar 5 40 5;enter 172 0;step 5;screen", mods: mods);
             Assert.Contains("[PellavioHud:Core] Pellavio UI style: plate 13,15,18,184, text 235,237,242, accent 0,128,255, font game default, scale 1.00", log);

@@ -34,9 +34,7 @@ namespace BriteNor.Tests
             Assert.Contains("block at 5, 40, 5: air damage 0 of 100\nblock at 9, 40, 5: pellavioTallGrass damage 0 of 1\n", log);
 
             string mods = Host.NewMods("PellavioAircraft", "PellavioCars");
-            string old = Path.Combine(mods, "OldCam");
-            Directory.CreateDirectory(old);
-            File.WriteAllText(Path.Combine(old, "ModInfo.xml"), "<xml><Name value=\"OldCam\"/></xml>");
+            string old = Host.NewMod(mods, "OldCam");
             string dll = Path.Combine(old, "PellavioCam_Old.dll");
             PersistedAssemblyBuilder ab = new PersistedAssemblyBuilder(new AssemblyName("PellavioCam_Old") { Version = new Version(1, 20, 0, 0) }, typeof(object).Assembly);
             ab.DefineDynamicModule("PellavioCam_Old");

@@ -63,6 +63,16 @@ namespace BriteNor.Tests
             return d;
         }
 
+        // A mod folder of that name in a mods folder, with its ModInfo.xml and an empty Config
+        // folder; returns its path.
+        public static string NewMod(string mods, string name)
+        {
+            string d = Path.Combine(mods, name);
+            Directory.CreateDirectory(Path.Combine(d, "Config"));
+            File.WriteAllText(Path.Combine(d, "ModInfo.xml"), "<xml><Name value=\"" + name + "\"/></xml>");
+            return d;
+        }
+
         public static string Run(string commands, bool dedicated = false, string data = null, bool debug = false, string mods = null)
         {
             string game = Path.Combine(AppContext.BaseDirectory, "Game.dll");

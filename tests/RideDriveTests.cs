@@ -88,9 +88,7 @@ namespace BriteNor.Tests
         public void EmptyDriveLineIsLoggedAndTheLinesAfterItLoad()
         {
             string mods = Host.NewMods("PellavioCars");
-            string kart = Path.Combine(mods, "PellavioKartRam");
-            Directory.CreateDirectory(kart);
-            File.WriteAllText(Path.Combine(kart, "ModInfo.xml"), "<xml><Name value=\"PellavioKartRam\"/></xml>");
+            string kart = Host.NewMod(mods, "PellavioKartRam");
             File.WriteAllText(Path.Combine(kart, "PellavioVehicle.txt"), "drive.pellavioKart =\nram.pellavioKart = 300, 50\n");
             string log = Host.Run("spawn pellavioKart 0 40.5 0;enter 172 0;step 5", mods: mods);
             Assert.Contains("WRN [PellavioRam] PellavioKartRam: bad line drive.pellavioKart =", log);
@@ -162,8 +160,7 @@ namespace BriteNor.Tests
             Assert.Contains("refuel with ammoGasCan: 0 used, fuel 200.00 of 200.00", log);
 
             string mods = Host.NewMods();
-            Directory.CreateDirectory(Path.Combine(mods, "Ev", "Config"));
-            File.WriteAllText(Path.Combine(mods, "Ev", "ModInfo.xml"), "<xml><Name value=\"Ev\"/></xml>");
+            Host.NewMod(mods, "Ev");
             File.WriteAllText(Path.Combine(mods, "Ev", "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"mzutvgem\"><property name=\"Class\" value=\"EntityVJeep\"/></entity_class></entity_classes>");
             File.WriteAllText(Path.Combine(mods, "Ev", "Config", "vehicles.xml"), "<vehicles><vehicle name=\"mzutvgem\"><property name=\"FuelMax\" value=\"20\"/></vehicle></vehicles>");
             log = Host.Run("spawn mzutvgem 0 40.5 10;give mzEVBatteryCell 3;enter 172 0;hold W;wait 2;release W;refuel 172", mods: mods);

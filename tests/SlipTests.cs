@@ -38,9 +38,7 @@ namespace BriteNor.Tests
         public void TwinGunsAlternateStations()
         {
             string mods = Host.NewMods("PellavioAircraft");
-            string twin = Path.Combine(mods, "PellavioTwin");
-            Directory.CreateDirectory(Path.Combine(twin, "Config"));
-            File.WriteAllText(Path.Combine(twin, "ModInfo.xml"), "<xml><Name value=\"PellavioTwin\"/></xml>");
+            string twin = Host.NewMod(mods, "PellavioTwin");
             File.WriteAllText(Path.Combine(twin, "PellavioVehicle.txt"), "seatnames.pellavioTwin = Pilot|Gunner\n"
                 + "airweapon.43=name:Twin gun;item:mzAmmo20mm;gun:true;aim:false;tracer:true;groundOk:true;rpm:600;per:1;spread:0;range:300;launch:900;life:0.05\n");
             File.WriteAllText(Path.Combine(twin, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"pellavioTwin\" extends=\"pellavioStriker\"/></entity_classes>");

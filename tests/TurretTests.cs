@@ -47,9 +47,7 @@ namespace BriteNor.Tests
         public void AutoWithoutCoaxAmmunitionKeepsFiringTheMainGun()
         {
             string mods = Host.NewMods("PellavioCars", "StandInEnemies");
-            string coax = Path.Combine(mods, "PellavioCoax");
-            Directory.CreateDirectory(coax);
-            File.WriteAllText(Path.Combine(coax, "ModInfo.xml"), "<xml><Name value=\"PellavioCoax\"/></xml>");
+            string coax = Host.NewMod(mods, "PellavioCoax");
             string line = File.ReadAllLines(Path.Combine(Host.Root, "stubs", "Mods", "PellavioCars", "PellavioVehicle.txt")).First(l => l.StartsWith("turret.pellavioApc"));
             File.WriteAllText(Path.Combine(coax, "PellavioVehicle.txt"), line + ",coaxauto:30,autotough:2000\n");
             string log = Host.Run("spawn pellavioApc 0 41 0;spawn pellavioZombie 0 40 28;enter 172 1;"
