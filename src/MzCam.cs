@@ -644,7 +644,6 @@ namespace BriteNor
 			// vehLen is the box length clamped to 1.5 to 20 m; CarHood may replace it with a
 			// mesh-based length.
 			this.vehLen = Mathf.Clamp(bounds.size.z, 1.5f, 20f);
-			this.hoodLook = false;
 			// Some class names skip the car search; otherwise the probe runs only when CarHood
 			// finds no windscreen.
 			if (this.veh.EntityClass.entityClassName.Contains("F117") || !this.CarHood(M, bounds))
