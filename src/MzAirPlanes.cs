@@ -908,9 +908,9 @@ namespace BriteNor {
                 // its own file.
                 if (planes.Count > 0) {
                     planes.Clear();
-                    store = null;
                     GunnerPlane = null;
                 }
+                store = null;
                 ClearBombs();
                 foreach (Mark m in marks.Values) {
                     if (m.go != null)

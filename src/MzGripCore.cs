@@ -320,8 +320,8 @@ namespace BriteNor
 				radial.Add(rr.magnitude); along.Add(al);
 			}
 			// Medians keep stray inner points or spoke roots from pulling the radius.
-			rc = Median(radial);
-			float mid = Median(along);
+			rc = Median(new List<float>(radial));
+			float mid = Median(new List<float>(along));
 			List<float> tub = new List<float>();
 			// Each point's distance from the tube's centre circle (radius rc, height mid); for
 			// example, 15 mm out and 20 mm along gives 25 mm, and the median becomes the tube
@@ -707,7 +707,7 @@ namespace BriteNor
 			BuildArcs();
 			// Wheel-frame homes start as the car homes, and are replaced below for shaped wheels.
 			homeWL = L.home; homeWR = R.home;
-			if (!round && !homeSet)
+			if (!round && (low || !homeSet))
 			{
 				// Shaped wheel: the nearest usable grip to the low or the level home.
 				if (low) { homeWL = GripNear(200f, 215f); homeWR = GripNear(-20f, -35f); }

@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Text;
 using Xunit;
 
 namespace BriteNor.Tests
@@ -15,13 +18,46 @@ namespace BriteNor.Tests
         {
             string log = Host.Run("spawn pellavioCar 0 40.5 10;spawn pellavioKart 10 40.5 10;enter 172 0;step 10;sleep 0.5;step 230;hold A;step 120;release A;enter 173 0;step 40");
             Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel round, column axis from the steering joint (0 deg from the mesh's own), spokes 0, hands 215 / -35 deg", log);
-            Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel SteeringWheel rim r 19.0 cm, tube 2.5 cm, finger chains 5/5, rest pose read", log);
+            Assert.Contains("[PellavioGrip:Core] pellavioCar: wheel SteeringWheel rim r 19.0 cm, tube 1.8 cm, finger chains 5/5, rest pose read", log);
             // The left hand holds near its home (215 = -145 deg; a few degrees lower while the
             // seat fit, worked out on a worker thread, has not yet set the hips) and goes round
             // with the wheel.
             Assert.Matches(@"pellavioCar: wheel turned 0 deg, interior field [^|]*\| L wrapped at -1(4[5-9]|5\d|60) deg \(roll 15, diagonal 0\)", log);
             Assert.Matches(@"pellavioCar: wheel turned 90 deg, interior field (132 triangles|not ready) \| L wrapped low at -11\d deg", log);
             Assert.Contains("[PellavioGrip:Core] pellavioKart: no readable steering-wheel mesh, the game's hand pose is kept", log);
+        }
+
+        // J11 on a shaped wheel (an oval rim, 19 by 12 cm) in a low-grip class family: the hands
+        // go to the grips that the oval offers nearest the low homes, not to the round-wheel low
+        // clocks.
+        [Fact]
+        public void ShapedWheelInALowGripFamilyTakesItsOwnGrips()
+        {
+            string mods = Host.NewMods("PellavioCars");
+            string sport = Host.NewMod(mods, "Sport");
+            string res = Path.Combine(sport, "Resources", "sport");
+            Directory.CreateDirectory(res);
+            string cars = Path.Combine(Host.Root, "stubs", "Mods", "PellavioCars", "Resources", "pellaviocars");
+            foreach (string f in Directory.GetFiles(cars, "*.obj"))
+                File.Copy(f, Path.Combine(res, Path.GetFileName(f)));
+            File.WriteAllText(Path.Combine(res, "mzPorscheOval.model"), File.ReadAllText(Path.Combine(cars, "pellavioCar.model")).Replace("steer.obj", "oval.obj"));
+            StringBuilder obj = new StringBuilder();
+            for (int k = 0; k < 48; k++)
+                for (int j = 0; j < 4; j++)
+                {
+                    double a = k * Math.PI / 24, t = j * Math.PI / 2;
+                    obj.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "v {0:F4} {1:F4} {2:F4}\n", (0.19 + 0.018 * Math.Cos(t)) * Math.Cos(a), (0.12 + 0.018 * Math.Cos(t)) * Math.Sin(a), 0.018 * Math.Sin(t));
+                }
+            for (int k = 0; k < 48; k++)
+                for (int j = 0; j < 4; j++)
+                    obj.AppendFormat("f {0} {1} {2} {3}\n", k * 4 + j + 1, (k + 1) % 48 * 4 + j + 1, (k + 1) % 48 * 4 + (j + 1) % 4 + 1, k * 4 + (j + 1) % 4 + 1);
+            File.WriteAllText(Path.Combine(res, "oval.obj"), obj.ToString());
+            File.WriteAllText(Path.Combine(sport, "Config", "entityclasses.xml"), "<entity_classes><entity_class name=\"mzPorscheOval\" extends=\"pellavioCar\"><property name=\"Mesh\" value=\"#@modfolder:Resources/sport.unity3d?mzPorscheOval\"/></entity_class></entity_classes>");
+            File.WriteAllText(Path.Combine(sport, "Config", "vehicles.xml"), "<vehicles><vehicle name=\"mzPorscheOval\"/></vehicles>");
+            File.WriteAllText(Path.Combine(sport, "PellavioVehicle.txt"), "seatnames.mzPorscheOval = Driver\n");
+
+            string log = Host.Run("spawn mzPorscheOval 0 40.5 10;enter 172 0;step 10;sleep 0.5;step 30", mods: mods);
+            Assert.Contains("[PellavioGrip:Core] mzPorscheOval: wheel shaped (side grips), column axis from the mesh, spokes 0, hands 214 / -34 deg", log);
         }
 
         // J12: a passenger's hands rest on the thighs, whose radius is read from the body's bind
